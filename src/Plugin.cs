@@ -69,7 +69,7 @@ namespace CyroTec
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }

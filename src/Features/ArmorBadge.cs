@@ -1,4 +1,3 @@
-using CyroTec.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

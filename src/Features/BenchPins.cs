@@ -71,13 +71,13 @@ namespace CyroTec.Features
             RemoveWithBench = config.Bind(Section, "RemoveWithBench", true,
                 "Removing a bench with the hammer removes its pin, or moves it to another bench within Skip Near Pin Meters.");
             Announce = config.Bind(Section, "Announce", true, "Show the new pin's name in the top-left messages.");
-            Icon = config.Bind(Section, "Icon", PinIcon.House, ConfigText.Desc("Map pin icon.", section: "Pin"));
+            Icon = config.Bind(Section, "Icon", PinIcon.House, ConfigText.Desc("Map pin icon.", group: "Pin"));
             Names = config.Bind(Section, "Names", Naming.RandomName, ConfigText.Desc(
-                "Random Name: a Norse-sounding name from the lists below. Station Name: \"Workbench\". No Name: just the icon.", section: "Pin"));
+                "Random Name: a Norse-sounding name from the lists below. Station Name: \"Workbench\". No Name: just the icon.", group: "Pin"));
             NamePrefixes = config.Bind(Section, "NamePrefixes", DefaultPrefixes,
-                ConfigText.Desc("First halves of random names, separated by commas.", section: "Pin", visible: () => Names.Value == Naming.RandomName, disabledReason: "Names is Random Name"));
+                ConfigText.Desc("First halves of random names, separated by commas.", group: "Pin", when: () => Names.Value == Naming.RandomName, whenText: "Names is Random Name"));
             NameSuffixes = config.Bind(Section, "NameSuffixes", DefaultSuffixes,
-                ConfigText.Desc("Second halves of random names, separated by commas.", section: "Pin", visible: () => Names.Value == Naming.RandomName, disabledReason: "Names is Random Name"));
+                ConfigText.Desc("Second halves of random names, separated by commas.", group: "Pin", when: () => Names.Value == Naming.RandomName, whenText: "Names is Random Name"));
             // The match is exact, so a list that differs from the old default by even a space
             // counts as edited and is kept.
             if (NamePrefixes.Value == OldPrefixes) NamePrefixes.Value = DefaultPrefixes;

@@ -421,7 +421,7 @@ namespace CyroTec.Features
             pkg.Write(b.Skill);
             pkg.Write((int)b.Kind);
             pkg.Write(b.Hits);
-            pkg.Write(Dmg.Len);
+            pkg.Write(Dmg.Count);
             foreach (float v in b.Dmg) pkg.Write(v);
         }
 
@@ -437,7 +437,7 @@ namespace CyroTec.Features
             for (int i = 0; i < n; i++)
             {
                 float v = pkg.ReadSingle();
-                if (i < Dmg.Len) b.Dmg[i] = v;
+                if (i < Dmg.Count) b.Dmg[i] = v;
             }
         }
 
@@ -637,7 +637,7 @@ namespace CyroTec.Features
                 else
                 {
                     foreach (Bucket b in this1)
-                        for (int t = 0; t < Dmg.Len; t++)
+                        for (int t = 0; t < Dmg.Count; t++)
                         {
                             float v = b.Dmg[t];
                             if (v <= 0f) continue;
@@ -659,7 +659,7 @@ namespace CyroTec.Features
                             foreach (RecapSource r in sources.Values.Where(s => s.Weapon == null && s.Skill == b.Skill)) r.Hits = Math.Max(r.Hits, b.Hits);
                 }
                 foreach (RecapSource s in sources.Values)
-                { s.Total = Dmg.Sum(s.Types); for (int t = 0; t < Dmg.Len; t++) fighter.Types[t] += s.Types[t]; }
+                { s.Total = Dmg.Sum(s.Types); for (int t = 0; t < Dmg.Count; t++) fighter.Types[t] += s.Types[t]; }
                 fighter.Total = Dmg.Sum(fighter.Types);
                 // A fighter under half a point in total gets no row, and sources under half a
                 // point are hidden. If every fighter is dropped, Build returns null.
@@ -681,13 +681,13 @@ namespace CyroTec.Features
         private static void Add(Bucket into, Bucket b)
         {
             into.Hits += b.Hits;
-            for (int i = 0; i < Dmg.Len; i++) into.Dmg[i] += b.Dmg[i];
+            for (int i = 0; i < Dmg.Count; i++) into.Dmg[i] += b.Dmg[i];
         }
 
         /// <summary>A damage row with nothing in it but one type.</summary>
         private static float[] OneType(int type, float amount)
         {
-            var row = new float[Dmg.Len];
+            var row = new float[Dmg.Count];
             row[type] = amount;
             return row;
         }
@@ -717,7 +717,7 @@ namespace CyroTec.Features
                 }
                 sources[key] = s;
             }
-            for (int i = 0; i < Dmg.Len; i++) s.Types[i] += dmg[i] * frac;
+            for (int i = 0; i < Dmg.Count; i++) s.Types[i] += dmg[i] * frac;
             s.Hits += hits;
         }
     }

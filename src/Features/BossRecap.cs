@@ -41,19 +41,19 @@ namespace CyroTec.Features
                 "Epic Loot enchantments, fire and poison over time. Friends with this mod share their " +
                 "numbers automatically. The full breakdown is in the stats window under Bosses.");
             Popup = config.Bind(Section, "Popup", true, ConfigText.Desc("A short summary on screen when the boss dies.",
-                dependsOn: () => Enabled.Value, dependsLabel: "Boss Recap is on"));
+                when: () => Enabled.Value, whenText: "Boss Recap is on"));
             PopupSeconds = config.Bind(Section, "PopupSeconds", 15f, ConfigText.Desc("How long the summary stays.",
-                new AcceptableValueRange<float>(5f, 60f), step: 1f, dependsOn: () => Popup.Value, dependsLabel: "Popup is on"));
+                new AcceptableValueRange<float>(5f, 60f), step: 1f, when: () => Popup.Value, whenText: "Popup is on"));
             Size = config.Bind(Section, "Size", 1f, ConfigText.Desc("1 is the normal size.",
-                new AcceptableValueRange<float>(0.75f, 1.5f), "Look", dependsOn: () => Popup.Value, dependsLabel: "Popup is on", step: 0.05f));
+                new AcceptableValueRange<float>(0.75f, 1.5f), "Look", when: () => Popup.Value, whenText: "Popup is on", step: 0.05f));
             Opacity = config.Bind(Section, "Opacity", 0.95f, ConfigText.Desc("1 is solid; lower shows the game through it.",
-                new AcceptableValueRange<float>(0.3f, 1f), "Look", dependsOn: () => Popup.Value, dependsLabel: "Popup is on", step: 0.05f));
+                new AcceptableValueRange<float>(0.3f, 1f), "Look", when: () => Popup.Value, whenText: "Popup is on", step: 0.05f));
             AnchorX = config.Bind(Section, "AnchorX", 0.82f,
                 ConfigText.Desc("Center of the summary. 0 is the left of the screen, 1 the right.",
-                new AcceptableValueRange<float>(0f, 1f), "Placement", dependsOn: () => Popup.Value, dependsLabel: "Popup is on", step: 0.01f));
+                new AcceptableValueRange<float>(0f, 1f), "Placement", when: () => Popup.Value, whenText: "Popup is on", step: 0.01f));
             AnchorY = config.Bind(Section, "AnchorY", 0.55f,
                 ConfigText.Desc("Center of the summary. 0 is the bottom of the screen, 1 the top.",
-                new AcceptableValueRange<float>(0f, 1f), "Placement", dependsOn: () => Popup.Value, dependsLabel: "Popup is on", step: 0.01f));
+                new AcceptableValueRange<float>(0f, 1f), "Placement", when: () => Popup.Value, whenText: "Popup is on", step: 0.01f));
         }
 
         /// <summary>

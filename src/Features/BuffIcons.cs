@@ -41,7 +41,7 @@ namespace CyroTec.Features
             PerRow = config.Bind(Section, "PerRow", 0, ConfigText.Desc("Most buffs in one row before a new row starts. 0 = the game's 7.",
                 new AcceptableValueRange<int>(0, 12)));
             MakeRoomForCompass = config.Bind(Section, "MakeRoomForCompass", true, ConfigText.Desc("Start a new row before the buffs reach the compass.",
-                dependsOn: () => Compass.Enabled.Value, dependsLabel: "the compass is on"));
+                when: () => Compass.Enabled.Value, whenText: "the compass is on"));
         }
 
         // Runs after the game has named and shown every buff for the frame.

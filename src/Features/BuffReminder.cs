@@ -32,14 +32,14 @@ namespace CyroTec.Features
                 "Remind when the Forsaken power or a mead is about to run out. Shows in the food reminder's box; " +
                 "place and size it under Food Reminder.");
             ForsakenPower = config.Bind(Section, "ForsakenPower", true, ConfigText.Desc(
-                "The boss power, yours or one a friend used near you.", extra: "Reminders"));
+                "The boss power, yours or one a friend used near you.", group: "Reminders"));
             Meads = config.Bind(Section, "Meads", true, ConfigText.Desc(
-                "Meads, and anything else you eat or drink for a buff of a minute or more.", extra: "Reminders"));
+                "Meads, and anything else you eat or drink for a buff of a minute or more.", group: "Reminders"));
             ThresholdSeconds = config.Bind(Section, "ThresholdSeconds", 30f,
                 ConfigText.Desc("Seconds left when the reminder appears. It counts down until the buff ends.",
                 new AcceptableValueRange<float>(10f, 120f), "Reminders", step: 5f));
             Sound = config.Bind(Section, "Sound", true, ConfigText.Desc("A soft falling chime with each reminder.",
-                extra: "Sound"));
+                group: "Sound"));
             SoundVolume = config.Bind(Section, "SoundVolume", 0.35f,
                 ConfigText.Desc("Chime volume, on top of the game's own volume.", new AcceptableValueRange<float>(0.05f, 1f),
                 "Sound", () => Sound.Value, "Sound is on", step: 0.05f));

@@ -64,13 +64,13 @@ namespace CyroTec.Features
             Enabled = config.Bind(Section, "Enabled", true,
                 "With the hammer out, a panel beside the build menu counts the materials you carry.");
             SelectedPiece = config.Bind(Section, "SelectedPiece", true, ConfigText.Desc(
-                "List what the selected piece costs and how many you have. Red when short.", extra: "Selected piece"));
+                "List what the selected piece costs and how many you have. Red when short.", group: "Selected piece"));
             CanBuildCount = config.Bind(Section, "CanBuildCount", true, ConfigText.Desc(
-                "How many of the selected piece you can build.", extra: "Selected piece",
-                dependsOn: () => SelectedPiece.Value, dependsLabel: "Selected Piece is on"));
+                "How many of the selected piece you can build.", group: "Selected piece",
+                when: () => SelectedPiece.Value, whenText: "Selected Piece is on"));
             CommonWithCost = config.Bind(Section, "CommonWithCost", false, ConfigText.Desc(
-                "Also list the materials below while a piece is selected. Off: only its cost.", extra: "Selected piece",
-                dependsOn: () => SelectedPiece.Value, dependsLabel: "Selected Piece is on"));
+                "Also list the materials below while a piece is selected. Off: only its cost.", group: "Selected piece",
+                when: () => SelectedPiece.Value, whenText: "Selected Piece is on"));
             // Sized from the table and filled in order. Each label goes both into the description
             // and in as Desc's last argument.
             MaterialShow = new ConfigEntry<Show>[Materials.Length];
@@ -83,23 +83,23 @@ namespace CyroTec.Features
             }
             OtherMaterials = config.Bind(Section, "OtherMaterials", "", ConfigText.Desc(
                 "More materials to list, separated by commas: Copper, Deer Hide. Names as the game shows them, " +
-                "or item names (DeerHide), which work in every language.", extra: "Materials (nothing selected)"));
+                "or item names (DeerHide), which work in every language.", group: "Materials (nothing selected)"));
             Size = config.Bind(Section, "Size", 1f, ConfigText.Desc("Panel size. 1 is the normal size.",
                 new AcceptableValueRange<float>(0.75f, 1.5f), "Look", step: 0.05f));
             Opacity = config.Bind(Section, "Opacity", 1f, ConfigText.Desc("1 is solid; lower shows the game through it.",
                 new AcceptableValueRange<float>(0.2f, 1f), "Look", step: 0.05f));
             Placement = config.Bind(Section, "Placement", Place.BesideBuildInfo,
                 ConfigText.Desc("Beside Build Info: right of the piece box at the bottom of the screen. Custom: at Anchor X and Anchor Y.",
-                extra: "Placement"));
+                group: "Placement"));
             // AnchorX and AnchorY give the panel's left and bottom edges as screen fractions and
             // apply only when Placement is Custom. OffsetX and OffsetY, each within plus or minus
             // 400 HUD pixels, have no such condition.
             AnchorX = config.Bind(Section, "AnchorX", 0.8f, ConfigText.Desc(
                 "Left edge. 0 is the left of the screen, 1 the right.", new AcceptableValueRange<float>(0f, 1f),
-                "Placement", dependsOn: () => Placement.Value == Place.Custom, dependsLabel: "Placement is Custom", step: 0.01f));
+                "Placement", when: () => Placement.Value == Place.Custom, whenText: "Placement is Custom", step: 0.01f));
             AnchorY = config.Bind(Section, "AnchorY", 0.1f, ConfigText.Desc(
                 "Bottom edge. 0 is the bottom of the screen, 1 the top.", new AcceptableValueRange<float>(0f, 1f),
-                "Placement", dependsOn: () => Placement.Value == Place.Custom, dependsLabel: "Placement is Custom", step: 0.01f));
+                "Placement", when: () => Placement.Value == Place.Custom, whenText: "Placement is Custom", step: 0.01f));
             OffsetX = config.Bind(Section, "OffsetX", 0f, ConfigText.Desc(
                 "Move left (-) or right (+), in HUD pixels.", new AcceptableValueRange<float>(-400f, 400f), "Placement"));
             OffsetY = config.Bind(Section, "OffsetY", 0f, ConfigText.Desc(

@@ -393,9 +393,9 @@ namespace CyroTec.Features
                 _common = new ItemDrop.ItemData.SharedData[BuildMaterials.Materials.Length];
                 for (int i = 0; i < _common.Length; i++)
                 {
-                    byExact.TryGetValue(Key(BuildMaterials.Materials[i].Name), out _common[i]);
+                    byExact.TryGetValue(Key(BuildMaterials.Materials[i].gameName), out _common[i]);
                     if (_common[i] == null) Plugin.Log.LogWarning(
-                        $"Build materials: item '{BuildMaterials.Materials[i].Name}' not found.");
+                        $"Build materials: item '{BuildMaterials.Materials[i].gameName}' not found.");
                 }
             }
 

@@ -76,14 +76,14 @@ namespace CyroTec.Features
             // FallPreview and Show as they change.
             Show = config.Bind(Section, "ShowWhen", ShowWhen.KeyHeld, ConfigText.Desc(
                 "Key Held: while you hold Preview Key. Always: whenever you point at a piece. On a controller it always shows.",
-                group: "Removing", when: () => FallPreview.Value, whenLabel: "Fall Preview is on"));
+                group: "Removing", when: () => FallPreview.Value, whenText: "Fall Preview is on"));
             // PreviewKey only applies while Fall Preview is on and Show When is Key Held.
             PreviewKey = config.Bind(Section, "PreviewKey", new KeyboardShortcut(KeyCode.LeftAlt), ConfigText.Desc(
                 "Hold to see what would fall.",
-                group: "Removing", when: () => FallPreview.Value && Show.Value == ShowWhen.KeyHeld, whenLabel: "Show When is Key Held"));
+                group: "Removing", when: () => FallPreview.Value && Show.Value == ShowWhen.KeyHeld, whenText: "Show When is Key Held"));
             ShowWeaker = config.Bind(Section, "ShowWeaker", true, ConfigText.Desc(
                 "Also mark pieces that would stay up with clearly less support, in orange.",
-                group: "Removing", when: () => FallPreview.Value, whenLabel: "Fall Preview is on"));
+                group: "Removing", when: () => FallPreview.Value, whenText: "Fall Preview is on"));
 
             Note = config.Bind(Section, "Note", true, ConfigText.Desc(
                 "A short note above the build menu: Will break, or how many pieces would fall.",

@@ -43,20 +43,20 @@ namespace CyroTec.Features {
             Enabled = config.Bind(Section, "Enabled", true,
                 "A compass strip at the top of the screen: your heading, friends and nearby map pins.");
             // Readout
-            Heading = config.Bind(Section, "Heading", true, Desc("Your heading under the center mark, for call-outs. 0 is north, 90 east.", category: "Readout"));
+            Heading = config.Bind(Section, "Heading", true, Desc("Your heading under the center mark, for call-outs. 0 is north, 90 east.", group: "Readout"));
             // The visibility lambdas read other entries only when they are called. They must not
             // be called before BindConfig has bound the entries they read.
-            HeadingDirection = config.Bind(Section, "HeadingDirection", false, Desc("Add the direction after the number: 212 SW.", category: "Readout", isVisible: () => Heading.Value, visibleWhen: "Heading is on"));
-            FocusInfo = config.Bind(Section, "FocusInfo", true, Desc("The name of the marker you look at, beside the heading.", category: "Readout"));
-            Distance = config.Bind(Section, "Distance", DistanceMode.Focused, Desc("Focused: the distance of the marker you look at. All Markers: a distance under every marker. Off: none.", category: "Readout"));
+            HeadingDirection = config.Bind(Section, "HeadingDirection", false, Desc("Add the direction after the number: 212 SW.", group: "Readout", when: () => Heading.Value, whenText: "Heading is on"));
+            FocusInfo = config.Bind(Section, "FocusInfo", true, Desc("The name of the marker you look at, beside the heading.", group: "Readout"));
+            Distance = config.Bind(Section, "Distance", DistanceMode.Focused, Desc("Focused: the distance of the marker you look at. All Markers: a distance under every marker. Off: none.", group: "Readout"));
             // Markers
-            Friends = config.Bind(Section, "Friends", true, Desc("Other players, each in their own color. Far-away players show if they share their position on the map.", category: "Markers"));
-            FriendNames = config.Bind(Section, "FriendNames", NameMode.Focused, Desc("Focused: a friend's name when you look at them. Always: under every friend. Off: none.", category: "Markers", isVisible: () => Friends.Value, visibleWhen: "Friends is on"));
-            Pings = config.Bind(Section, "Pings", true, Desc("Map pings from you and your friends, at any distance.", category: "Markers"));
-            Pins = config.Bind(Section, "Pins", true, Desc("Pins you placed on the map, bench pins included.", category: "Markers"));
-            Bed = config.Bind(Section, "Bed", true, Desc("Your bed.", category: "Markers"));
-            Tombstone = config.Bind(Section, "Tombstone", true, Desc("Where you died.", category: "Markers"));
-            Bosses = config.Bind(Section, "Bosses", true, Desc("Boss altars and other boss locations on your map.", category: "Markers"));
+            Friends = config.Bind(Section, "Friends", true, Desc("Other players, each in their own color. Far-away players show if they share their position on the map.", group: "Markers"));
+            FriendNames = config.Bind(Section, "FriendNames", NameMode.Focused, Desc("Focused: a friend's name when you look at them. Always: under every friend. Off: none.", group: "Markers", when: () => Friends.Value, whenText: "Friends is on"));
+            Pings = config.Bind(Section, "Pings", true, Desc("Map pings from you and your friends, at any distance.", group: "Markers"));
+            Pins = config.Bind(Section, "Pins", true, Desc("Pins you placed on the map, bench pins included.", group: "Markers"));
+            Bed = config.Bind(Section, "Bed", true, Desc("Your bed.", group: "Markers"));
+            Tombstone = config.Bind(Section, "Tombstone", true, Desc("Where you died.", group: "Markers"));
+            Bosses = config.Bind(Section, "Bosses", true, Desc("Boss altars and other boss locations on your map.", group: "Markers"));
             // Shown while any pin-type marker is on, and hidden when only Friends or Pings remain,
             // since those ignore the range. The range runs from 50 to 2000 meters.
             PinRange = config.Bind(Section, "PinRange", 300f, Desc("Pins farther than this, in meters, are left off. Friends and pings ignore it.", new AcceptableValueRange<float>(50f, 2000f), "Markers", () => Pins.Value || Bed.Value || Tombstone.Value || Bosses.Value, "Pins, Bed, Tombstone or Bosses is on", 10f));
@@ -70,7 +70,7 @@ namespace CyroTec.Features {
             Width = config.Bind(Section, "Width", 520f, Desc("Strip width in HUD pixels. Kept clear of the minimap on narrow screens.", new AcceptableValueRange<float>(300f, 1000f), "Look", null, null, 10f));
             FieldOfView = config.Bind(Section, "FieldOfView", 120f, Desc("Degrees the strip covers. Narrower is easier to read.", new AcceptableValueRange<float>(60f, 240f), "Look", null, null, 5f));
             Opacity = config.Bind(Section, "Opacity", 0.9f, Desc("1 is solid; lower shows the game through it.", new AcceptableValueRange<float>(0.2f, 1f), "Look", null, null, 0.05f));
-            Animations = config.Bind(Section, "Animations", true, Desc("Markers ease in, grow when you look at them, and pings pulse. Off: plain fades.", category: "Look"));
+            Animations = config.Bind(Section, "Animations", true, Desc("Markers ease in, grow when you look at them, and pings pulse. Off: plain fades.", group: "Look"));
             // Placement
             OffsetX = config.Bind(Section, "OffsetX", 0f, Desc("Move left (-) or right (+), in HUD pixels.", new AcceptableValueRange<float>(-600f, 600f), "Placement"));
             // The upper bound is 0, so the strip can only move down from the top edge, by as much

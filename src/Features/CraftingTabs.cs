@@ -137,6 +137,11 @@ namespace CyroTec.Features
         private static PropertyInfo _pElement;
         private static PropertyInfo _pCanCraft;
         private static readonly List<UnityEngine.Object> _owned = new List<UnityEngine.Object>();
+        /// <summary>
+        /// The new crafts of the list as the game gave it, before the tab filter; upgrades of an
+        /// item in hand are left out, as they never count as new.
+        /// </summary>
+        private static readonly List<Recipe> _listed = new List<Recipe>();
 
         private static readonly HashSet<string> CookingStations = new HashSet<string>
         {
@@ -221,6 +226,8 @@ namespace CyroTec.Features
             // CategoryOf never returns All, so slot 0 stays at 0 in the loop and is set to the
             // total here.
             _counts[(int) Category.All] = working.Count;
+            _listed.Clear();
+            foreach (var row in working) { if (ItemOf(row) == null) { _listed.Add(RecipeOf(row)); } }
             var groups = 0;
             // Starts at 1 so All is not counted. The bar is built only when recipes fall into at
             // least two categories.
@@ -288,6 +295,31 @@ namespace CyroTec.Features
 
             UpdateSlots();
             UpdateSortLabel();
+            RefreshNew(false);
+        }
+
+        /// <summary>
+        /// Puts the new-recipe dot on each tab that holds a recipe NewRecipes counts as new, and
+        /// takes it off the others. All holds every recipe of the list.
+        /// </summary>
+        internal static void RefreshNew(bool animate)
+        {
+            if (_slots == null || _bar == null)
+            {
+                return;
+            }
+            foreach (var slot in _slots)
+            {
+                var on = _listed.Exists(r => (slot.Category == Category.All || CategoryOf(r) == slot.Category) && NewRecipes.IsNew(r));
+                var dot = slot.Button.transform.Find(NewRecipes.DotName);
+                if (dot == null)
+                {
+                    if (!on) { continue; }
+                    dot = NewRecipes.NewDot(slot.Button.transform, 14f, new Vector2(1, 1), new Vector2(-9, -9)).transform;
+                }
+                if (on) { dot.SetAsLastSibling(); }
+                NewRecipes.SetMark(dot.gameObject, on, animate);
+            }
         }
 
         private static void SortRows(List<object> rows)

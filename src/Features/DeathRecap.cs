@@ -187,13 +187,13 @@ internal static class DeathRecap
         {
             When = DateTime.Now,
             Killer = tonb, KillingBlow = 86f,
-            KillingTypes = dc(new (int, float)[] { (Build.Blunt, 86f) }),
+            KillingTypes = dc(new (int, float)[] { (Dmg.Blunt, 86f) }),
             Overkill = 31f, MaxHealth = 140f, Seconds = 14f, Stopped = 212f,
             Rows =
             {
-                new DeathRecapData.Row { Who = tonb, Taken = 172f, Hits = 3, Types = dc(new (int, float)[] { (Build.Blunt, 172f) }) },
-                new DeathRecapData.Row { Who = shaman, Taken = 58f, Hits = 2, Types = dc(new (int, float)[] { (Build.Fire, 40f), (Build.Blunt, 18f) }) },
-                new DeathRecapData.Row { Who = pool, Taken = 21f, Ticks = 6, Types = dc(new (int, float)[] { (Build.Fire, 21f) }) },
+                new DeathRecapData.Row { Who = tonb, Taken = 172f, Hits = 3, Types = dc(new (int, float)[] { (Dmg.Blunt, 172f) }) },
+                new DeathRecapData.Row { Who = shaman, Taken = 58f, Hits = 2, Types = dc(new (int, float)[] { (Dmg.Fire, 40f), (Dmg.Blunt, 18f) }) },
+                new DeathRecapData.Row { Who = pool, Taken = 21f, Ticks = 6, Types = dc(new (int, float)[] { (Dmg.Fire, 21f) }) },
             },
         };
 
@@ -372,7 +372,7 @@ internal class DeathRecapHud : MonoBehaviour
         const float inner = Width - 44f;
 
         _body = StatsUi.Rect("body", transform);
-        Image frame = StatsUi.CopyOf(art.Frame, _body);
+        Image frame = StatsUi.CopyOf(art.Frame, _body, Color.white);
         if (art.Frame == null)
         {
             frame.color = new Color(0.08f, 0.06f, 0.04f, 0.92f);

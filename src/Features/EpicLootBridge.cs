@@ -190,7 +190,7 @@ internal static class EpicLootBridge
 
         // Types from Build.Fire through Build.Spirit take the elemental bonus; the rest take the
         // physical one.
-        bool elemental = dmgType is >= Build.Fire and <= Build.Spirit;
+        bool elemental = dmgType is >= Dmg.Fire and <= Dmg.Spirit;
         // The 0.01 scale turns percentages into fractions, so 25 percent reads as 0.25.
         float bonus = Total(player, elemental ? "AddElementalResistancePercentage" : "AddPhysicalResistancePercentage", .01f);
         float specific = Total(player, eff, .01f);
@@ -218,15 +218,15 @@ internal static class EpicLootBridge
     /// </summary>
     internal static string ResistEffect(int dmgType) => dmgType switch
     {
-        Build.Blunt => "AddBluntResistancePercentage",
-        Build.Slash => "AddSlashingResistancePercentage",
-        Build.Pierce => "AddPiercingResistancePercentage",
-        Build.Chop => "AddChoppingResistancePercentage",
-        Build.Fire => "AddFireResistancePercentage",
-        Build.Frost => "AddFrostResistancePercentage",
-        Build.Lightning => "AddLightningResistancePercentage",
-        Build.Poison => "AddPoisonResistancePercentage",
-        Build.Spirit => "AddSpiritResistancePercentage",
+        Dmg.Blunt => "AddBluntResistancePercentage",
+        Dmg.Slash => "AddSlashingResistancePercentage",
+        Dmg.Pierce => "AddPiercingResistancePercentage",
+        Dmg.Chop => "AddChoppingResistancePercentage",
+        Dmg.Fire => "AddFireResistancePercentage",
+        Dmg.Frost => "AddFrostResistancePercentage",
+        Dmg.Lightning => "AddLightningResistancePercentage",
+        Dmg.Poison => "AddPoisonResistancePercentage",
+        Dmg.Spirit => "AddSpiritResistancePercentage",
         _ => null,
     };
 

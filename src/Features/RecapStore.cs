@@ -537,7 +537,7 @@ namespace CyroTec.Features
                 int ticks = row.Hits + row.Ticks;
                 StatsUi.Text(art, root, StatsUi.Mono("×" + ticks), hitsX, y, 40f, Row, 15f, StatsUi.Muted, TextAlignmentOptions.MidlineRight);
                 StatsUi.Text(art, root, StatsUi.Int(row.Taken), rawX, y, 64f, Row, 18f, StatsUi.White, TextAlignmentOptions.MidlineRight);
-                StatsUi.TypeBar(art, root, row.Types, rowMax, typesX, y + 9f, typesW);
+                StatsUi.TypeBar(art, root, row.Types, rowMax, typesX, y + 9f, typesW, 12f);
                 var tip = RowTip(row);
                 // Rows with no hits, blocks or ticks get no tooltip.
                 if (tip.Length > 0) StatsUi.Tip(art, name.gameObject, StatsUi.WhoName(row.Who), tip);
@@ -638,7 +638,7 @@ namespace CyroTec.Features
                 if (f.Estimated) StatsUi.Tip(art, acctText.gameObject, "", L10n.T("boss_estimated"));
                 // Share of all recorded damage; 0 when the total is 0, so nothing divides by zero.
                 StatsUi.Text(art, root, StatsUi.Pct(b.Total > 0f ? f.Total / b.Total : 0f), shareX, y + 1f, shareW, Row, 16f, StatsUi.Muted, TextAlignmentOptions.MidlineRight);
-                StatsUi.TypeBar(art, root, f.Types, max, typesX, y + 10f, typesW);
+                StatsUi.TypeBar(art, root, f.Types, max, typesX, y + 10f, typesW, 12f);
 
                 if (compact)
                 {

@@ -1,6 +1,4 @@
 using System;
-using CyroTec.HUD;
-using CyroTec.Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

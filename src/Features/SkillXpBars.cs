@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using CyroTec.HUD;
-using CyroTec.Localization;
 using UnityEngine;
 
 namespace CyroTec.Features;

@@ -65,13 +65,13 @@ internal static class StatsUi
     internal static string Dec(float v, string format = "0.#") => Mono(v.ToString(format, L10n.Culture));
 
     /// <summary>"+17%" / "-8%" with an invariant percent sign, monospaced.</summary>
-    internal static string Pct(float fraction, bool sign = true)
+    internal static string Pct(float fraction, bool signed = true)
     {
         // Rounded to a whole percent first, so 0.174 gives "+17%" and anything rounding to 0 has
-        // no sign. A negative keeps its minus even when sign is false.
+        // no sign. A negative keeps its minus even when signed is false.
         int p = Mathf.RoundToInt(fraction * 100f);
         string s = Mathf.Abs(p).ToString(CultureInfo.InvariantCulture) + "%";
-        if (sign && p > 0) s = "+" + s;
+        if (signed && p > 0) s = "+" + s;
         else if (p < 0) s = "-" + s;
         return Mono(s);
     }

@@ -159,13 +159,13 @@ internal class RestedCountdownHud : MonoBehaviour
             if (_text.text != label)
             {
                 _text.text = label;
-                _rect.sizeDelta = new Vector2(HudKit.FitWidth(_text, label, 40f), _rect.sizeDelta.y);
+                _rect.sizeDelta = new Vector2(HudKit.FitWidth(_text, label, 40f, 10f), _rect.sizeDelta.y);
             }
             if (!Mathf.Approximately(_text.fontSize, RestedCountdown.TextSize.Value))
             {
                 _text.fontSize = RestedCountdown.TextSize.Value;
                 // A size change also sets the height to the font size plus 6.
-                _rect.sizeDelta = new Vector2(HudKit.FitWidth(_text, label, 40f), _text.fontSize + 6f);
+                _rect.sizeDelta = new Vector2(HudKit.FitWidth(_text, label, 40f, 10f), _text.fontSize + 6f);
             }
         }
         else if (_counting)

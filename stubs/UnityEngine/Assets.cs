@@ -77,13 +77,20 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        private static readonly Dictionary<string, int> Ids = new();
         public static Shader Find(string name) => new() { name = name };
+        public static int PropertyToID(string name) => Ids.TryGetValue(name, out int id) ? id : Ids[name] = Ids.Count + 1;
     }
 
     public class Material : Object
     {
+        private readonly Dictionary<int, Color> _colors = new();
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
+        public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor(Shader.PropertyToID("_Color"), value); }
+        public bool HasProperty(int id) => id == Shader.PropertyToID("_Color") || _colors.ContainsKey(id);
+        public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : Color.white;
+        public void SetColor(int id, Color c) => _colors[id] = c;
+        public void EnableKeyword(string keyword) { }
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { shader = source?.shader; color = source?.color ?? Color.white; }
     }
@@ -163,6 +170,7 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
@@ -181,7 +189,10 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
+        private float _alpha = 1f;
         public bool cullTransparentMesh { get; set; }
+        public float GetAlpha() => _alpha;
+        public void SetAlpha(float alpha) => _alpha = alpha;
     }
 
     public class Renderer : Component
@@ -211,6 +222,37 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        /// <summary>The point of the bounds nearest to the given one.</summary>
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            Bounds b = bounds;
+            return Vector3.Max(b.min, Vector3.Min(b.max, position));
+        }
+    }
+
+    public class Mesh : Object
+    {
+        public Bounds bounds { get; set; }
+    }
+
+    /// <summary>A mesh collider: its bounds stand for its shape.</summary>
+    public class MeshCollider : Collider
+    {
+        public bool convex { get; set; }
+        public Mesh sharedMesh { get; set; }
+        public override Bounds bounds => sharedMesh == null ? base.bounds : new Bounds(transform.TransformPoint(sharedMesh.bounds.center), Vector3.Scale(transform.lossyScale, sharedMesh.bounds.size));
+
+        /// <summary>A ray straight down hits the top of the bounds.</summary>
+        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
+        {
+            Bounds b = bounds;
+            hit = default;
+            bool inside = ray.origin.x >= b.min.x && ray.origin.x <= b.max.x && ray.origin.z >= b.min.z && ray.origin.z <= b.max.z;
+            if (!inside || ray.direction.y >= 0f || ray.origin.y < b.max.y || ray.origin.y - b.max.y > maxDistance) return false;
+            hit = new RaycastHit { point = new Vector3(ray.origin.x, b.max.y, ray.origin.z), normal = Vector3.up, distance = ray.origin.y - b.max.y, collider = this };
+            return true;
+        }
     }
 
     /// <summary>A box: its world bounds are its centre and size, scaled and moved by its transform,

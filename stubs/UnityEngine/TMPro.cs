@@ -44,6 +44,19 @@ namespace TMPro
         public Color outlineColor { get; set; }
         public float outlineWidth { get; set; }
         public bool isTextOverflowing => false;
+        public float alpha { get => color.a; set => color = new Color(color.r, color.g, color.b, value); }
+        public Material fontMaterial { get => fontSharedMaterial ??= new Material((Shader)null); set => fontSharedMaterial = value; }
+
+        /// <summary>The text's extent in its own space, from its preferred size and alignment.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                Vector2 size = GetPreferredValues(text);
+                Rect r = rectTransform != null ? rectTransform.rect : new Rect(0, 0, size.x, size.y);
+                return new Bounds(new Vector3(r.center.x, r.center.y, 0f), new Vector3(size.x, size.y, 0f));
+            }
+        }
 
         private static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]+>", "");
 

@@ -43,8 +43,15 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
+    /// <summary>Turns a scroll delta into wheel notches: one notch a unit.</summary>
+    public class BaseInputModule : UIBehaviour
+    {
+        public virtual Vector2 ConvertPointerEventScrollDeltaToTicks(Vector2 delta) => delta;
+    }
+
     public class EventSystem : UIBehaviour
     {
+        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         private static EventSystem _current;
         public static EventSystem current { get => _current != null ? _current : null; set => _current = value; }
         public GameObject currentSelectedGameObject { get; private set; }
@@ -131,6 +138,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
         public virtual void SetAllDirty() { }
