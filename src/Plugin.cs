@@ -48,9 +48,11 @@ namespace CyroTec
             WeightDisplay.BindConfig(config);
             FoodDecay.BindConfig(config);
             FoodCallout.BindConfig(config);
+            BuffReminder.BindConfig(config);
             BuildMaterials.BindConfig(config);
             BuildSupport.BindConfig(config);
             CraftingTabs.BindConfig(config);
+            NewRecipes.BindConfig(config);
             DayNightBar.BindConfig(config);
             Compass.BindConfig(config);
             BuffIcons.BindConfig(config);

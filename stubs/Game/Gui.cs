@@ -207,16 +207,43 @@ public class Hud : MonoBehaviour
     }
 }
 
+/// <summary>Texts that float over the world for a while: each a text object under this one.</summary>
 public class DamageText : MonoBehaviour
 {
     public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+
+    public class WorldTextInstance
+    {
+        public Vector3 m_worldPos;
+        public GameObject m_gui;
+        public float m_timer;
+        public TMP_Text m_textField;
+        public TextType m_type;
+    }
+
     public static DamageText instance;
-    public readonly List<(TextType Type, Vector3 Pos, string Text)> m_worldTexts = new();
+    public float m_textDuration = 1.5f;
+    public List<WorldTextInstance> m_worldTexts = new();
 
     private void Awake() => instance = this;
 
-    public void ShowText(TextType type, Vector3 pos, string text, bool player = false) => m_worldTexts.Add((type, pos, text));
-    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => ShowText(type, pos, dmg.ToString("0"), player);
+    public void LateUpdate()
+    {
+        foreach (var t in m_worldTexts.ToArray())
+        {
+            t.m_timer += Time.deltaTime;
+            if (t.m_timer < m_textDuration) continue;
+            Destroy(t.m_gui);
+            m_worldTexts.Remove(t);
+        }
+    }
+
+    public void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf)
+    {
+        var field = GuiParts.Text("WorldText", transform, text);
+        field.color = type == TextType.Bonus ? new Color(1f, 0.9f, 0.5f) : Color.white;
+        m_worldTexts.Add(new WorldTextInstance { m_worldPos = pos, m_gui = field.gameObject, m_textField = field, m_type = type });
+    }
 }
 
 public class UITooltip : MonoBehaviour
@@ -414,6 +441,7 @@ public class InventoryGui : MonoBehaviour
         if (m_selectedRecipe == null && m_availableRecipes.Count > 0) m_selectedRecipe = m_availableRecipes[0];
     }
 
+    public void SetActiveGroup(UIGroupHandler group, bool playSound) { }
     public void OnSelectedRecipe(GameObject button) { }
     public void OnCraftPressed() { }
     public void UpdateRecipe(Player player, float dt) { }
@@ -661,24 +689,26 @@ public class BuildUi : MonoBehaviour
 {
     public List<BuildUiPieceButton> m_pieceButtons = new();
     public List<BuildUiTagButton> m_tagButtons = new();
-    public BuildUiTagButton m_allTagsButton;
+    public BuildUiTagButton m_showAllTagsButton;
     public List<Button> m_tabButtons = new();
     public List<IPieceList> m_pieceLists = new();
-    public int m_currentList;
-    public BuildUiPieceButton m_hovered;
-    public PieceTable m_currentTool;
+    public int m_currentPieceList;
+    public BuildUiPieceButton m_currentHoveredPieceButton;
+    public PieceTable m_currentBuildTool;
     public bool m_selectionVisible;
 
     public void Update()
     {
         var player = Player.m_localPlayer;
-        m_currentTool = player?.GetBuildTool();
+        m_currentBuildTool = player?.GetBuildTool();
         UpdateTagButtons();
     }
 
+    public void OpenBuildMenu() => m_selectionVisible = true;
+    public void SelectFirstAvailableButton() { }
     public void UpdateTagButtons() { }
 
-    public void OnHoverPiece(BuildUiPieceButton button) => m_hovered = button;
+    public void OnHoverPiece(BuildUiPieceButton button) => m_currentHoveredPieceButton = button;
 
     public void OnSelectPiece(Piece piece) { }
 

@@ -190,17 +190,25 @@ public class ZRoutedRpc
 /// <summary>Translations: $tokens looked up in the language's table; $1.. filled from the words given.</summary>
 public class Localization
 {
-    private static Localization _instance;
-    public static Localization instance => _instance ??= CreateInstance();
+    /// <summary>Translated texts kept for the next lookup, until evicted.</summary>
+    public class Cache
+    {
+        public readonly Dictionary<string, string> m_entries = new();
+        public void EvictAll() => m_entries.Clear();
+    }
+
+    public static Localization m_instance;
+    public static Localization instance => m_instance ??= CreateInstance();
     public static event Action OnLanguageChange;
 
     public readonly Dictionary<string, string> m_translations = new();
+    public Cache m_cache = new();
     public string m_language = "English";
 
     private static Localization CreateInstance()
     {
         var l = new Localization();
-        _instance = l;
+        m_instance = l;
         l.SetupLanguage("English");
         return l;
     }
@@ -211,6 +219,7 @@ public class Localization
     {
         m_language = language;
         m_translations.Clear();
+        m_cache.EvictAll();
         return true;
     }
 
@@ -222,11 +231,13 @@ public class Localization
 
     public void AddWord(string key, string text) => m_translations[key] = text;
 
+    /// <summary>Each $token becomes its text; a token with none comes back as [token].</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
-        return System.Text.RegularExpressions.Regex.Replace(text, @"\$([A-Za-z0-9_]+)",
-            m => m_translations.TryGetValue(m.Groups[1].Value, out var t) ? t : m.Value);
+        if (m_cache.m_entries.TryGetValue(text, out var cached)) return cached;
+        return m_cache.m_entries[text] = System.Text.RegularExpressions.Regex.Replace(text, @"\$([A-Za-z0-9_]+)",
+            m => m_translations.TryGetValue(m.Groups[1].Value, out var t) ? t : "[" + m.Groups[1].Value + "]");
     }
 
     public string Localize(string text, params string[] words)

@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Logging;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace CyroTec.Example
+{
+    /// <summary>
+    /// The host's part, and no more: as the loader, it points the config at
+    /// BepInEx/config/fenrebex.cyrotec.cfg under the working folder and adds Plugin to a new
+    /// GameObject; as the game, it builds the HUD, the other screens, a world and a local player.
+    /// </summary>
+    public static class Host
+    {
+        public static readonly StringBuilder Log = new();
+
+        /// <summary>Loads the plug-in as the loader does. Its Awake binds the settings, adds the
+        /// settings window, applies the patches and loads the translations.</summary>
+        public static Plugin LoadPlugin(string workFolder)
+        {
+            Paths.ConfigPath = Path.Combine(workFolder, "BepInEx", "config");
+            ManualLogSource.LogWritten += (_, e) => Log.AppendLine(e.ToString());
+            var loader = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(loader);
+            return loader.AddComponent<Plugin>();
+        }
+
+        /// <summary>Builds what a loaded world holds: the game, its screens, and a local player.</summary>
+        public static Player CreateWorld()
+        {
+            var main = new GameObject("_GameMain", typeof(Game), typeof(ZNet), typeof(EnvMan), typeof(AudioMan),
+                typeof(ObjectDB), typeof(ZoneSystem), typeof(ZNetScene));
+            new GameObject("EventSystem", typeof(EventSystem), typeof(BaseInputModule));
+            var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
+            camera.transform.position = new Vector3(0f, 2f, -4f);
+            var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+            foreach (var type in new[]
+                     {
+                         typeof(Hud), typeof(InventoryGui), typeof(Minimap), typeof(Menu), typeof(MessageHud), typeof(Chat),
+                         typeof(global::Console), typeof(TextInput), typeof(TextViewer), typeof(StoreGui), typeof(DamageText),
+                         typeof(EnemyHud), typeof(KeyHints),
+                     })
+                new GameObject(type.Name, typeof(RectTransform), type).transform.SetParent(gui.transform, false);
+
+            var go = new GameObject("Player", typeof(Player), typeof(PlayerController));
+            var player = go.GetComponent<Player>();
+            player.m_skills.m_skills.AddRange(Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>()
+                .Where(t => t != Skills.SkillType.None && t != Skills.SkillType.All)
+                .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), Vector2.zero) }));
+            Player.m_localPlayer = player;
+            Game.instance.GetPlayerProfile().LoadPlayerData(player);
+            return player;
+        }
+
+        /// <summary>What the mod put on screen: the objects it created, with their texts, and the
+        /// controls its windows drew.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null))
+                Describe(root, 0, false, sb);
+            foreach (var control in GUI.Controls)
+                sb.AppendLine("GUI " + control);
+            return sb.ToString();
+        }
+
+        private static void Describe(Transform t, int depth, bool mine, StringBuilder sb)
+        {
+            mine |= t.name.StartsWith("CyroTec", StringComparison.Ordinal);
+            if (mine)
+            {
+                var text = t.GetComponent<TMP_Text>();
+                sb.Append(' ', depth * 2).Append(t.name).Append(t.gameObject.activeInHierarchy ? "" : " (hidden)")
+                    .AppendLine(text != null && text.text.Length > 0 ? ": " + text.text : "");
+            }
+            foreach (Transform child in t)
+                Describe(child, mine ? depth + 1 : depth, mine, sb);
+        }
+    }
+}
