@@ -341,7 +341,6 @@ public class Player : Humanoid
         return limit;
     }
 
-    public ZDOID GetZDOID() => m_zdoid;
     public bool InPlaceMode() => m_buildPieces != null;
     public bool IsTeleporting() => m_teleporting;
     public bool InIntro() => false;
