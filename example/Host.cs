@@ -38,14 +38,15 @@ namespace CyroTec.Example
             new GameObject("EventSystem", typeof(EventSystem), typeof(BaseInputModule));
             var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
             camera.transform.position = new Vector3(0f, 2f, -4f);
-            var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+            // The screen-space canvas and each screen fill the screen.
+            var gui = GuiParts.Rect("GUI", null, typeof(Canvas));
             foreach (var type in new[]
                      {
                          typeof(Hud), typeof(InventoryGui), typeof(Minimap), typeof(Menu), typeof(MessageHud), typeof(Chat),
                          typeof(global::Console), typeof(TextInput), typeof(TextViewer), typeof(StoreGui), typeof(DamageText),
                          typeof(EnemyHud), typeof(KeyHints),
                      })
-                new GameObject(type.Name, typeof(RectTransform), type).transform.SetParent(gui.transform, false);
+                GuiParts.Rect(type.Name, gui.transform, type);
 
             var go = new GameObject("Player", typeof(Player), typeof(PlayerController));
             var player = go.GetComponent<Player>();
@@ -69,14 +70,20 @@ namespace CyroTec.Example
             return sb.ToString();
         }
 
+        /// <summary>Shown: active, and no canvas group above it faded out.</summary>
+        public static bool Visible(Transform t) =>
+            t.gameObject.activeInHierarchy && t.GetComponentsInParent<CanvasGroup>().All(g => g.alpha > 0f);
+
         private static void Describe(Transform t, int depth, bool mine, StringBuilder sb)
         {
             mine |= t.name.StartsWith("CyroTec", StringComparison.Ordinal);
             if (mine)
             {
                 var text = t.GetComponent<TMP_Text>();
-                sb.Append(' ', depth * 2).Append(t.name).Append(t.gameObject.activeInHierarchy ? "" : " (hidden)")
-                    .AppendLine(text != null && text.text.Length > 0 ? ": " + text.text : "");
+                bool visible = Visible(t);
+                sb.Append(' ', depth * 2).Append(t.name).Append(visible ? "" : " (hidden)")
+                    .AppendLine(visible && text != null && text.text.Length > 0 && text.color.a > 0f ? ": " + text.text : "");
+                if (!visible) return;
             }
             foreach (Transform child in t)
                 Describe(child, mine ? depth + 1 : depth, mine, sb);

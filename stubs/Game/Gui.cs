@@ -12,10 +12,15 @@ using UnityEngine.UI;
 /// <summary>Builders for the stand-in's own UI objects.</summary>
 public static class GuiParts
 {
+    /// <summary>A UI object that fills its parent.</summary>
     public static GameObject Rect(string name, Transform parent, params Type[] components)
     {
         var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
         if (parent != null) go.transform.SetParent(parent, false);
+        var rt = (RectTransform)go.transform;
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
         return go;
     }
 
@@ -109,10 +114,13 @@ public class Hud : MonoBehaviour
         GuiParts.Place(m_eitrBarRoot, new Vector2(0.5f, 0f), new Vector2(0f, 140f), new Vector2(200f, 16f));
         m_eitrBarSlow = GuiParts.Rect("bar_slow", m_eitrBarRoot, typeof(GuiBar)).GetComponent<GuiBar>();
         m_adrenalineBarRoot = GuiParts.Rect("adrenaline", root).GetComponent<RectTransform>();
+        // The list's origin is its top-right corner, below the minimap; icons run left from it.
         m_statusEffectListRoot = GuiParts.Rect("StatusEffects", root).GetComponent<RectTransform>();
-        GuiParts.Place(m_statusEffectListRoot, new Vector2(1f, 1f), new Vector2(-300f, -80f), new Vector2(400f, 60f));
+        GuiParts.Place(m_statusEffectListRoot, new Vector2(1f, 1f), new Vector2(-240f, -20f), Vector2.zero);
+        m_statusEffectListRoot.pivot = new Vector2(1f, 1f);
         m_statusEffectTemplate = GuiParts.Rect("SEElement", m_statusEffectListRoot, typeof(Image)).GetComponent<RectTransform>();
-        GuiParts.Place(m_statusEffectTemplate, new Vector2(0f, 1f), Vector2.zero, new Vector2(32f, 32f));
+        GuiParts.Place(m_statusEffectTemplate, new Vector2(1f, 1f), Vector2.zero, new Vector2(50f, 50f));
+        m_statusEffectTemplate.pivot = new Vector2(1f, 1f);
         GuiParts.Image("Icon", m_statusEffectTemplate);
         GuiParts.Text("Name", m_statusEffectTemplate);
         GuiParts.Text("TimeText", m_statusEffectTemplate);
@@ -143,7 +151,9 @@ public class Hud : MonoBehaviour
         UpdateHealth(player);
         UpdateStamina(player, dt);
         UpdateEitr(player, dt);
-        UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
+        var effects = new List<StatusEffect>();
+        player.GetSEMan().GetHUDStatusEffects(effects);
+        UpdateStatusEffects(effects);
         UpdateBuild(player, false);
     }
 
@@ -167,7 +177,7 @@ public class Hud : MonoBehaviour
         m_eitrBarSlow.SetValue(player.GetEitr());
     }
 
-    /// <summary>One icon a status effect, laid in a row from the right, as the game lays them.</summary>
+    /// <summary>One icon a status effect, laid in rows of m_effectsPerRow from the right, as the game lays them.</summary>
     public void UpdateStatusEffects(List<StatusEffect> statusEffects)
     {
         while (m_statusEffects.Count > statusEffects.Count)
@@ -185,7 +195,7 @@ public class Hud : MonoBehaviour
         {
             var se = statusEffects[i];
             var rt = m_statusEffects[i];
-            rt.anchoredPosition = new Vector2(-4f - i * m_statusEffectSpacing, 0f);
+            rt.anchoredPosition = new Vector2(-4f - i % m_effectsPerRow * m_statusEffectSpacing, -(i / m_effectsPerRow) * m_statusEffectSpacing);
             rt.Find("Icon").GetComponent<Image>().sprite = se.m_icon;
             rt.Find("Name").GetComponent<TMP_Text>().text = Localization.instance != null ? Localization.instance.Localize(se.m_name) : se.m_name;
             rt.Find("TimeText").GetComponent<TMP_Text>().text = se.GetIconText();
