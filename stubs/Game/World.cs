@@ -25,9 +25,13 @@ public class Game : MonoBehaviour
 
     public void Start() => ZRoutedRpc.instance ??= new ZRoutedRpc(true);
 
+    /// <summary>The save timer runs; the warning goes out 30 s before the save.</summary>
     public void Update()
     {
+        float before = m_saveTimer, warnAt = m_saveInterval - 30f;
         m_saveTimer += Time.deltaTime;
+        if (before < warnAt && m_saveTimer >= warnAt)
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_worldsavewarning 30s");
         if (m_saveTimer >= m_saveInterval) UpdateWorldSave();
     }
 
