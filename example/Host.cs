@@ -52,7 +52,7 @@ namespace CyroTec.Example
             var player = go.GetComponent<Player>();
             player.m_skills.m_skills.AddRange(Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>()
                 .Where(t => t != Skills.SkillType.None && t != Skills.SkillType.All)
-                .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), Vector2.zero) }));
+                .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Sprite.Create(new Texture2D(32, 32) { name = t.ToString() }, new Rect(0, 0, 32, 32), Vector2.zero) }));
             Player.m_localPlayer = player;
             Game.instance.GetPlayerProfile().LoadPlayerData(player);
             return player;

@@ -202,12 +202,12 @@ namespace UnityEngine
             if (_destroyed) return;
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyNow();
             if (activeInHierarchy) DisableTree();
+            transform.SetParent(null);
             foreach (var c in Components.ToArray())
             {
                 (c as Behaviour)?.CallDestroy();
                 c._destroyed = true;
             }
-            transform.SetParent(null);
             _destroyed = true;
             All.Remove(this);
         }

@@ -61,7 +61,7 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this || _parent == p && p != null) return;
+            if (ReferenceEquals(p, this) || ReferenceEquals(_parent, p) && p is not null) return;
             Vector3 worldPos = position;
             Quaternion worldRot = rotation;
             bool wasActive = gameObject != null && gameObject.activeInHierarchy;
