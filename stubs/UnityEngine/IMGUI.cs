@@ -1,7 +1,8 @@
 // Plain stand-in of the Unity engine (UnityEngine): the immediate-mode GUI. Nothing is drawn:
 // each control that OnGUI asks for in the Repaint pass is recorded (kind, text, rect on screen),
-// and a control returns the host's answer for it (a click, a new value, a typed text), given
-// with GUI.Answer, or else the value it was given. GUILayout places controls one after another.
+// and a control returns the value it was given unless an input event changes it: a click (mouse
+// up over it) on a button or toggle, a press or drag on a slider, typed characters in the focused
+// text field. GUILayout places controls one after another.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -164,11 +165,11 @@ namespace UnityEngine
         }
 
         public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
-            GUI.Record("Draw", text, position, null);
+            GUI.Record("Draw", text, position, on);
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
-            GUI.Record("Draw", content?.text, position, null);
+            GUI.Record("Draw", content?.text, position, on);
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
-            GUI.Record("Draw", "", position, null);
+            GUI.Record("Draw", "", position, on);
     }
 
     public class GUISkin
@@ -218,10 +219,13 @@ namespace UnityEngine
     public static class GUI
     {
         private static readonly List<GuiControl> Drawing = new();
-        private static readonly List<(Func<GuiControl, bool> Match, object Answer)> Answers = new();
         private static readonly Stack<Vector2> Clips = new();
-        private static string _nextName, _focused = "";
+        private static Vector2 _screenMouse;
+        private static string _nextName, _focusRequest, _focusedName = "";
         private static int _controlId;
+        private static int _windowId = -1, _dragWindow = -1;
+        private static Rect _windowRect, _dragStartRect;
+        private static Vector2 _dragStartMouse;
 
         /// <summary>The controls of the last complete Repaint pass.</summary>
         public static IReadOnlyList<GuiControl> Controls { get; private set; } = new List<GuiControl>();
@@ -235,21 +239,15 @@ namespace UnityEngine
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        /// <summary>The next control drawn whose text (or control name) is the given one returns
-        /// the answer: true for a button, a bool for a toggle, a float for a slider, a string for a
-        /// text field.</summary>
-        public static void Answer(string textOrName, object answer) =>
-            Answers.Add((c => c.Text == textOrName || c.Name == textOrName, answer));
-
-        public static void Answer(Func<GuiControl, bool> match, object answer) => Answers.Add((match, answer));
-
         internal static Vector2 ScreenMouse() => new(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
 
+        /// <summary>Each queued input event gets a pass of its own, each pass a Layout pass before
+        /// it, and the frame ends with a Layout and a Repaint pass.</summary>
         internal static void RunFrame(Action onGui)
         {
             foreach (var e in Event.TakePending())
             {
-                Pass(new Event { type = EventType.Layout, mousePosition = ScreenMouse() }, onGui);
+                Pass(new Event { type = EventType.Layout, mousePosition = e.mousePosition }, onGui);
                 Pass(e, onGui);
             }
             Pass(new Event { type = EventType.Layout, mousePosition = ScreenMouse() }, onGui);
@@ -261,6 +259,7 @@ namespace UnityEngine
         private static void Pass(Event e, Action onGui)
         {
             Event.current = e;
+            _screenMouse = e.mousePosition;
             _controlId = 0;
             Clips.Clear();
             Clips.Push(Vector2.zero);
@@ -271,49 +270,89 @@ namespace UnityEngine
             onGui();
         }
 
+        /// <summary>Inside a window, an area or a scroll view, positions (the mouse's too) are
+        /// measured from its corner.</summary>
         internal static Vector2 Offset => Clips.Count > 0 ? Clips.Peek() : Vector2.zero;
-        internal static void PushClip(Rect r) => Clips.Push(Offset + r.position);
-        internal static void PopClip() { if (Clips.Count > 1) Clips.Pop(); }
+        internal static void PushClip(Rect r) { Clips.Push(Offset + r.position); Event.current.mousePosition = _screenMouse - Offset; }
+        internal static void PopClip() { if (Clips.Count > 1) Clips.Pop(); Event.current.mousePosition = _screenMouse - Offset; }
         internal static int NextId() => ++_controlId;
 
-        /// <summary>Records the control in a Repaint pass and gives back the host's answer for it, if any.</summary>
-        internal static object Record(string kind, string text, Rect rect, object value)
+        private static bool Is(EventType type) => enabled && Event.current.type == type;
+        private static bool Hit(Rect rect) => rect.Contains(Event.current.mousePosition);
+
+        /// <summary>Records the control in a Repaint pass.</summary>
+        internal static void Record(string kind, string text, Rect rect, object value, string name = null)
+        {
+            if (Event.current.type != EventType.Repaint) return;
+            Drawing.Add(new GuiControl
+            {
+                Kind = kind, Text = text ?? "", Name = name, Value = value,
+                Rect = new Rect((rect.position + Offset) * matrix.m00, rect.size * matrix.m00),
+            });
+        }
+
+        private static string TakeName()
         {
             string name = _nextName;
             _nextName = null;
-            var control = new GuiControl
-            {
-                Kind = kind, Text = text ?? "", Name = name, Value = value,
-                Rect = new Rect(rect.position * matrix.m00 + Offset * matrix.m00, rect.size * matrix.m00),
-            };
-            if (Event.current.type == EventType.Repaint) Drawing.Add(control);
-            if (Event.current.type == EventType.Layout || !enabled) return null;
-            int i = Answers.FindIndex(a => a.Match(control));
-            if (i < 0) return null;
-            var answer = Answers[i].Answer;
-            Answers.RemoveAt(i);
-            changed = true;
-            if (name != null) _focused = name;
-            return answer;
+            return name;
         }
 
-        public static void Label(Rect position, string text) => Record("Label", text, position, null);
-        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", text, position, null);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", content?.text, position, null);
-        public static void Box(Rect position, string text) => Record("Box", text, position, null);
-        public static void Box(Rect position, string text, GUIStyle style) => Record("Box", text, position, null);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", content?.text, position, null);
-        public static bool Button(Rect position, string text) => Record("Button", text, position, null) is true;
-        public static bool Button(Rect position, string text, GUIStyle style) => Record("Button", text, position, null) is true;
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Record("Button", content?.text, position, null) is true;
-        public static bool Toggle(Rect position, bool value, string text) => Record("Toggle", text, position, value) is bool b ? b : value;
+        /// <summary>A click is a mouse button released over the control.</summary>
+        internal static bool Clicked(string kind, string text, Rect rect, object value = null)
+        {
+            Record(kind, text, rect, value, TakeName());
+            if (!Is(EventType.MouseUp) || !Hit(rect)) return false;
+            Event.current.Use();
+            changed = true;
+            return true;
+        }
+
+        internal static float Slide(Rect rect, float value, float left, float right)
+        {
+            Record("Slider", "", rect, value, TakeName());
+            if (!(Is(EventType.MouseDown) || Is(EventType.MouseDrag)) || !Hit(rect) || rect.width <= 0f) return value;
+            Event.current.Use();
+            changed = true;
+            return Mathf.Lerp(left, right, (Event.current.mousePosition.x - rect.x) / rect.width);
+        }
+
+        /// <summary>A text field takes the keyboard when clicked or focused by name; then typed
+        /// characters go into it and Backspace takes the last one off.</summary>
+        internal static string Edit(Rect rect, string text, int maxLength)
+        {
+            string name = TakeName();
+            int id = NextId();
+            if (name != null && name == _focusRequest) { GUIUtility.keyboardControl = id; _focusedName = name; _focusRequest = null; }
+            if (Is(EventType.MouseDown) && Hit(rect)) { GUIUtility.keyboardControl = id; _focusedName = name ?? ""; Event.current.Use(); }
+            bool focused = GUIUtility.keyboardControl == id;
+            if (focused && Is(EventType.KeyDown))
+            {
+                var e = Event.current;
+                if (e.keyCode == KeyCode.Backspace && text.Length > 0) { text = text.Substring(0, text.Length - 1); e.Use(); changed = true; }
+                else if (e.character >= ' ') { text += e.character; e.Use(); changed = true; }
+                if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+            }
+            Record("TextField", text, rect, focused, name);
+            return text;
+        }
+
+        public static void Label(Rect position, string text) => Record("Label", text, position, null, TakeName());
+        public static void Label(Rect position, string text, GUIStyle style) => Label(position, text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text);
+        public static void Box(Rect position, string text) => Record("Box", text, position, null, TakeName());
+        public static void Box(Rect position, string text, GUIStyle style) => Box(position, text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Box(position, content?.text);
+        public static bool Button(Rect position, string text) => Clicked("Button", text, position);
+        public static bool Button(Rect position, string text, GUIStyle style) => Clicked("Button", text, position);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked("Button", content?.text, position);
+        public static bool Toggle(Rect position, bool value, string text) => Clicked("Toggle", text, position, value) ? !value : value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, text);
-        public static string TextField(Rect position, string text) => Record("TextField", text, position, text) as string ?? text;
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => TextField(position, text);
-        public static float HorizontalSlider(Rect position, float value, float left, float right) =>
-            Record("Slider", "", position, value) is float f ? f : value;
+        public static string TextField(Rect position, string text) => Edit(position, text, -1);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength);
+        public static float HorizontalSlider(Rect position, float value, float left, float right) => Slide(position, value, left, right);
         public static float HorizontalSlider(Rect position, float value, float left, float right, GUIStyle slider, GUIStyle thumb) =>
-            HorizontalSlider(position, value, left, right);
+            Slide(position, value, left, right);
         public static void DrawTexture(Rect position, Texture image) => Record("Texture", image?.name, position, null);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
@@ -323,23 +362,47 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) => Window(id, clientRect, func, content?.text, style);
 
+        /// <summary>Calls the window's function with positions measured from the window; a drag
+        /// begun in its DragWindow rect moves it.</summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
+            if (_dragWindow == id && Event.current.type == EventType.MouseDrag)
+            {
+                clientRect.position = _dragStartRect.position + (_screenMouse - _dragStartMouse);
+                Event.current.Use();
+            }
+            else if (_dragWindow == id && Event.current.type == EventType.MouseUp)
+                _dragWindow = -1;
             Record("Window", text, clientRect, null);
+            _windowId = id;
+            _windowRect = clientRect;
             PushClip(clientRect);
             GUILayout.BeginWindowLayout(clientRect);
             try { func(id); }
-            finally { GUILayout.EndWindowLayout(); PopClip(); }
+            finally { GUILayout.EndWindowLayout(); PopClip(); _windowId = -1; }
             return clientRect;
         }
 
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
+        public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
+
+        public static void DragWindow(Rect position)
+        {
+            if (_windowId < 0 || !Is(EventType.MouseDown) || !Hit(position)) return;
+            _dragWindow = _windowId;
+            _dragStartMouse = _screenMouse;
+            _dragStartRect = _windowRect;
+            Event.current.Use();
+        }
+
         public static void FocusWindow(int windowID) { }
         public static void BringWindowToFront(int windowID) { }
         public static void SetNextControlName(string name) => _nextName = name;
-        public static string GetNameOfFocusedControl() => _focused;
-        public static void FocusControl(string name) => _focused = name ?? "";
+        public static string GetNameOfFocusedControl() => GUIUtility.keyboardControl != 0 ? _focusedName : "";
+        public static void FocusControl(string name)
+        {
+            _focusRequest = name;
+            if (string.IsNullOrEmpty(name)) GUIUtility.keyboardControl = 0;
+        }
     }
 
     public static class GUIUtility
@@ -420,12 +483,10 @@ namespace UnityEngine
             return r;
         }
 
-        private static Rect PlaceContent(string kind, string text, GUIStyle style, GUILayoutOption[] options, object value, out object answer)
+        private static Rect PlaceContent(GUIStyle style, string text, GUILayoutOption[] options)
         {
             Vector2 size = (style ?? GUI.skin.label).CalcSize(new GUIContent(text));
-            Rect r = Place(size.x, size.y, style, options);
-            answer = GUI.Record(kind, text, r, value);
-            return r;
+            return Place(size.x, size.y, style, options);
         }
 
         public static GUILayoutOption Width(float w) => new("Width", w);
@@ -437,25 +498,19 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool e) => new("ExpandWidth", e ? 1 : 0);
         public static GUILayoutOption ExpandHeight(bool e) => new("ExpandHeight", e ? 1 : 0);
 
-        public static void Label(string text, params GUILayoutOption[] options) => PlaceContent("Label", text, GUI.skin.label, options, null, out _);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => PlaceContent("Label", text, style, options, null, out _);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => PlaceContent("Label", content?.text, style, options, null, out _);
-        public static void Label(Texture image, params GUILayoutOption[] options) => PlaceContent("Texture", image?.name, GUI.skin.label, options, null, out _);
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(PlaceContent(GUI.skin.label, text, options), text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(PlaceContent(style, text, options), text);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Label(content?.text, style, options);
+        public static void Label(Texture image, params GUILayoutOption[] options) => GUI.DrawTexture(PlaceContent(GUI.skin.label, "", options), image);
 
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            PlaceContent("Button", text, style, options, null, out var a);
-            return a is true;
-        }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) =>
+            GUI.Clicked("Button", text, PlaceContent(style, text, options));
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Button(content?.text, style, options);
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            PlaceContent("Toggle", text, style, options, value, out var a);
-            return a is bool b ? b : value;
-        }
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) =>
+            GUI.Clicked("Toggle", text, PlaceContent(style, text, options), value) ? !value : value;
 
         public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
@@ -463,17 +518,14 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
         {
             Rect r = Place(100f, (style ?? GUI.skin.textField).CalcSize(new GUIContent(text)).y, style, options);
-            var a = GUI.Record("TextField", text, r, text) as string;
-            if (a == null) return text;
-            return maxLength > 0 && a.Length > maxLength ? a.Substring(0, maxLength) : a;
+            return GUI.Edit(r, text, maxLength);
         }
 
         public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options) =>
             HorizontalSlider(value, left, right, GUI.skin.horizontalSlider, GUI.skin.horizontalSliderThumb, options);
         public static float HorizontalSlider(float value, float left, float right, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
         {
-            Rect r = Place(100f, 12f, slider, options);
-            return GUI.Record("Slider", "", r, value) is float f ? Mathf.Clamp(f, Math.Min(left, right), Math.Max(left, right)) : value;
+            return GUI.Slide(Place(100f, 12f, slider, options), value, left, right);
         }
 
         public static void Space(float pixels) { Top.Cursor += pixels; }
@@ -532,6 +584,12 @@ namespace UnityEngine
                 parent.Horizontal ? parent.Area.y : parent.Area.y + parent.Cursor,
                 parent.Area.width, Math.Max(0, parent.Area.height - parent.Cursor));
             Place(view.width, view.height, null, Array.Empty<GUILayoutOption>());
+            // The wheel over the view scrolls it, 20 px a notch.
+            if (Event.current.type == EventType.ScrollWheel && view.Contains(Event.current.mousePosition))
+            {
+                scrollPosition.y = Math.Max(0f, scrollPosition.y + Event.current.delta.y * 20f);
+                Event.current.Use();
+            }
             GUI.PushClip(new Rect(view.x - scrollPosition.x, view.y - scrollPosition.y, view.width, view.height));
             Groups.Push(new Group { Area = new Rect(0, 0, view.width - 16f, 0), Clip = true });
             return scrollPosition;

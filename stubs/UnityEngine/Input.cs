@@ -94,6 +94,13 @@ namespace UnityEngine
             if (Held.Remove(key)) Up.Add(key);
         }
 
+        /// <summary>Types text: each character reaches OnGUI as a key event of its own.</summary>
+        public static void Type(string text)
+        {
+            inputString += text;
+            foreach (char c in text) Event.Queue(new Event { type = EventType.KeyDown, character = c, mousePosition = GUI.ScreenMouse() });
+        }
+
         /// <summary>Presses and releases a key within one frame, as a tap does.</summary>
         public static void Tap(KeyCode key)
         {
