@@ -160,8 +160,20 @@ namespace CyroTec.Tests
         public void WindowRules()
         {
             Open();
-            // While open, the game gets neither the player's input nor Escape.
+            // While open, the game gets neither the player's input, the wheel, nor Escape, the
+            // cursor is free, and the inventory and the large map stay shut.
             Assert.False(Me.TakeInput());
+            Input.mouseScrollDelta = new Vector2(0f, 1f);
+            Assert.Equal(0f, ZInput.GetMouseScrollWheel());
+            Assert.True(Cursor.visible);
+            InventoryGui.instance.Show(null);
+            Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+            Assert.False(InventoryGui.IsVisible());
+            Assert.False(Minimap.IsOpen());
+            // Window Scale sizes it.
+            General.WindowScale.Value = 1.25f;
+            Frames(1);
+            Assert.Equal(725f, Window.width);
             Key(KeyCode.Escape);
             Assert.False(Menu.IsVisible());
             Assert.False(SettingsWindow.IsOpen);
