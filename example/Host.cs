@@ -54,8 +54,40 @@ namespace CyroTec.Example
                 .Where(t => t != Skills.SkillType.None && t != Skills.SkillType.All)
                 .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Sprite.Create(new Texture2D(32, 32) { name = t.ToString() }, new Rect(0, 0, 32, 32), Vector2.zero) }));
             Player.m_localPlayer = player;
+            ObjectDB.instance.m_items.AddRange(Items());
             Game.instance.GetPlayerProfile().LoadPlayerData(player);
             return player;
+        }
+
+        /// <summary>Item prefabs of the object database: a mead that gives a buff on use, and arrows.</summary>
+        private static GameObject[] Items()
+        {
+            var buff = ScriptableObject.CreateInstance<SE_Stats>();
+            buff.name = "Potion_tasty";
+            buff.m_name = "$se_tastymead";
+            buff.m_ttl = 600f;
+            buff.m_icon = Icon("mead");
+            var mead = Prefab("MeadTasty", "$item_mead_tasty", ItemDrop.ItemData.ItemType.Consumable);
+            mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect = buff;
+            var arrow = Prefab("ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo);
+            arrow.GetComponent<ItemDrop>().m_itemData.m_shared.m_ammoType = "$ammo_arrows";
+            return new[] { mead, arrow };
+        }
+
+        private static Sprite Icon(string name) =>
+            Sprite.Create(new Texture2D(32, 32) { name = name }, new Rect(0, 0, 32, 32), Vector2.zero);
+
+        private static GameObject Prefab(string name, string token, ItemDrop.ItemData.ItemType type)
+        {
+            var go = new GameObject(name, typeof(ItemDrop));
+            var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = token;
+            shared.m_itemType = type;
+            shared.m_icons = new[] { Icon(name) };
+            shared.m_maxStackSize = 100;
+            go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
+            go.SetActive(false);
+            return go;
         }
 
         /// <summary>What the mod put on screen: the objects it created, with their texts, and the

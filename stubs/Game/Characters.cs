@@ -281,17 +281,19 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    /// <summary>Foods wear off with time; stats regenerate.</summary>
+    /// <summary>Foods wear off with time, what each gives falling with the time it has left;
+    /// status effects run their time.</summary>
     private void Update()
     {
         float dt = Time.deltaTime;
         foreach (var food in m_foods.ToArray())
         {
+            float before = food.m_time;
             food.m_time -= dt;
-            float share = Mathf.Clamp01(food.m_time / Mathf.Max(1f, food.m_item.m_shared.m_foodBurnTime));
-            food.m_health = food.m_item.m_shared.m_food * share;
-            food.m_stamina = food.m_item.m_shared.m_foodStamina * share;
-            food.m_eitr = food.m_item.m_shared.m_foodEitr * share;
+            float share = before > 0f ? Mathf.Max(0f, food.m_time) / before : 0f;
+            food.m_health *= share;
+            food.m_stamina *= share;
+            food.m_eitr *= share;
             if (food.m_time <= 0f) m_foods.Remove(food);
         }
         m_seman.Update(dt);
