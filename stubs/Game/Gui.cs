@@ -533,6 +533,8 @@ public class Minimap : MonoBehaviour
         GuiParts.Place(m_smallRoot.GetComponent<RectTransform>(), new Vector2(1f, 1f), new Vector2(-120f, -120f), new Vector2(200f, 200f));
         m_largeRoot = GuiParts.Rect("large", transform).gameObject;
         m_largeRoot.SetActive(false);
+        foreach (PinType type in Enum.GetValues(typeof(PinType)))
+            m_icons.Add(new SpriteData { m_name = type, m_icon = Sprite.Create(new Texture2D(16, 16) { name = "pin_" + type }, new Rect(0, 0, 16, 16), Vector2.zero) });
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -554,7 +556,8 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID,
+            m_icon = m_icons.Find(i => i.m_name == type)?.m_icon };
         m_pins.Add(pin);
         return pin;
     }

@@ -70,7 +70,8 @@ public class EnvMan : MonoBehaviour
 
     public float GetDayFraction() => ZNet.instance == null ? 0.5f : (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => ZNet.instance == null ? 0 : GetDay(ZNet.instance.GetTimeSeconds());
-    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    /// <summary>A new day starts at dawn, 0.15 of the way through the cycle.</summary>
+    public int GetDay(double time) => (int)((time - m_dayLengthSec * 0.15) / m_dayLengthSec);
     public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
     public bool IsNight() => !IsDay();
 }
