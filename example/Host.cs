@@ -36,6 +36,10 @@ namespace CyroTec.Example
             var main = new GameObject("_GameMain", typeof(Game), typeof(ZNet), typeof(EnvMan), typeof(AudioMan),
                 typeof(ObjectDB), typeof(ZoneSystem), typeof(ZNetScene));
             new GameObject("EventSystem", typeof(EventSystem), typeof(BaseInputModule));
+            // The ground: terrain, its top at height 0.
+            var ground = new GameObject("Terrain", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("terrain") };
+            ground.GetComponent<BoxCollider>().size = new Vector3(400f, 2f, 400f);
+            ground.transform.position = new Vector3(0f, -1f, 0f);
             var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
             camera.transform.position = new Vector3(0f, 2f, -4f);
             // The screen-space canvas and each screen fill the screen.
@@ -71,7 +75,10 @@ namespace CyroTec.Example
             mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect = buff;
             var arrow = Prefab("ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo);
             arrow.GetComponent<ItemDrop>().m_itemData.m_shared.m_ammoType = "$ammo_arrows";
-            return new[] { mead, arrow };
+            var materials = new[] { "Wood", "Stone", "RoundLog", "FineWood", "Resin", "BronzeNails", "IronNails", "BlackMarble",
+                "YggdrasilWood", "Grausten", "Blackwood" }
+                .Select(m => Prefab(m, "$item_" + m.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material));
+            return new[] { mead, arrow }.Concat(materials).ToArray();
         }
 
         private static Sprite Icon(string name) =>

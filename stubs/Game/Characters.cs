@@ -297,6 +297,10 @@ public class Player : Humanoid
             if (food.m_time <= 0f) m_foods.Remove(food);
         }
         m_seman.Update(dt);
+        if (!InPlaceMode()) return;
+        UpdatePlacementGhost(false);
+        // The piece the hammer points at is highlighted.
+        if (m_hoveringPiece != null) m_hoveringPiece.GetComponent<WearNTear>()?.Highlight(Color.green);
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -368,6 +372,7 @@ public class Player : Humanoid
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         var go = Instantiate(piece.gameObject, pos, rot);
+        go.SetActive(true);
         go.GetComponent<Piece>()?.SetCreator(m_playerID);
         return true;
     }
@@ -383,6 +388,8 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>A copy of the selected piece, its colliders off, three metres ahead of the
+    /// player; the player's aim (the host) may move it.</summary>
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (!InPlaceMode()) { if (m_placementGhost != null) m_placementGhost.SetActive(false); return; }
@@ -391,8 +398,9 @@ public class Player : Humanoid
         if (m_placementGhost == null || m_placementGhost.name != piece.gameObject.name)
         {
             if (m_placementGhost != null) Destroy(m_placementGhost);
-            m_placementGhost = Instantiate(piece.gameObject);
+            m_placementGhost = Instantiate(piece.gameObject, transform.position + transform.forward * 3f, Quaternion.identity);
             m_placementGhost.name = piece.gameObject.name;
+            foreach (var c in m_placementGhost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
         }
         m_placementGhost.SetActive(true);
     }

@@ -126,7 +126,9 @@ public class Hud : MonoBehaviour
         GuiParts.Text("TimeText", m_statusEffectTemplate);
         m_statusEffectTemplate.gameObject.SetActive(false);
         m_buildHud = GuiParts.Rect("BuildHud", root).gameObject;
-        m_pieceDescription = GuiParts.Text("PieceDescription", m_buildHud.transform);
+        var info = GuiParts.Rect("SelectedInfo", m_buildHud.transform).GetComponent<RectTransform>();
+        GuiParts.Place(info, new Vector2(0.5f, 0f), new Vector2(0f, 120f), new Vector2(400f, 80f));
+        m_pieceDescription = GuiParts.Text("PieceDescription", info);
         m_buildUi = GuiParts.Rect("BuildUi", m_buildHud.transform, typeof(BuildUi)).GetComponent<BuildUi>();
         m_buildHud.SetActive(false);
         m_eventBar = GuiParts.Rect("EventBar", root).gameObject;

@@ -344,11 +344,43 @@ public class WearNTear : MonoBehaviour
     public bool m_supports = true;
     public Vector3 m_comOffset;
     public bool m_forceCorrectCOMCalculation;
-    public float m_support = 1500f;
+    public float m_support;
     public Color m_highlight = Color.clear;
+
+    private static readonly Collider[] Touching = new Collider[64];
 
     private void Awake() => s_allInstances.Add(this);
     private void OnDestroy() => s_allInstances.Remove(this);
+
+    /// <summary>Support is worked out again each frame from what the piece touches: the full
+    /// maximum on the ground, else the best a neighbour passes on, less the loss over the
+    /// distance between them (vertical loss from below, horizontal otherwise).</summary>
+    public void Update() => m_support = ComputeSupport();
+
+    private float ComputeSupport()
+    {
+        GetMaterialProperties(out float max, out _, out float horizontal, out float vertical);
+        int terrain = LayerMask.NameToLayer("terrain");
+        float best = 0f;
+        foreach (var box in GetComponentsInChildren<BoxCollider>())
+        {
+            if (!box.enabled) continue;
+            Bounds b = box.bounds;
+            int n = Physics.OverlapBoxNonAlloc(b.center, b.extents + Vector3.one * 0.05f, Touching);
+            for (int i = 0; i < n; i++)
+            {
+                var c = Touching[i];
+                if (c.transform.IsChildOf(transform)) continue;
+                if (c.gameObject.layer == terrain) return max;
+                var other = c.GetComponentInParent<WearNTear>();
+                if (other == null) return max;
+                if (!other.m_supports) continue;
+                float loss = other.transform.position.y < transform.position.y - 0.01f ? vertical : horizontal;
+                best = Mathf.Max(best, other.m_support * (1f - loss * Vector3.Distance(transform.position, other.transform.position)));
+            }
+        }
+        return Mathf.Min(best, max);
+    }
 
     public float GetSupport() => m_support;
 
@@ -363,8 +395,22 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    public void Highlight(Color color, float highLightTime = 0f) => m_highlight = color;
-    public void ResetHighlight() => m_highlight = Color.clear;
+    /// <summary>Paints the piece (as the hammer's hover does) until ResetHighlight, shortly after.</summary>
+    public void Highlight(Color color, float highLightTime = 0f)
+    {
+        m_highlight = color;
+        MaterialMan.instance.SetValue(gameObject, Shader.PropertyToID("_Color"), color);
+        MaterialMan.instance.SetValue(gameObject, Shader.PropertyToID("_EmissionColor"), color * 0.4f);
+        CancelInvoke();
+        Invoke(nameof(ResetHighlight), highLightTime > 0f ? highLightTime : 0.2f);
+    }
+
+    public void ResetHighlight()
+    {
+        m_highlight = Color.clear;
+        MaterialMan.instance.ResetValue(gameObject, Shader.PropertyToID("_Color"));
+        MaterialMan.instance.ResetValue(gameObject, Shader.PropertyToID("_EmissionColor"));
+    }
 
     public bool Remove(bool blockDrop = false)
     {

@@ -212,8 +212,16 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
-        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
-        public static int NameToLayer(string name) => Math.Abs(name.GetHashCode()) % 31;
+        private static readonly string[] Layers =
+        {
+            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character",
+            "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "Default_small", "character_net",
+            "character_ghost", "piece_nonsolid", "character_noenv", "vehicle",
+        };
+
+        public static int GetMask(params string[] names) =>
+            names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
+        public static int NameToLayer(string name) => Array.IndexOf(Layers, name);
     }
 
     public class Collider : Component
