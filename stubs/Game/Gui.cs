@@ -446,7 +446,8 @@ public class InventoryGui : MonoBehaviour
             element.transform.Find("icon").GetComponent<Image>().sprite = recipe.m_item.m_itemData.GetIcon();
             bool canCraft = player != null && recipe.m_resources.All(r => r.m_resItem == null
                 || player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(1));
-            var pair = new RecipeDataPair(recipe, recipe.m_item.m_itemData, element, canCraft);
+            // A new craft: no item in hand to upgrade.
+            var pair = new RecipeDataPair(recipe, null, element, canCraft);
             element.GetComponent<Button>().onClick.AddListener(() => { m_selectedRecipe = pair; OnSelectedRecipe(element); });
             m_availableRecipes.Add(pair);
         }
@@ -712,14 +713,53 @@ public class BuildUi : MonoBehaviour
     public PieceTable m_currentBuildTool;
     public bool m_selectionVisible;
 
+    /// <summary>A tab's list: the tool's pieces of one category.</summary>
+    private sealed class CategoryList : IPieceList
+    {
+        public Piece.PieceCategory Category;
+
+        public void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, List<Piece> pieces)
+        {
+            foreach (var p in pieceTable.m_availablePieces)
+                if (p.m_category == Category) pieces.Add(p);
+        }
+    }
+
     public void Update()
     {
-        var player = Player.m_localPlayer;
-        m_currentBuildTool = player?.GetBuildTool();
+        var tool = Player.m_localPlayer?.GetBuildTool();
+        if (tool != m_currentBuildTool) { m_currentBuildTool = tool; m_selectionVisible = false; }
         UpdateTagButtons();
     }
 
-    public void OpenBuildMenu() => m_selectionVisible = true;
+    /// <summary>Opens the piece selection: a tab a category of the tool's pieces, a button a
+    /// piece of the current tab.</summary>
+    public void OpenBuildMenu()
+    {
+        m_selectionVisible = true;
+        foreach (Transform child in transform) Destroy(child.gameObject);
+        m_pieceLists.Clear();
+        m_tabButtons.Clear();
+        m_pieceButtons.Clear();
+        var tool = m_currentBuildTool;
+        if (tool == null) return;
+        foreach (var category in tool.m_availablePieces.Select(p => p.m_category).Distinct())
+        {
+            m_pieceLists.Add(new CategoryList { Category = category });
+            m_tabButtons.Add(GuiParts.Button("Tab_" + category, transform, category.ToString()));
+        }
+        m_currentPieceList = Mathf.Clamp(m_currentPieceList, 0, Math.Max(0, m_pieceLists.Count - 1));
+        if (m_pieceLists.Count == 0) return;
+        var shown = new List<Piece>();
+        m_pieceLists[m_currentPieceList].GetAvailablePiecesWithTag(-1, tool, shown);
+        foreach (var piece in shown)
+        {
+            var button = GuiParts.Rect("PieceButton", transform, typeof(BuildUiPieceButton)).GetComponent<BuildUiPieceButton>();
+            button.Setup(piece);
+            m_pieceButtons.Add(button);
+        }
+        SelectFirstAvailableButton();
+    }
     public void SelectFirstAvailableButton() { }
     public void UpdateTagButtons() { }
 

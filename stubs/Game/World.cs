@@ -123,7 +123,7 @@ public class ZInput
 
     public static float GetJoyLeftStickY(bool smooth = true) => 0f;
     public static float GetJoyRightStickY(bool smooth = true) => 0f;
-    public static Vector2 GetMouseDelta() => Vector2.zero;
+    public static Vector2 GetMouseDelta() => new(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 }
 

@@ -81,7 +81,16 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y / 10f : 0f;
+        private static Vector3 _lastMouse;
+
+        /// <summary>The wheel, and the mouse's movement since the last frame.</summary>
+        public static float GetAxis(string axis) => axis switch
+        {
+            "Mouse ScrollWheel" => mouseScrollDelta.y / 10f,
+            "Mouse X" => mousePosition.x - _lastMouse.x,
+            "Mouse Y" => mousePosition.y - _lastMouse.y,
+            _ => 0f,
+        };
 
         public static void Press(KeyCode key)
         {
@@ -120,6 +129,7 @@ namespace UnityEngine
             Down.Clear();
             Up.Clear();
             mouseScrollDelta = Vector2.zero;
+            _lastMouse = mousePosition;
             inputString = "";
         }
     }
