@@ -62,8 +62,8 @@ internal static class DeathRecap
     internal static float[] dc((int type, float amount)[] parts)
     {
         // Eleven slots, one per damage type index, so a type outside 0 to 10 throws. A type listed
-        // twice keeps its last amount, because the loop assigns rather than adds: (Build.Fire, 40)
-        // then (Build.Fire, 10) leaves 10.
+        // twice keeps its last amount, because the loop assigns rather than adds: (Dmg.Fire, 40)
+        // then (Dmg.Fire, 10) leaves 10.
         float[] v = new float[11];
         foreach ((int type, float amount) in parts)
         {

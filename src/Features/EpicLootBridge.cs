@@ -188,7 +188,7 @@ internal static class EpicLootBridge
             return 0f;
         }
 
-        // Types from Build.Fire through Build.Spirit take the elemental bonus; the rest take the
+        // Types from Dmg.Fire through Dmg.Spirit take the elemental bonus; the rest take the
         // physical one.
         bool elemental = dmgType is >= Dmg.Fire and <= Dmg.Spirit;
         // The 0.01 scale turns percentages into fractions, so 25 percent reads as 0.25.

@@ -294,6 +294,8 @@ public class KeyHints : MonoBehaviour
     private void Awake() => instance = this;
 }
 
+/// <summary>The skills window: a frame with its title, close button and totals, and a scroll
+/// list of skill rows made from the row prefab.</summary>
 public class SkillsDialog : MonoBehaviour
 {
     public RectTransform m_listRoot;
@@ -304,14 +306,26 @@ public class SkillsDialog : MonoBehaviour
 
     private void Awake()
     {
-        m_listRoot = GuiParts.Rect("SkillElement", transform).GetComponent<RectTransform>();
-        m_elementPrefab = GuiParts.Rect("SkillElement", transform, typeof(Image)).gameObject;
+        var frame = GuiParts.Rect("SkillsFrame", transform).transform;
+        GuiParts.Image("bkg", frame);
+        GuiParts.Text("topic", frame, "$skills_title");
+        GuiParts.Button("Closebutton", frame, "X");
+        GuiParts.Text("totalskills_topic", frame, "$skills_total");
+        m_totalSkillText = GuiParts.Text("totalskills", frame);
+        var skills = GuiParts.Rect("Skills", frame).transform;
+        m_listRoot = GuiParts.Rect("SkillList", skills, typeof(ScrollRect)).GetComponent<RectTransform>();
+        var scroll = m_listRoot.GetComponent<ScrollRect>();
+        scroll.content = m_listRoot;
+        m_scrollbar = GuiParts.Rect("Scrollbar", skills, typeof(Scrollbar)).GetComponent<Scrollbar>();
+        scroll.verticalScrollbar = m_scrollbar;
+        m_elementPrefab = GuiParts.Rect("SkillElement", m_listRoot, typeof(UITooltip)).gameObject;
+        GuiParts.Image("bkg", m_elementPrefab.transform);
+        GuiParts.Image("icon_bkg", m_elementPrefab.transform);
         GuiParts.Text("name", m_elementPrefab.transform);
         GuiParts.Text("leveltext", m_elementPrefab.transform);
-        GuiParts.Image("icon_bkg", m_elementPrefab.transform);
+        m_elementPrefab.GetComponent<UITooltip>().m_tooltipPrefab = GuiParts.Rect("Tooltip", transform).gameObject;
+        m_elementPrefab.GetComponent<UITooltip>().m_tooltipPrefab.SetActive(false);
         m_elementPrefab.SetActive(false);
-        m_totalSkillText = GuiParts.Text("totalSkill", transform);
-        m_scrollbar = GuiParts.Rect("Scrollbar", transform, typeof(Scrollbar)).GetComponent<Scrollbar>();
     }
 }
 

@@ -37,6 +37,11 @@ namespace CyroTec.Tests
             Me.m_seman.m_statusEffects.Clear();
             Me.m_ammoItem = Me.m_rightItem = null;
             Input.ReleaseAll();
+            // Screens an earlier test left open are shut.
+            InventoryGui.instance.Hide();
+            Menu.instance.Hide();
+            Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+            Chat.instance.m_focused = false;
             Frames(3);
         }
 
