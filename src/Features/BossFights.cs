@@ -537,6 +537,8 @@ namespace CyroTec.Features
             // With no fighter left, nothing is shown and Shown stays null. Update then retries
             // every frame until Until.
             if (recap == null) return;
+            // History is changed only between RecapStore.Sync and RecapStore.Save.
+            RecapStore.Sync();
             bool replacing = p.Shown != null;
             if (replacing) { History.Remove(p.Shown); }
             else if (!Involved(p, recap))
@@ -553,6 +555,8 @@ namespace CyroTec.Features
             History.Insert(0, recap);
             // Only the ten newest recaps are kept.
             if (History.Count > 10) History.RemoveRange(10, History.Count - 10);
+            // Written to the character's file after each recap, as DeathRecap does.
+            RecapStore.Save();
             BossRecap.Show(recap, replacing);
         }
 

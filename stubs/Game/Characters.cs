@@ -36,8 +36,8 @@ public class Character : MonoBehaviour
     public float m_jumpForce = 8f;
     public SEMan m_seman;
     public ZDOID m_zdoid;
-    protected bool m_dead;
-    protected float m_hp = 100f;
+    public bool m_dead;
+    public float m_hp = 100f;
 
     protected virtual void Awake()
     {
@@ -48,6 +48,12 @@ public class Character : MonoBehaviour
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    /// <summary>A character whose health ran out dies on its next update.</summary>
+    protected virtual void Update()
+    {
+        if (!m_dead && m_hp <= 0f) OnDeath();
+    }
 
     public static List<Character> GetAllCharacters() => s_characters;
     public static Character Find(ZDOID id) => id.IsNone() ? null : s_characters.FirstOrDefault(c => c != null && c.m_zdoid == id);
@@ -85,24 +91,59 @@ public class Character : MonoBehaviour
     /// <summary>A hit from anywhere: it goes on as the owner's damage RPC.</summary>
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
+    /// <summary>The owner takes a hit: each type scaled by the character's modifier for it; fire,
+    /// spirit and poison start burning or poisoning it, the rest comes off its health at once.</summary>
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead) return;
         var mods = GetDamageModifiers();
-        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        var d = hit.m_damage;
+        d.m_blunt *= Factor(mods.m_blunt); d.m_slash *= Factor(mods.m_slash); d.m_pierce *= Factor(mods.m_pierce);
+        d.m_chop *= Factor(mods.m_chop); d.m_pickaxe *= Factor(mods.m_pickaxe); d.m_fire *= Factor(mods.m_fire);
+        d.m_frost *= Factor(mods.m_frost); d.m_lightning *= Factor(mods.m_lightning); d.m_poison *= Factor(mods.m_poison);
+        d.m_spirit *= Factor(mods.m_spirit);
+        if (d.m_fire > 0f) AddFireDamage(d.m_fire);
+        if (d.m_spirit > 0f) AddSpiritDamage(d.m_spirit);
+        if (d.m_poison > 0f) AddPoisonDamage(d.m_poison);
+        d.m_fire = d.m_spirit = d.m_poison = 0f;
+        var direct = hit.Clone();
+        direct.m_damage = d;
+        ApplyDamage(direct, true, true, HitData.DamageModifier.Normal);
     }
+
+    private static float Factor(HitData.DamageModifier m) => m switch
+    {
+        HitData.DamageModifier.Resistant => 0.5f, HitData.DamageModifier.VeryResistant => 0.25f,
+        HitData.DamageModifier.SlightlyResistant => 0.75f, HitData.DamageModifier.Weak => 1.5f,
+        HitData.DamageModifier.VeryWeak => 2f, HitData.DamageModifier.SlightlyWeak => 1.25f,
+        HitData.DamageModifier.Immune => 0f, _ => 1f,
+    };
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (m_dead) return;
         float total = hit.GetTotalDamage();
-        m_hp -= total;
-        if (m_hp <= 0f) { m_hp = 0f; OnDeath(); }
+        if (total <= 0f) return;
+        m_hp = Mathf.Max(0f, m_hp - total);
     }
 
-    public void AddFireDamage(float damage) { }
-    public void AddSpiritDamage(float damage) { }
-    public void AddPoisonDamage(float damage) { }
+    private T DamageOverTime<T>(int nameHash, string name) where T : StatusEffect, new()
+    {
+        if (m_seman.GetStatusEffect(nameHash) is T running) return running;
+        var se = ScriptableObject.CreateInstance<T>();
+        se.name = name;
+        return (T)m_seman.AddStatusEffect(se);
+    }
+
+    public void AddFireDamage(float damage) => DamageOverTime<SE_Burning>(SEMan.s_statusEffectBurning, "Burning").m_fireDamageLeft += damage;
+    public void AddSpiritDamage(float damage) => DamageOverTime<SE_Burning>(SEMan.s_statusEffectSpirit, "Spirit").m_spiritDamageLeft += damage;
+
+    /// <summary>A stronger dose replaces the poison; a weaker one is lost.</summary>
+    public void AddPoisonDamage(float damage)
+    {
+        var poison = DamageOverTime<SE_Poison>(SEMan.s_statusEffectPoison, "Poison");
+        poison.m_damageLeft = Mathf.Max(poison.m_damageLeft, damage);
+    }
 
     protected virtual void OnDeath()
     {
@@ -283,8 +324,9 @@ public class Player : Humanoid
 
     /// <summary>Foods wear off with time, what each gives falling with the time it has left;
     /// status effects run their time.</summary>
-    private void Update()
+    protected override void Update()
     {
+        base.Update();
         float dt = Time.deltaTime;
         foreach (var food in m_foods.ToArray())
         {

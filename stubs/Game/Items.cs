@@ -174,15 +174,51 @@ public class SE_Stats : StatusEffect
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
 }
 
+/// <summary>Burns the character once a second, up to 5 points a tick, until what it was given is dealt.</summary>
 public class SE_Burning : SE_Stats
 {
     public float m_fireDamageLeft;
     public float m_spiritDamageLeft;
+    public float m_damageInterval = 1f;
+    private float m_tickTimer;
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        m_tickTimer += dt;
+        if (m_tickTimer < m_damageInterval || m_character == null) return;
+        m_tickTimer -= m_damageInterval;
+        var hit = new HitData { m_hitType = HitData.HitType.Burning };
+        hit.m_damage.m_fire = Mathf.Min(m_fireDamageLeft, 5f);
+        hit.m_damage.m_spirit = Mathf.Min(m_spiritDamageLeft, 5f);
+        m_fireDamageLeft -= hit.m_damage.m_fire;
+        m_spiritDamageLeft -= hit.m_damage.m_spirit;
+        m_character.ApplyDamage(hit, true, false);
+    }
+
+    public override bool IsDone() => m_fireDamageLeft <= 0f && m_spiritDamageLeft <= 0f;
 }
 
+/// <summary>Poisons the character once a second, up to 5 points a tick, until the dose is dealt.</summary>
 public class SE_Poison : SE_Stats
 {
     public float m_damageLeft;
+    public float m_damageInterval = 1f;
+    private float m_tickTimer;
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        m_tickTimer += dt;
+        if (m_tickTimer < m_damageInterval || m_character == null) return;
+        m_tickTimer -= m_damageInterval;
+        var hit = new HitData { m_hitType = HitData.HitType.Poisoned };
+        hit.m_damage.m_poison = Mathf.Min(m_damageLeft, 5f);
+        m_damageLeft -= hit.m_damage.m_poison;
+        m_character.ApplyDamage(hit, true, false);
+    }
+
+    public override bool IsDone() => m_damageLeft <= 0f;
 }
 
 public class SE_Rested : SE_Stats { }
@@ -468,7 +504,19 @@ public class Attack
         return true;
     }
 
-    public void DoMeleeAttack() { }
+    /// <summary>The weapon's damage to every other living character within reach.</summary>
+    public void DoMeleeAttack()
+    {
+        if (m_character == null || m_weapon == null) return;
+        Vector3 from = m_character.transform.position;
+        foreach (var target in Character.GetAllCharacters().ToArray())
+        {
+            if (target == m_character || target.IsDead() || Vector3.Distance(target.transform.position, from) > 3f) continue;
+            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_skill = m_weapon.m_shared.m_skillType, m_point = target.transform.position };
+            hit.SetAttacker(m_character);
+            target.Damage(hit);
+        }
+    }
     public void DoAreaAttack() { }
 }
 

@@ -36,6 +36,9 @@ namespace CyroTec.Tests
             Me.m_foods.Clear();
             Me.m_seman.m_statusEffects.Clear();
             Me.m_ammoItem = Me.m_rightItem = null;
+            Me.m_dead = false;
+            Me.m_baseHP = 25f;
+            Me.SetHealth(Me.GetMaxHealth());
             Input.ReleaseAll();
             // Screens an earlier test left open are shut.
             InventoryGui.instance.Hide();
