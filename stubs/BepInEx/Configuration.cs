@@ -378,9 +378,6 @@ namespace BepInEx.Configuration
         /// <summary>The main key and every modifier are held.</summary>
         public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersHeld();
 
-        /// <summary>The main key came up this frame while every modifier is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModifiersHeld();
-
         private bool ModifiersHeld() => Modifiers.All(k => UnityInput.Current.GetKey(k));
 
         public string Serialize() =>

@@ -27,13 +27,10 @@ public class Character : MonoBehaviour
 
     public string m_name = "";
     public bool m_boss;
-    public string m_bossEvent = "";
-    public string m_defeatSetGlobalKey = "";
     public float m_health = 100f;
     public HitData.DamageModifiers m_damageModifiers;
     public bool m_tamed;
-    public float m_speed = 2f, m_runSpeed = 7f, m_walkSpeed = 1.6f;
-    public float m_jumpForce = 8f;
+    public float m_runSpeed = 7f, m_walkSpeed = 1.6f;
     public SEMan m_seman;
     public ZDOID m_zdoid;
     public bool m_dead;
@@ -67,14 +64,11 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public bool IsDead() => m_dead;
     public bool IsOwner() => true;
-    public bool IsTamed() => m_tamed;
     public virtual bool IsBlocking() => false;
     public virtual bool InInterior() => false;
-    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public float GetHealth() => m_hp;
     public void SetHealth(float hp) => m_hp = Mathf.Clamp(hp, 0f, GetMaxHealth());
     public virtual float GetMaxHealth() => m_health;
-    public float GetHealthPercentage() => m_hp / GetMaxHealth();
     public virtual float GetMaxStamina() => 0f;
     public virtual float GetMaxEitr() => 0f;
     public virtual float GetStamina() => 0f;
@@ -161,10 +155,6 @@ public class Humanoid : Character
 
     public override Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
     /// <summary>Puts the item in the slot of its type and marks it equipped.</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -220,7 +210,6 @@ public class Inventory
     public string m_name = "Inventory";
     public int m_width = 8, m_height = 4;
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(i => i.m_equipped).ToList();
     public void GetWornItems(List<ItemDrop.ItemData> worn)
     {
@@ -231,8 +220,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
-        m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab?.name : i.m_shared.m_name) == name);
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null) =>
         m_inventory.FirstOrDefault(i => (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo
             || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.AmmoNonEquipable) && i.m_shared.m_ammoType == ammoName);
@@ -287,19 +274,15 @@ public class Player : Humanoid
     public string m_playerName = "Player";
     public long m_playerID = 1L;
     public bool m_noPlacementCost;
-    public bool m_placementGhostVisible;
     public readonly List<Food> m_foods = new();
     public readonly HashSet<string> m_knownRecipes = new();
-    public readonly HashSet<string> m_knownStations = new();
     public readonly HashSet<string> m_knownMaterial = new();
-    public readonly HashSet<string> m_knownPieces = new();
     public Skills m_skills;
     public GameObject m_placementGhost;
     public Piece m_hoveringPiece;
     public PieceTable m_buildPieces;
     public CraftingStation m_currentStation;
     public Player.PlacementStatus m_placementStatus = PlacementStatus.Valid;
-    public string m_guardianPower = "";
     public StatusEffect m_guardianSE;
     public float m_guardianPowerCooldown;
     public float m_stamina = 50f, m_eitr;
@@ -359,28 +342,6 @@ public class Player : Humanoid
     public override float GetMaxEitr() => m_foods.Sum(f => f.m_eitr);
     public override float GetStamina() => m_stamina;
     public override float GetEitr() => m_eitr;
-    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
-    {
-        hp = m_baseHP; stamina = m_baseStamina; eitr = 0f;
-        foreach (var f in m_foods) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
-    }
-
-    public bool EatFood(ItemDrop.ItemData item)
-    {
-        var existing = m_foods.FirstOrDefault(f => f.m_item.m_shared.m_name == item.m_shared.m_name);
-        if (existing != null && !existing.CanEatAgain()) return false;
-        if (existing == null)
-        {
-            if (m_foods.Count >= 3) return false;
-            existing = new Food { m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name, m_item = item };
-            m_foods.Add(existing);
-        }
-        existing.m_time = item.m_shared.m_foodBurnTime;
-        existing.m_health = item.m_shared.m_food;
-        existing.m_stamina = item.m_shared.m_foodStamina;
-        existing.m_eitr = item.m_shared.m_foodEitr;
-        return true;
-    }
 
     public float GetMaxCarryWeight()
     {

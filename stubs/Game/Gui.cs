@@ -63,7 +63,6 @@ public class GuiBar : MonoBehaviour
 
     public void SetValue(float value) { m_value = value; Resize(); }
     public void SetMaxValue(float value) { m_maxValue = value; Resize(); }
-    public float GetSmoothValue() => m_value;
     private void Resize() { if (m_bar != null) m_bar.sizeDelta = new Vector2(m_width * Mathf.Clamp01(m_maxValue > 0 ? m_value / m_maxValue : 0f), 16f); }
 }
 
@@ -92,8 +91,6 @@ public class Hud : MonoBehaviour
     public TMP_Text m_pieceDescription;
     public GameObject m_eventBar;
     public GameObject m_loadingScreen;
-    public GameObject m_crosshair;
-    public GameObject m_saveIcon;
     public Piece m_hoveredPiece;
 
     private void Awake()
@@ -281,16 +278,12 @@ public class ButtonSfx : MonoBehaviour
 
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey = "";
     public List<GameObject> m_blockingElements;
-    public GameObject m_hint;
 }
 
 public class KeyHints : MonoBehaviour
 {
     public static KeyHints instance;
-    public GameObject m_buildHints;
-    public GameObject m_combatHints;
     private void Awake() => instance = this;
 }
 
@@ -302,7 +295,6 @@ public class SkillsDialog : MonoBehaviour
     public GameObject m_elementPrefab;
     public TMP_Text m_totalSkillText;
     public Scrollbar m_scrollbar;
-    public List<GameObject> m_elements = new();
 
     private void Awake()
     {
@@ -365,7 +357,6 @@ public class InventoryGui : MonoBehaviour
     public UIGroupHandler[] m_uiGroups = Array.Empty<UIGroupHandler>();
     public List<RecipeDataPair> m_availableRecipes = new();
     public RecipeDataPair m_selectedRecipe;
-    public bool m_animator = true;
     public CraftingStation m_currentCraftingStation;
     private bool m_visible;
 
@@ -489,7 +480,6 @@ public class Container : MonoBehaviour { }
 
 public class UIGroupHandler : MonoBehaviour
 {
-    public bool m_active;
 }
 
 public class EnemyHud : MonoBehaviour
@@ -524,9 +514,6 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public bool m_checked;
         public long m_ownerID;
-        public string m_author = "";
-        public bool m_doubleSize;
-        public bool m_animate;
     }
 
     public static Minimap instance;

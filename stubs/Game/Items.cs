@@ -101,14 +101,8 @@ public class HitData
     public DamageTypes m_damage;
     public HitType m_hitType;
     public bool m_blockable = true;
-    public bool m_dodgeable = true;
     public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
     public short m_toolTier;
     public ZDOID m_attacker;
     public bool m_ranged;
@@ -162,9 +156,6 @@ public class SE_Stats : StatusEffect
     public float m_eitrOverTime, m_eitrOverTimeDuration;
     public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_eitrRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
-    public float m_speedModifier;
-    public float m_armorAdd;
-    public float m_armorMultiplier;
     public List<HitData.DamageModPair> m_mods = new();
 
     public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
@@ -242,7 +233,6 @@ public class SEMan
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
-    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
 
     public readonly List<StatusEffect> m_statusEffects = new();
@@ -275,8 +265,6 @@ public class SEMan
         var se = ObjectDB.instance?.GetStatusEffect(nameHash);
         return se != null ? AddStatusEffect(se, resetTime) : null;
     }
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(se => se.NameHash() == nameHash) > 0;
 
     public void Update(float dt)
     {
@@ -325,36 +313,25 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = Array.Empty<Sprite>();
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
             public float m_armor, m_armorPerLevel;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
             public bool m_useDurability;
             public bool m_canBeReparied = true;
-            public bool m_destroyBroken = true;
             public int m_toolTier;
             public float m_movementModifier;
             public float m_eitrRegenModifier;
-            public float m_homeItemsStaminaModifier;
             public float m_heatResistanceModifier;
             public float m_jumpStaminaModifier, m_attackStaminaModifier, m_blockStaminaModifier, m_dodgeStaminaModifier;
             public float m_swimStaminaModifier, m_sneakStaminaModifier, m_runStaminaModifier;
             public List<HitData.DamageModPair> m_damageModifiers = new();
             public HitData.DamageTypes m_damages;
-            public HitData.DamageTypes m_damagesPerLevel;
-            public float m_blockPower, m_blockPowerPerLevel, m_deflectionForce, m_timedBlockBonus = 1.5f;
+            public float m_blockPower, m_blockPowerPerLevel, m_deflectionForce;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
-            public StatusEffect m_setStatusEffect;
-            public string m_setName = "";
-            public int m_setSize;
-            public Attack m_attack = new();
-            public Attack m_secondaryAttack = new();
         }
 
         public SharedData m_shared = new();
@@ -363,9 +340,6 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public bool m_equipped;
-        public long m_crafterID;
-        public string m_crafterName = "";
-        public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new();
 
@@ -379,23 +353,12 @@ public class ItemDrop : MonoBehaviour
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetDurabilityPercentage() => m_durability / GetMaxDurability();
         public float GetArmor() => GetArmor(m_quality);
         public float GetArmor(int quality) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         public float GetWeight() => m_shared.m_weight * m_stack;
         public float GetWeight(int stack) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
-        public float GetBlockPower(float skillFactor) => m_shared.m_blockPower + Mathf.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
-        public bool IsEquipable() => m_shared.m_itemType is ItemType.Tool or ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon
-            or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Shield or ItemType.Helmet or ItemType.Chest or ItemType.Legs
-            or ItemType.Shoulder or ItemType.Ammo or ItemType.Torch or ItemType.Utility or ItemType.Trinket;
-        public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
-            or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
-        public bool HavePrefab() => m_dropPrefab != null;
-        public string GetTooltip() => m_shared.m_description;
     }
-
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation) => null;
 }
 
 public struct Vector2i
@@ -483,13 +446,6 @@ public class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public ItemDrop.ItemData m_ammoItem;
-    public float m_attackStamina = 10f;
-    public float m_attackEitr;
-    public float m_attackHealth;
-    public string m_attackAnimation = "";
-    public bool m_lowerDamagePerHit = true;
-    public GameObject m_attackProjectile;
-    public float m_damageMultiplier = 1f;
 
     /// <summary>Takes one of the ammo the weapon fires from the character's inventory.</summary>
     public bool UseAmmo(out ItemDrop.ItemData ammoItem)
@@ -563,22 +519,17 @@ public class Recipe : ScriptableObject
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Requirement[] m_resources = Array.Empty<Requirement>();
-
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + quality - 1;
 }
 
 public class Piece : MonoBehaviour
@@ -596,9 +547,6 @@ public class Piece : MonoBehaviour
     public bool m_canBeRemoved = true;
     public CraftingStation m_craftingStation;
     public Recipe.Requirement[] m_resources = Array.Empty<Recipe.Requirement>();
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
     public long m_creator;
 
     public static readonly List<Piece> s_allPieces = new();
@@ -608,18 +556,13 @@ public class Piece : MonoBehaviour
 
     public bool CanBeRemoved() => m_canBeRemoved;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
-    public bool IsPlacedByPlayer() => m_creator != 0;
     public void SetCreator(long uid) => m_creator = uid;
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new();
-    public List<Piece.PieceCategory> m_categories = new();
-    public List<string> m_categoryLabels = new();
     public bool m_canRemovePieces = true;
-    public bool m_useCategories = true;
-    public Piece.PieceCategory m_selectedCategory;
     public Vector2Int m_selectedPiece;
     public List<Piece> m_availablePieces = new();
 
@@ -664,12 +607,7 @@ public class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> m_allStations = new();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 20f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
     public int m_level = 1;
     public bool m_canRepair = true;
     public EffectList m_repairItemDoneEffects = new();
@@ -679,8 +617,4 @@ public class CraftingStation : MonoBehaviour
 
     public int GetLevel(bool checkExtensions = true) => m_level;
     public bool CheckUsable(Player player, bool showMessage) => true;
-    public static CraftingStation GetCraftingStation(Vector3 point) =>
-        m_allStations.FirstOrDefault(s => Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
-    public static bool HaveBuildStationInRange(string name, Vector3 point) =>
-        m_allStations.Any(s => s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
 }

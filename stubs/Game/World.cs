@@ -73,7 +73,6 @@ public class EnvMan : MonoBehaviour
     /// <summary>A new day starts at dawn, 0.15 of the way through the cycle.</summary>
     public int GetDay(double time) => (int)((time - m_dayLengthSec * 0.15) / m_dayLengthSec);
     public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public bool IsNight() => !IsDay();
 }
 
 public class AudioMan : MonoBehaviour
@@ -111,7 +110,6 @@ public class ZInput
 
     public static bool GetButton(string name) => Pressed(name, Input.GetKey);
     public static bool GetButtonDown(string name) => Pressed(name, Input.GetKeyDown);
-    public static bool GetButtonUp(string name) => Pressed(name, Input.GetKeyUp);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
@@ -156,15 +154,12 @@ public class ZPackage
     public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
     public Vector3 ReadVector3() => new(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public double ReadDouble() => _reader.ReadDouble();
     public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
     public ZDOID ReadZDOID() => new(_reader.ReadInt64(), _reader.ReadUInt32());
-    public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
     public byte[] GetArray() => _stream.ToArray();
-    public void SetPos(int pos) => _stream.Position = pos;
     public int Size() => (int)_stream.Length;
 }
 
@@ -312,8 +307,7 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMin = 1, m_amountMax = 1;
-        public float m_chance = 1f;
+        public int m_amountMax = 1;
     }
 
     public List<Drop> m_drops = new();

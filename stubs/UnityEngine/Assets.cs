@@ -50,9 +50,7 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void SetPixels32(Color32[] colors) => _pixels = colors.Select(c => (Color)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
@@ -117,12 +115,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public static class AudioListener
@@ -154,8 +146,6 @@ namespace UnityEngine
     {
         public static Camera main => FindObjectOfType<Camera>();
         public float fieldOfView { get; set; } = 60f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         /// <summary>A pin-hole projection through the camera's transform.</summary>
         public Vector3 WorldToScreenPoint(Vector3 world)
@@ -171,12 +161,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public Canvas rootCanvas { get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var pc = p.GetComponent<Canvas>(); if (pc != null) c = pc; } return c; } }
-        public static void ForceUpdateCanvases() { }
     }
 
     public class CanvasGroup : Behaviour
@@ -184,13 +169,11 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public class CanvasRenderer : Component
     {
         private float _alpha = 1f;
-        public bool cullTransparentMesh { get; set; }
         public float GetAlpha() => _alpha;
         public void SetAlpha(float alpha) => _alpha = alpha;
     }
@@ -275,7 +258,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
     }
 
     public struct RaycastHit
@@ -324,47 +306,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new();
-    }
-
-    public class Gradient
-    {
-        public GradientColorKey[] colorKeys { get; set; } = Array.Empty<GradientColorKey>();
-        public GradientAlphaKey[] alphaKeys { get; set; } = Array.Empty<GradientAlphaKey>();
-
-        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { colorKeys = colors; alphaKeys = alphas; }
-
-        /// <summary>Blends between the keys on each side of t.</summary>
-        public Color Evaluate(float t)
-        {
-            Color c = Blend(colorKeys.Select(k => (k.time, k.color)).ToArray(), t, Color.white);
-            float a = Blend(alphaKeys.Select(k => (k.time, new Color(k.alpha, 0, 0, 0))).ToArray(), t, Color.white).r;
-            return new Color(c.r, c.g, c.b, alphaKeys.Length > 0 ? a : 1f);
-        }
-
-        private static Color Blend((float Time, Color Value)[] keys, float t, Color fallback)
-        {
-            if (keys.Length == 0) return fallback;
-            var sorted = keys.OrderBy(k => k.Time).ToArray();
-            if (t <= sorted[0].Time) return sorted[0].Value;
-            for (int i = 1; i < sorted.Length; i++)
-                if (t <= sorted[i].Time)
-                    return Color.Lerp(sorted[i - 1].Value, sorted[i].Value, Mathf.InverseLerp(sorted[i - 1].Time, sorted[i].Time, t));
-            return sorted[^1].Value;
-        }
-    }
-
-    public struct GradientColorKey
-    {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
-    }
-
-    public struct GradientAlphaKey
-    {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 }
 

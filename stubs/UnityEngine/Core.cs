@@ -424,9 +424,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; Routines.Remove(co); } }
-        public void StopAllCoroutines() { foreach (var co in Routines) co.Done = true; Routines.Clear(); }
-
         public void Invoke(string methodName, float time) => EngineLoop.Later(this, methodName, time);
         public void CancelInvoke() => EngineLoop.CancelLater(this);
 

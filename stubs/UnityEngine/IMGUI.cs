@@ -40,9 +40,6 @@ namespace UnityEngine
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type <= EventType.MouseDrag;
 
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
         public EventType GetTypeForControl(int controlID) => type;
@@ -156,14 +153,6 @@ namespace UnityEngine
             return new Vector2(w, h);
         }
 
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0) return fixedHeight;
-            Vector2 size = CalcSize(content);
-            int lines = wordWrap && width > padding.horizontal ? Math.Max(1, (int)Math.Ceiling((size.x - padding.horizontal) / (width - padding.horizontal))) : 1;
-            return lines * lineHeight + padding.vertical;
-        }
-
         public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
             GUI.Record("Draw", text, position, on);
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) =>
@@ -181,20 +170,15 @@ namespace UnityEngine
         public GUIStyle toggle { get; set; } = new() { name = "toggle" };
         public GUIStyle window { get; set; } = new() { name = "window" };
         public GUIStyle textField { get; set; } = new() { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new() { name = "textarea" };
         public GUIStyle horizontalSlider { get; set; } = new() { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb { get; set; } = new() { name = "horizontalsliderthumb" };
         public GUIStyle verticalScrollbar { get; set; } = new() { name = "verticalscrollbar" };
-        public GUIStyle verticalScrollbarThumb { get; set; } = new() { name = "verticalscrollbarthumb" };
         public GUIStyle horizontalScrollbar { get; set; } = new() { name = "horizontalscrollbar" };
-        public GUIStyle scrollView { get; set; } = new() { name = "scrollview" };
         public GUISettings settings { get; } = new();
     }
 
     public sealed class GUISettings
     {
-        public Color cursorColor { get; set; } = Color.white;
-        public Color selectionColor { get; set; } = new(0.2f, 0.4f, 0.8f);
     }
 
     public sealed class GUILayoutOption
@@ -232,8 +216,6 @@ namespace UnityEngine
 
         public static GUISkin skin { get; set; } = new();
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -395,7 +377,6 @@ namespace UnityEngine
         }
 
         public static void FocusWindow(int windowID) { }
-        public static void BringWindowToFront(int windowID) { }
         public static void SetNextControlName(string name) => _nextName = name;
         public static string GetNameOfFocusedControl() => GUIUtility.keyboardControl != 0 ? _focusedName : "";
         public static void FocusControl(string name)
@@ -412,7 +393,6 @@ namespace UnityEngine
         public static int GetControlID(FocusType focus) => GUI.NextId();
         public static int GetControlID(int hint, FocusType focus) => GUI.NextId();
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => (guiPoint + GUI.Offset) * GUI.matrix.m00;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint / GUI.matrix.m00 - GUI.Offset;
     }
 
     public static class GUILayoutUtility

@@ -30,10 +30,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void Advance(float dt)
         {
@@ -57,12 +55,6 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    public static class Application
-    {
-        public static bool isFocused { get; set; } = true;
-        public static string version => "1.0";
-    }
-
     /// <summary>The legacy input. A key pressed with Press is held, and is down for the next frame
     /// only; Release lets it go, up for the next frame. A press also queues a KeyDown event for OnGUI.</summary>
     public static class Input
@@ -72,15 +64,10 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         private static Vector3 _lastMouse;
 
         /// <summary>The wheel, and the mouse's movement since the last frame.</summary>
@@ -108,13 +95,6 @@ namespace UnityEngine
         {
             inputString += text;
             foreach (char c in text) Event.Queue(new Event { type = EventType.KeyDown, character = c, mousePosition = GUI.ScreenMouse() });
-        }
-
-        /// <summary>Presses and releases a key within one frame, as a tap does.</summary>
-        public static void Tap(KeyCode key)
-        {
-            Press(key);
-            Up.Add(key);
         }
 
         public static void ReleaseAll()

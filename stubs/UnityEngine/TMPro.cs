@@ -35,15 +35,11 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public bool richText { get; set; } = true;
-        public float lineSpacing { get; set; }
         public float characterSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public Color faceColor { get => color; set => color = value; }
         public Color outlineColor { get; set; }
         public float outlineWidth { get; set; }
-        public bool isTextOverflowing => false;
         public float alpha { get => color.a; set => color = new Color(color.r, color.g, color.b, value); }
         public Material fontMaterial { get => fontSharedMaterial ??= new Material((Shader)null); set => fontSharedMaterial = value; }
 
@@ -75,7 +71,6 @@ namespace TMPro
         public float preferredWidth => GetPreferredValues(text).x;
         public float preferredHeight => GetPreferredValues(text).y;
         public void SetText(string sourceText) => text = sourceText;
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -46,7 +46,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -54,8 +53,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(s.x != 0 ? local.x / s.x : 0f, s.y != 0 ? local.y / s.y : 0f, s.z != 0 ? local.z / s.z : 0f);
         }
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -108,8 +105,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-
         internal virtual void CopyLocalFrom(Transform other)
         {
             _localPosition = other._localPosition;
@@ -131,7 +126,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
@@ -168,12 +162,6 @@ namespace UnityEngine
                 anchoredPosition += new Vector2(value.x - current.x, value.y - current.y);
                 _z = value.z;
             }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new(anchoredPosition.x, anchoredPosition.y, _z);
-            set { anchoredPosition = new Vector2(value.x, value.y); _z = value.z; }
         }
 
         public Vector2 offsetMin
@@ -222,8 +210,6 @@ namespace UnityEngine
             corners[3] = new Vector3(r.xMax, r.yMin);
         }
 
-        public void ForceUpdateRectTransforms() { }
-
         internal override void CopyLocalFrom(Transform other)
         {
             base.CopyLocalFrom(other);
@@ -245,12 +231,6 @@ namespace UnityEngine
         {
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0f));
             return true;
-        }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
-        {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local);
-            return rect.rect.Contains(local);
         }
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public EventSystem currentInputModule => EventSystem.current;
-        public GameObject selectedObject { get; set; }
         public bool used { get; private set; }
         public BaseEventData(EventSystem eventSystem) { }
         public void Use() => used = true;
@@ -37,7 +36,6 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; } = 1;
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
@@ -55,7 +53,6 @@ namespace UnityEngine.EventSystems
         private static EventSystem _current;
         public static EventSystem current { get => _current != null ? _current : null; set => _current = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool alreadySelecting => false;
 
         private void Awake() { if (_current == null) _current = this; }
 
@@ -72,21 +69,13 @@ namespace UnityEngine.EventSystems
 
         public void SetSelectedGameObject(GameObject selected, BaseEventData data) => SetSelectedGameObject(selected);
 
-        public bool IsPointerOverGameObject() => false;
-
         /// <summary>The host moves the pointer onto an object: its enter handlers run.</summary>
         public static void SendPointerEnter(GameObject target) =>
             Send<IPointerEnterHandler>(target, h => h.OnPointerEnter(new PointerEventData(current) { pointerEnter = target }));
 
-        public static void SendPointerExit(GameObject target) =>
-            Send<IPointerExitHandler>(target, h => h.OnPointerExit(new PointerEventData(current)));
-
         /// <summary>The host clicks an object: its click handlers run, and a Button's onClick.</summary>
         public static void SendClick(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left) =>
             Send<IPointerClickHandler>(target, h => h.OnPointerClick(new PointerEventData(current) { button = button, pointerPress = target }));
-
-        public static void SendScroll(GameObject target, float delta) =>
-            Send<IScrollHandler>(target, h => h.OnScroll(new PointerEventData(current) { scrollDelta = new Vector2(0f, delta) }));
 
         /// <summary>The handlers of the nearest object up the hierarchy that has one, as the engine bubbles an event.</summary>
         private static void Send<T>(GameObject target, Action<T> call)
@@ -115,7 +104,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
-        public int GetPersistentEventCount() => 0;
     }
 
     public class UnityEvent<T0>
@@ -140,42 +128,26 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public void SetNativeSize() { if (sprite != null && rectTransform != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
@@ -192,7 +164,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }
@@ -203,8 +174,6 @@ namespace UnityEngine.UI
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
     }
 
@@ -230,10 +199,8 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public bool IsInteractable() => interactable;
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
         public virtual void OnPointerEnter(PointerEventData eventData) { }
         public virtual void OnPointerExit(PointerEventData eventData) { }
@@ -259,7 +226,6 @@ namespace UnityEngine.UI
         public ToggleEvent onValueChanged { get; set; } = new();
         public Graphic graphic { get; set; }
         public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
         public void OnPointerClick(PointerEventData eventData) { if (IsActive() && interactable) isOn = !isOn; }
     }
 
@@ -302,24 +268,12 @@ namespace UnityEngine.UI
             if (extra <= 0f) return;
             verticalNormalizedPosition += data.scrollDelta.y * scrollSensitivity / extra;
         }
-
-        public void StopMovement() => velocity = Vector2.zero;
     }
 
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-    }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }
