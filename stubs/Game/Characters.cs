@@ -29,8 +29,6 @@ public class Character : MonoBehaviour
     public bool m_boss;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_tamed;
-    public float m_runSpeed = 7f, m_walkSpeed = 1.6f;
     public SEMan m_seman;
     public ZDOID m_zdoid;
     public bool m_dead;

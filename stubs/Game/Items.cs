@@ -328,7 +328,6 @@ public class ItemDrop : MonoBehaviour
             public float m_swimStaminaModifier, m_sneakStaminaModifier, m_runStaminaModifier;
             public List<HitData.DamageModPair> m_damageModifiers = new();
             public HitData.DamageTypes m_damages;
-            public float m_blockPower, m_blockPowerPerLevel, m_deflectionForce;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public StatusEffect m_consumeStatusEffect;
@@ -535,7 +534,6 @@ public class Recipe : ScriptableObject
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     public string m_name = "";
     public string m_description = "";
@@ -607,7 +605,6 @@ public class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> m_allStations = new();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_rangeBuild = 20f;
     public int m_level = 1;
     public bool m_canRepair = true;
     public EffectList m_repairItemDoneEffects = new();

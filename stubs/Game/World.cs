@@ -60,7 +60,7 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
 }
 
-/// <summary>The day cycle: the fraction of the day from the network time and the day length.</summary>
+/// <summary>The day cycle: its length, and the day number from the network time.</summary>
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
@@ -68,11 +68,9 @@ public class EnvMan : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public float GetDayFraction() => ZNet.instance == null ? 0.5f : (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
     public int GetDay() => ZNet.instance == null ? 0 : GetDay(ZNet.instance.GetTimeSeconds());
     /// <summary>A new day starts at dawn, 0.15 of the way through the cycle.</summary>
     public int GetDay(double time) => (int)((time - m_dayLengthSec * 0.15) / m_dayLengthSec);
-    public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
 }
 
 public class AudioMan : MonoBehaviour
@@ -307,7 +305,6 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMax = 1;
     }
 
     public List<Drop> m_drops = new();

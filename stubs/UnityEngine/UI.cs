@@ -137,7 +137,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -195,7 +194,6 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
