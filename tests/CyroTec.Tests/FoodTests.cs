@@ -95,10 +95,7 @@ namespace CyroTec.Tests
         {
             Start();
             Assert.Equal(new[] { "No food | Backspace to dismiss" }, Rows());
-            Input.Press(KeyCode.Backspace);
-            Frames(1);
-            Input.Release(KeyCode.Backspace);
-            Frames(1);
+            Key(KeyCode.Backspace);
             Assert.Empty(Rows());
         }
 

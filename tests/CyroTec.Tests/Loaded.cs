@@ -49,6 +49,17 @@ namespace CyroTec.Tests
         }
 
         public static void Frames(int count) => EngineLoop.Frames(count);
+
+        /// <summary>A key pressed for a frame, with a modifier held, then let go.</summary>
+        public static void Key(KeyCode key, KeyCode held = KeyCode.None)
+        {
+            if (held != KeyCode.None) Input.Press(held);
+            Input.Press(key);
+            Frames(1);
+            Input.Release(key);
+            if (held != KeyCode.None) Input.Release(held);
+            Frames(1);
+        }
         public static void Seconds(float seconds) => EngineLoop.Frames(Mathf.CeilToInt(seconds * 60f));
 
         public static Transform Find(string name) =>

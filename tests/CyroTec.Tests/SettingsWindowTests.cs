@@ -12,16 +12,6 @@ namespace CyroTec.Tests
     [Collection("Plugin")]
     public class SettingsWindowTests
     {
-        private static void Key(KeyCode key, KeyCode held = KeyCode.None)
-        {
-            if (held != KeyCode.None) Input.Press(held);
-            Input.Press(key);
-            Frames(1);
-            Input.Release(key);
-            if (held != KeyCode.None) Input.Release(held);
-            Frames(1);
-        }
-
         private static void Keys(KeyCode key, int times)
         {
             for (int i = 0; i < times; i++) Key(key);

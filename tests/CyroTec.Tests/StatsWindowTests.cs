@@ -13,14 +13,6 @@ namespace CyroTec.Tests
     [Collection("Plugin")]
     public class StatsWindowTests
     {
-        private static void Key(KeyCode key)
-        {
-            Input.Press(key);
-            Frames(1);
-            Input.Release(key);
-            Frames(2);
-        }
-
         /// <summary>The window on screen, once its fade has run.</summary>
         private static bool WindowShown
         {
