@@ -165,13 +165,15 @@ public class SE_Stats : StatusEffect
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
 }
 
-/// <summary>Burns the character once a second, up to 5 points a tick, until what it was given is dealt.</summary>
-public class SE_Burning : SE_Stats
+/// <summary>Damage over time: once a second the character takes the next tick's hit, straight to
+/// its health, until the effect has dealt what it was given.</summary>
+public abstract class SE_DamageOverTime : SE_Stats
 {
-    public float m_fireDamageLeft;
-    public float m_spiritDamageLeft;
     public float m_damageInterval = 1f;
     private float m_tickTimer;
+
+    /// <summary>The next tick's hit, up to 5 points of each type, taken off what is left.</summary>
+    protected abstract HitData NextTick();
 
     public override void UpdateStatusEffect(float dt)
     {
@@ -179,34 +181,44 @@ public class SE_Burning : SE_Stats
         m_tickTimer += dt;
         if (m_tickTimer < m_damageInterval || m_character == null) return;
         m_tickTimer -= m_damageInterval;
+        m_character.ApplyDamage(NextTick(), true, false);
+    }
+
+    protected static float Take(ref float left)
+    {
+        float tick = Mathf.Min(left, 5f);
+        left -= tick;
+        return tick;
+    }
+}
+
+/// <summary>Burns the character until the fire and spirit it was given are dealt.</summary>
+public class SE_Burning : SE_DamageOverTime
+{
+    public float m_fireDamageLeft;
+    public float m_spiritDamageLeft;
+
+    protected override HitData NextTick()
+    {
         var hit = new HitData { m_hitType = HitData.HitType.Burning };
-        hit.m_damage.m_fire = Mathf.Min(m_fireDamageLeft, 5f);
-        hit.m_damage.m_spirit = Mathf.Min(m_spiritDamageLeft, 5f);
-        m_fireDamageLeft -= hit.m_damage.m_fire;
-        m_spiritDamageLeft -= hit.m_damage.m_spirit;
-        m_character.ApplyDamage(hit, true, false);
+        hit.m_damage.m_fire = Take(ref m_fireDamageLeft);
+        hit.m_damage.m_spirit = Take(ref m_spiritDamageLeft);
+        return hit;
     }
 
     public override bool IsDone() => m_fireDamageLeft <= 0f && m_spiritDamageLeft <= 0f;
 }
 
-/// <summary>Poisons the character once a second, up to 5 points a tick, until the dose is dealt.</summary>
-public class SE_Poison : SE_Stats
+/// <summary>Poisons the character until the dose is dealt.</summary>
+public class SE_Poison : SE_DamageOverTime
 {
     public float m_damageLeft;
-    public float m_damageInterval = 1f;
-    private float m_tickTimer;
 
-    public override void UpdateStatusEffect(float dt)
+    protected override HitData NextTick()
     {
-        base.UpdateStatusEffect(dt);
-        m_tickTimer += dt;
-        if (m_tickTimer < m_damageInterval || m_character == null) return;
-        m_tickTimer -= m_damageInterval;
         var hit = new HitData { m_hitType = HitData.HitType.Poisoned };
-        hit.m_damage.m_poison = Mathf.Min(m_damageLeft, 5f);
-        m_damageLeft -= hit.m_damage.m_poison;
-        m_character.ApplyDamage(hit, true, false);
+        hit.m_damage.m_poison = Take(ref m_damageLeft);
+        return hit;
     }
 
     public override bool IsDone() => m_damageLeft <= 0f;
