@@ -56,7 +56,7 @@ namespace CyroTec.Example
             var player = go.GetComponent<Player>();
             player.m_skills.m_skills.AddRange(Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>()
                 .Where(t => t != Skills.SkillType.None && t != Skills.SkillType.All)
-                .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Sprite.Create(new Texture2D(32, 32) { name = t.ToString() }, new Rect(0, 0, 32, 32), Vector2.zero) }));
+                .Select(t => new Skills.SkillDef { m_skill = t, m_icon = Icon(t.ToString()) }));
             Player.m_localPlayer = player;
             ObjectDB.instance.m_items.AddRange(Items());
             Game.instance.GetPlayerProfile().LoadPlayerData(player);
@@ -81,7 +81,8 @@ namespace CyroTec.Example
             return new[] { mead, arrow }.Concat(materials).ToArray();
         }
 
-        private static Sprite Icon(string name) =>
+        /// <summary>A sprite of a texture of that name, as the game's icons are.</summary>
+        public static Sprite Icon(string name) =>
             Sprite.Create(new Texture2D(32, 32) { name = name }, new Rect(0, 0, 32, 32), Vector2.zero);
 
         private static GameObject Prefab(string name, string token, ItemDrop.ItemData.ItemType type)

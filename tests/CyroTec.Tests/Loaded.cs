@@ -72,8 +72,7 @@ namespace CyroTec.Tests
         /// <summary>Text without its rich-text tags.</summary>
         public static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "");
 
-        public static Sprite Icon(string name) =>
-            Sprite.Create(new Texture2D(8, 8) { name = name }, new Rect(0, 0, 8, 8), Vector2.zero);
+        public static Sprite Icon(string name) => Host.Icon(name);
 
         public static ItemDrop.ItemData Item(string name, float weight = 1f, int stack = 1,
             ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
