@@ -87,11 +87,11 @@ internal static class FoodCallout
     }
 
     /// <summary>
-    /// The HUD is created lazily on each Hud.Update, only while Enabled is on.
+    /// The HUD is created lazily on each Hud.Update, while Enabled or the buff reminder is on.
     /// </summary>
     [HarmonyPatch(typeof(Hud), "Update")]
     private static class EnsureOnHud
     {
-        private static void Postfix() { if (Enabled.Value) FoodCalloutHud.Ensure(); }
+        private static void Postfix() { if (Enabled.Value || BuffReminder.Enabled.Value) FoodCalloutHud.Ensure(); }
     }
 }

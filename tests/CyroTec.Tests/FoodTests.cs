@@ -103,8 +103,11 @@ namespace CyroTec.Tests
         public void MeadRunningOutIsReminded()
         {
             Start();
+            // With Food Reminder off the box is still built, for the buff reminder alone.
+            FoodCallout.Enabled.Value = false;
+            UnityEngine.Object.Destroy(Find("CyroTec_FoodReminder").gameObject);
+            Frames(2);
             var mead = ObjectDB.instance.GetItemPrefab("MeadTasty").GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect;
-            Eat("$item_cookedmeat", 50f, 50f, 1500f);
             var se = Me.GetSEMan().AddStatusEffect(mead);
             se.m_time = se.m_ttl - 31f;
             Frames(2);
@@ -114,6 +117,7 @@ namespace CyroTec.Tests
             Seconds(11f);
             Assert.Equal(new[] { "[se_tastymead] | 0:20" }, Rows());
             Assert.Equal(chimes + 1, audio.Played.Count);
+            Assert.Equal("CyroTec_BuffChime", audio.Played[^1].Clip.name);
         }
 
         [Fact]
