@@ -44,10 +44,11 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
-    /// <summary>A character whose health ran out dies on its next update.</summary>
+    /// <summary>A character whose health ran out dies on its next update; its status effects run their time.</summary>
     protected virtual void Update()
     {
         if (!m_dead && m_hp <= 0f) OnDeath();
+        m_seman.Update(Time.deltaTime);
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -303,8 +304,7 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    /// <summary>Foods wear off with time, what each gives falling with the time it has left;
-    /// status effects run their time.</summary>
+    /// <summary>Foods wear off with time, what each gives falling with the time it has left.</summary>
     protected override void Update()
     {
         base.Update();
@@ -319,7 +319,6 @@ public class Player : Humanoid
             food.m_eitr *= share;
             if (food.m_time <= 0f) m_foods.Remove(food);
         }
-        m_seman.Update(dt);
         if (!InPlaceMode()) return;
         UpdatePlacementGhost(false);
         // The piece the hammer points at is highlighted.

@@ -146,9 +146,13 @@ namespace CyroTec.Tests
             shot.m_weapon = bow;
             shot.m_ammo = arrow;
             shot.m_skill = Skills.SkillType.Bows;
-            shot.m_damage.m_pierce = 200f;
+            // A fire arrow: the boss burns to death on its ticks, which are credited to the bow.
+            shot.m_damage.m_pierce = 130f;
+            shot.m_damage.m_fire = 20f;
             shot.OnHit(boss.GetComponent<Collider>(), boss.transform.position, false, Vector3.up);
             Frames(1);
+            Assert.False(boss.IsDead());
+            Seconds(5f);
             Assert.True(boss.IsDead());
             Seconds(3f);
 
@@ -157,7 +161,9 @@ namespace CyroTec.Tests
             var mine = recap.Fighters.Single(f => f.IsLocal);
             Assert.Equal(new[] { "Bow", "SwordBronze" }, mine.Sources.Select(s => s.Weapon).OrderBy(w => w));
             Assert.Equal(200f, mine.Total);
+            Assert.Equal(20f, mine.Sources.Single(s => s.Weapon == "Bow").Types[Dmg.Fire]);
             Assert.True(Shown("CyroTec_BossRecap"));
+            Assert.Contains("Fire", Find("CyroTec_BossRecap").GetComponentsInChildren<TMP_Text>().Select(t => t.text));
             Object.Destroy(boss.gameObject);
 
             // The game starts again with the same character: both recaps are read back.
@@ -178,6 +184,8 @@ namespace CyroTec.Tests
             Seconds(0.5f);
             texts = Find("CyroTec_Stats").GetComponentsInChildren<TMP_Text>().Select(t => Plain(t.text)).ToArray();
             Assert.Contains(texts, t => t.Contains("enemy_eikthyr"));
+            Assert.Contains("Fire", texts);
+            Assert.Contains("150", texts);
             InventoryGui.instance.Hide();
             Frames(1);
         }
