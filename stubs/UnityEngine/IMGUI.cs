@@ -418,6 +418,7 @@ namespace UnityEngine
             public bool Horizontal;
             public float Cursor, Extent;
             public bool Clip;
+            public Rect View;
         }
 
         private static readonly Stack<Group> Groups = new();
@@ -563,7 +564,7 @@ namespace UnityEngine
             Rect view = new(parent.Horizontal ? parent.Area.x + parent.Cursor : parent.Area.x,
                 parent.Horizontal ? parent.Area.y : parent.Area.y + parent.Cursor,
                 parent.Area.width, Math.Max(0, parent.Area.height - parent.Cursor));
-            Place(view.width, view.height, null, Array.Empty<GUILayoutOption>());
+            view = Place(view.width, view.height, null, Array.Empty<GUILayoutOption>());
             // The wheel over the view scrolls it, 20 px a notch.
             if (Event.current.type == EventType.ScrollWheel && view.Contains(Event.current.mousePosition))
             {
@@ -571,13 +572,14 @@ namespace UnityEngine
                 Event.current.Use();
             }
             GUI.PushClip(new Rect(view.x - scrollPosition.x, view.y - scrollPosition.y, view.width, view.height));
-            Groups.Push(new Group { Area = new Rect(0, 0, view.width - 16f, 0), Clip = true });
+            Groups.Push(new Group { Area = new Rect(0, 0, view.width - 16f, 0), Clip = true, View = view });
             return scrollPosition;
         }
 
+        /// <summary>The scroll view's own rect is the last one laid out after it.</summary>
         public static void EndScrollView()
         {
-            while (Groups.Count > 1 && !Groups.Pop().Clip) { }
+            while (Groups.Count > 1) { var g = Groups.Pop(); if (g.Clip) { Last = g.View; break; } }
             GUI.PopClip();
         }
     }

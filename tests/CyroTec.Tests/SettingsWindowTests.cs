@@ -31,6 +31,15 @@ namespace CyroTec.Tests
 
         private static Rect Window => Control("Window", "").Rect;
 
+        private static void Hover(Vector2 at)
+        {
+            Input.mousePosition = new Vector3(at.x, Screen.height - at.y);
+            Frames(2);
+        }
+
+        /// <summary>The description box has this title.</summary>
+        private static bool Described(string title) => GUI.Controls.Any(c => c.Kind == "Draw" && c.Text == title);
+
         /// <summary>A new window, as a new load makes it from the settings.</summary>
         private static void NewWindow()
         {
@@ -101,6 +110,20 @@ namespace CyroTec.Tests
             Assert.Equal(moved.x, Window.x, 0);
             Assert.Equal(moved.y, Window.y, 0);
             Assert.Contains(GUI.Controls, c => c.Kind == "Label" && c.Text == "Near Limit Percent");
+
+            // The mouse: the row under it is described, and a click focuses it, so its
+            // description stays with the mouse away from the list.
+            foreach (var name in new[] { "Near Limit Percent", "Show" })
+            {
+                Hover(Control("Label", name).Rect.center);
+                Assert.True(Described(name));
+            }
+            var title = Window.position + new Vector2(100f, 20f);
+            Hover(title);
+            Assert.False(Described("Show"));
+            Click(Control("Label", "Show"));
+            Hover(title);
+            Assert.True(Described("Show"));
             Close();
         }
 
