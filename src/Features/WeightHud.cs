@@ -9,13 +9,13 @@ namespace CyroTec.Features;
 /// limit, growing left from its anchor beside the food icons, with its numbers above.</summary>
 internal class WeightHud : MonoBehaviour
 {
-    private static WeightHud? _instance;
+    private static WeightHud _instance;
     private static readonly HudKit.FailFlag _failed = new();
 
-    private RectTransform? _rect;
-    private CanvasGroup? _group;
-    private Image? _fill;
-    private TMP_Text? _text;
+    private RectTransform _rect;
+    private CanvasGroup _group;
+    private Image _fill;
+    private TMP_Text _text;
     private float _lastWeight = -1f;
     private float _changedAt = float.MinValue;
 
@@ -101,7 +101,7 @@ internal class WeightHud : MonoBehaviour
         var player = Player.m_localPlayer;
         if (!WeightDisplay.Enabled.Value || !HudKit.Allowed || player == null)
         {
-            _group!.alpha = 0f;
+            _group.alpha = 0f;
             return;
         }
 
@@ -121,7 +121,7 @@ internal class WeightHud : MonoBehaviour
             WeightDisplay.ShowMode.WhenChanged => now - _changedAt <= WeightDisplay.ChangedSeconds.Value,
             _ => true,
         };
-        _group!.alpha = visible ? 1f : 0f;
+        _group.alpha = visible ? 1f : 0f;
         if (!visible)
             return;
 
@@ -129,14 +129,14 @@ internal class WeightHud : MonoBehaviour
         var length = WeightDisplay.BarLength.Value;
         if (WeightDisplay.ScaleWithMaxWeight.Value)
             length *= max / WeightDisplay.BaseMaxWeight;
-        _rect!.sizeDelta = new Vector2(length, WeightDisplay.BarThickness.Value);
+        _rect.sizeDelta = new Vector2(length, WeightDisplay.BarThickness.Value);
         _rect.anchoredPosition = new Vector2(WeightDisplay.OffsetX.Value, WeightDisplay.OffsetY.Value);
 
-        var fill = _fill!.rectTransform;
+        var fill = _fill.rectTransform;
         fill.sizeDelta = new Vector2(length * Mathf.Clamp01(percent / 100f), 0f);
         _fill.color = ColorFor(percent);
 
-        _text!.fontSize = WeightDisplay.TextSize.Value;
+        _text.fontSize = WeightDisplay.TextSize.Value;
         _text.text = TextFor(weight, max, percent);
         _text.gameObject.SetActive(_text.text.Length > 0);
     }
