@@ -152,7 +152,7 @@ namespace CyroTec.Tests
             // Enter opens the colour's picker; Right moves its first channel.
             var before = WeightDisplay.FillColor.Value;
             Key(KeyCode.Home);
-            for (int i = 0; i < 40 && !GUI.Controls.Any(c => c.Kind == "Draw" && c.Text == "Fill Color"); i++) Key(KeyCode.DownArrow);
+            for (int i = 0; i < 40 && !Described("Fill Color"); i++) Key(KeyCode.DownArrow);
             Key(KeyCode.Return);
             Key(KeyCode.DownArrow);
             Key(KeyCode.RightArrow, KeyCode.LeftShift);
