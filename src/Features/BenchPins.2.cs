@@ -90,8 +90,10 @@ namespace CyroTec.Features
             };
 
             // The icon enum value is cast straight to the game's pin type, so the order of PinIcon
-            // must keep matching the values it is meant to pick.
-            Minimap.PinData pin = map.AddPin(pos, (Minimap.PinType)Icon.Value, name, true, false);
+            // must keep matching the values it is meant to pick. Portal is the game's Icon4, which
+            // comes after Death and Bed.
+            Minimap.PinType type = Icon.Value == PinIcon.Portal ? Minimap.PinType.Icon4 : (Minimap.PinType)Icon.Value;
+            Minimap.PinData pin = map.AddPin(pos, type, name, true, false);
 
             if (Announce.Value)
             {

@@ -145,7 +145,9 @@ namespace CyroTec.Features
                     Name = boss.m_name,
                     Prefab = Utils.GetPrefabName(boss.gameObject),
                     MaxHealth = boss.GetMaxHealth(),
-                    Start = Now
+                    Start = Now,
+                    // Set before Prune, which would otherwise drop the new fight at once.
+                    Last = Now
                 };
                 // Old fights are dropped only when a new one begins.
                 Prune();

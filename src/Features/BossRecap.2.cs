@@ -197,7 +197,7 @@ namespace CyroTec.Features
         {
             Ensure();
             var hudUi = _instance;
-            if (hudUi == null) return;
+            if (hudUi == null || _failed.IsSet) return;
             // An update only rebuilds a popup that is still showing.
             if (update && (hudUi._data == null || !hudUi.gameObject.activeSelf)) return;
             try

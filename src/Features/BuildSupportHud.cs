@@ -318,10 +318,14 @@ internal class BuildSupportHud : MonoBehaviour
         GameObject go = _ghostRef(player);
 
         // Any invalid placement or disabled option clears the ghost state, and the next valid
-        // frame starts from zero alpha.
+        // frame starts from zero alpha. A tinted ghost gets its material back, unless the placement
+        // is invalid: then the game's own highlight holds it.
         if (go == null || !go.activeSelf || player.GetPlacementStatus() != Player.PlacementStatus.Valid
             || !Wanted(player) || !(BuildSupport.BreakWarning.Value || BuildSupport.SupportColor.Value))
-        { _ghostA = 0f; _ghostBreaks = false; _ghostKnown = false; return; }
+        {
+            if (_ghostA > 0f && go != null && player.GetPlacementStatus() == Player.PlacementStatus.Valid) Clear(go);
+            _ghostA = 0f; _ghostBreaks = false; _ghostKnown = false; return;
+        }
 
         if (go != _ghost)
         {

@@ -163,6 +163,7 @@ internal class DayNightBarHud : MonoBehaviour
         {
             _instance = null;
         }
+        if (_stripTex != null) Destroy(_stripTex);
     }
 
     private void Build(TMP_Text template)
@@ -408,8 +409,8 @@ internal class DayNightBarHud : MonoBehaviour
 
         if (_stripTex == null)
         {
-            // HideAndDontSave keeps the texture out of scene saves and unloads, so it outlives
-            // scene changes along with the cached reference.
+            // HideAndDontSave keeps the texture out of scene saves and unloads, so OnDestroy frees
+            // it.
             _stripTex = new Texture2D(StripWidth, 1, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Clamp,

@@ -538,12 +538,12 @@ namespace CyroTec.Features
             ((RectTransform)hud.m_eventBar.transform).GetWorldCorners(_corners);
             // World corners run bottom-left, top-left, top-right, bottom-right; this is the event
             // bar's bottom edge.
-            float top = _corners[0].y;
+            float top = _corners[0].y, barUpper = _corners[1].y;
             float leftA = _corners[0].x, rightA = _corners[2].x;
             _rect.GetWorldCorners(_corners);
             float bottom = _corners[1].y, topB = _corners[0].y;
             // Dodge the event bar by moving below it, since the warnings follow the food bar down.
-            if (leftA < _corners[2].x && rightA > _corners[0].x && top < bottom && topB < bottom)
+            if (leftA < _corners[2].x && rightA > _corners[0].x && top < bottom && topB < barUpper)
             {
                 // The gap is 8 panel units turned into world units through the panel's scale.
                 float gap = 8f * _rect.lossyScale.y;

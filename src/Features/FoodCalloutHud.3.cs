@@ -690,6 +690,7 @@ namespace CyroTec.Features
             // World corners run bottom-left, top-left, top-right, bottom-right,
             // so two of them give the bar's whole footprint.
             float barBottom = _corners[0].y;
+            float barTop = _corners[1].y;
             float barX0 = _corners[0].x;
             float barX1 = _corners[2].x;
 
@@ -700,7 +701,7 @@ namespace CyroTec.Features
             // Below the bar rather than sharing its spot: two messages in one
             // place read as one overlapping pile.
             bool overlaps = barX0 < _corners[2].x && barX1 > _corners[0].x &&
-                            barBottom < lineTop && lineBottom < lineTop;
+                            barBottom < lineTop && lineBottom < barTop;
             if (overlaps)
             {
                 // Eight UI units, converted to world units so the gap stays the same at any canvas

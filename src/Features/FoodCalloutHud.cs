@@ -802,6 +802,7 @@ internal class FoodCalloutHud : MonoBehaviour
 
         ((RectTransform)hud.m_eventBar.transform).GetWorldCorners(_corners);
         float barTop = _corners[0].y;
+        float barUpper = _corners[1].y;
         float barLeft = _corners[0].x;
         float barRight = _corners[2].x;
         // The same buffer is reused for the panel's own corners, so the bar values are read out
@@ -811,7 +812,7 @@ internal class FoodCalloutHud : MonoBehaviour
         float rowBottom = _corners[0].y;
 
         // Only when the bar really is on this spot, and when shifting helps.
-        if (barLeft < _corners[2].x && barRight > _corners[0].x && barTop < rowTop && rowBottom < rowTop)
+        if (barLeft < _corners[2].x && barRight > _corners[0].x && barTop < rowTop && rowBottom < barUpper)
         {
             // Moves the panel down by the overlap plus a gap, in world units. The anchor is reset
             // on every call, so the shift never accumulates.

@@ -75,7 +75,7 @@ namespace CyroTec.Features
           float seconds;
           // Invariant culture so "30" parses the same under locales with a decimal comma; an
           // unparsable suffix falls back to 30 s.
-          if (!float.TryParse(text.Substring(WarningToken.Length).Trim().TrimEnd('s'),
+          if (!float.TryParse(text.Substring(WarningToken.Length).Trim().TrimStart(':').TrimEnd('s'),
             System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out seconds))
             seconds = 30f;

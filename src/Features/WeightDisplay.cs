@@ -120,7 +120,7 @@ namespace CyroTec.Features
             OffsetY = config.Bind(Section, nameof(OffsetY), 0f,
                 new ConfigDescription(
                     "Nudge down (-) or up (+), in HUD pixels.",
-                    new AcceptableValueRange<float>(-200f, BaseMaxWeight)));
+                    new AcceptableValueRange<float>(-200f, 200f)));
         }
 
         // Keeps the bar visible while the HUD is up.

@@ -131,6 +131,12 @@ namespace CyroTec.Tests
             Me.m_placementGhost.transform.position = new Vector3(0f, 10f, 3f);
             Seconds(0.5f);
             Assert.Equal("Breaks when placed", Plain(Text("CyroTec_BuildSupport", "text")));
+            Assert.Equal(ConfigText.Hex(HudKit.Bad), ConfigText.Hex(Tint(Me.m_placementGhost)));
+            // Both ghost options off: the ghost gets its own colour back.
+            BuildSupport.BreakWarning.Value = false;
+            BuildSupport.SupportColor.Value = false;
+            Frames(2);
+            Assert.Equal(Color.clear, Tint(Me.m_placementGhost));
             Object.Destroy(floor.gameObject);
             Object.Destroy(wall.gameObject);
             PutAway();

@@ -131,6 +131,8 @@ namespace CyroTec.Tests
             Alive(25f);
             Object.Destroy(troll.gameObject);
 
+            // A world older than the twenty minutes after which an idle fight is dropped.
+            ZNet.instance.m_netTime = 3600d;
             var boss = Creature("Eikthyr", "$enemy_eikthyr", 200f, new Vector3(0f, 0f, 2f), boss: true);
             var sword = Item("$item_sword", type: ItemDrop.ItemData.ItemType.OneHandedWeapon);
             sword.m_shared.m_damages.m_slash = 50f;
