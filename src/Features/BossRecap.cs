@@ -220,7 +220,7 @@ namespace CyroTec.Features
     {
         Ensure();
         BossRecapHud h = _instance;
-        if (h == null) return;
+        if (h == null || _failed.IsSet) return;
         // A refresh is dropped when no popup is up. Update clears _data and deactivates the object
         // once the fade-out ends, so a late update never brings back a recap that has already
         // gone.
