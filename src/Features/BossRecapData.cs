@@ -20,7 +20,7 @@ namespace CyroTec.Features
         /// Per-type split with 11 slots, the same length as RecapFighter.Types, so a source's split
         /// can be added in slot by slot.
         /// </summary>
-        public float[] Types = new float[11];
+        public float[] Types = new float[Dmg.Count];
     }
 
     // One fighter in a boss recap, with their sources.
@@ -34,7 +34,7 @@ namespace CyroTec.Features
         public bool Estimated;
         public float Total;
         public int Hits;
-        public float[] Types = new float[11];
+        public float[] Types = new float[Dmg.Count];
         public List<RecapSource> Sources = new List<RecapSource>();
     }
 
