@@ -433,8 +433,8 @@ namespace CyroTec.Features
             // Kind travels as an int and is narrowed back to a byte.
             b.Kind = (byte)pkg.ReadInt();
             b.Hits = pkg.ReadInt();
-            // Every value sent is read, even past Dmg.Len, so the fields after it stay in step.
-            // Values beyond Dmg.Len are dropped.
+            // Every value sent is read, even past Dmg.Count, so the fields after it stay in step.
+            // Values beyond Dmg.Count are dropped.
             int n = pkg.ReadInt();
             for (int i = 0; i < n; i++)
             {
@@ -556,7 +556,7 @@ namespace CyroTec.Features
             p.Shown = recap;
             History.Insert(0, recap);
             // Only the ten newest recaps are kept.
-            if (History.Count > 10) History.RemoveRange(10, History.Count - 10);
+            if (History.Count > RecapStore.MaxBosses) History.RemoveRange(RecapStore.MaxBosses, History.Count - RecapStore.MaxBosses);
             // Written to the character's file after each recap, as DeathRecap does.
             RecapStore.Save();
             BossRecap.Show(recap, replacing);
@@ -602,8 +602,7 @@ namespace CyroTec.Features
                     // Same key layout as in Taken, so one fighter's buckets from several games add
                     // up.
                     if (!taken.TryGetValue(key, out Bucket into)) taken[key] = into = new Bucket { Who = b.Who, Skill = b.Skill, Kind = b.Kind };
-                    Bucket dst = into;
-                    Add(dst, b);
+                    Add(into, b);
                 }
             }
             // Outgoing, per sending player, by label and skill.
@@ -632,8 +631,8 @@ namespace CyroTec.Features
                 RecapFighter fighter = new RecapFighter { Who = who, IsLocal = who.IsPlayer && who.Name == me };
                 var sources = new Dictionary<string, RecapSource>();
                 fromPlayers.TryGetValue(whoKey, out List<Bucket> parts);
-                var this1 = taken.Values.Where(b => b.Who.Key == whoKey).ToList();
-                if (this1.Count == 0 && parts != null)
+                var takenFrom = taken.Values.Where(b => b.Who.Key == whoKey).ToList();
+                if (takenFrom.Count == 0 && parts != null)
                 {
                     // No game recorded damage taken from this fighter: use what their own game
                     // recorded dealing.
@@ -642,7 +641,7 @@ namespace CyroTec.Features
                 }
                 else
                 {
-                    foreach (Bucket b in this1)
+                    foreach (Bucket b in takenFrom)
                         for (int t = 0; t < Dmg.Count; t++)
                         {
                             float v = b.Dmg[t];
@@ -656,7 +655,7 @@ namespace CyroTec.Features
                             foreach (Bucket m in by) Credit(sources, m.Label, m.Skill, -1, OneType(t, v), m.Dmg[t] / sum, 0);
                         }
                     // Direct hits counted by the player's own game, per source.
-                    List<Bucket> direct = this1.Where(b => b.Kind == KindDirect).ToList();
+                    List<Bucket> direct = takenFrom.Where(b => b.Kind == KindDirect).ToList();
                     if (parts != null)
                         foreach (Bucket b in parts) if (sources.TryGetValue(Key(b.Label, b.Skill, -1), out RecapSource s)) s.Hits += b.Hits;
                     // Hits of sources known only by their skill.
@@ -671,7 +670,7 @@ namespace CyroTec.Features
                 // point are hidden. If every fighter is dropped, Build returns null.
                 if (fighter.Total < 0.5f) continue;
                 fighter.Sources = sources.Values.Where(s => s.Total >= 0.5f).OrderByDescending(s => s.Total).ToList();
-                fighter.Hits = this1.Where(b => b.Kind == KindDirect).Sum(b => b.Hits);
+                fighter.Hits = takenFrom.Where(b => b.Kind == KindDirect).Sum(b => b.Hits);
                 // Without direct hits recorded against the fighter, the hits their own game
                 // counted dealing stand in.
                 if (fighter.Hits == 0) fighter.Hits = parts?.Sum(m => m.Hits) ?? 0;

@@ -83,7 +83,7 @@ namespace CyroTec.Features
                     f.Sources.Add(s);
                     // The fixed bound of 11 matches the arrays Mix builds, so every Types array
                     // passed in must hold at least 11 entries.
-                    for (int i = 0; i < 11; i++) f.Types[i] += s.Types[i];
+                    for (int i = 0; i < Dmg.Count; i++) f.Types[i] += s.Types[i];
                     f.Hits += s.Hits;
                 }
                 f.Total = Dmg.Sum(f.Types);
@@ -123,7 +123,7 @@ namespace CyroTec.Features
         /// </summary>
         internal static float[] Mix(params (int, float)[] parts)
         {
-            float[] t = new float[11];
+            float[] t = new float[Dmg.Count];
             foreach ((int type, float amount) in parts) t[type] = amount;
             return t;
         }

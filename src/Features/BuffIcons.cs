@@ -71,7 +71,7 @@ namespace CyroTec.Features
             // Min leaves perRow as it is.
             if (moding && MakeRoomForCompass.Value) perRow = Mathf.Min(perRow, FitBesideCompass(hud, spacing, scale));
             // The rest countdown sits under its icon, so its text size widens the gap between rows.
-            float below = RestedCountdown.Enabled.Value ? RestedCountdown.TextSize.Value + 6f : 6f * scale;
+            float below = RestedCountdown.Enabled.Value ? RestedCountdown.TextSize.Value + 6f : RowGap * scale;
             // For example, if the game's spacing is 36 at scale 0.9 with the countdown off, icons
             // sit 32.4 apart and rows 32.4 + 5.4 = 37.8 apart.
             float rowStep = spacing + below;

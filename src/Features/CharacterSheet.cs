@@ -724,7 +724,7 @@ namespace CyroTec.Features {
             // time. source[i] holds the index into mods of the last source that changed type i, or
             // -1 if none did.
             var clone = p.m_damageModifiers.Clone();
-            var source = new int[11];
+            var source = new int[Dmg.Count];
             for (int i = 0; i < source.Length; i++) source[i] = -1;
             foreach (var item in Pieces(p)) {
                 // Applying a piece's pairs onto an empty set gives that piece's modifiers alone,

@@ -838,11 +838,10 @@ internal class CompassHud : MonoBehaviour
         _focusSlide = Mathf.MoveTowards(_focusSlide, 0f, dt / 0.2f);
         _focus.alpha = Ease(_focusAlpha);
         // Sits right of the heading, or centred in its place when that is turned off
-        var x = offset;
         _focusRect.pivot = new Vector2(showHeading ? 0f : 0.5f, 1f);
         _focus.alignment = showHeading ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.Top;
         // Slides in from 10 px left of its resting place as _focusSlide runs down.
-        _focusRect.anchoredPosition = new Vector2(x - 10f * Ease(_focusSlide), _focusRect.anchoredPosition.y);
+        _focusRect.anchoredPosition = new Vector2(offset - 10f * Ease(_focusSlide), _focusRect.anchoredPosition.y);
     }
 
     // Lowest screen y of a rect's corners.
@@ -957,7 +956,7 @@ internal class CompassHud : MonoBehaviour
                 // The triangle's half-width shrinks from about 16 px at the bottom row to 0 at the
                 // top, so it points up. It is rotated 180 degrees for below and ±90 for the
                 // chevrons. Clamp01 of the signed distance gives a one-pixel soft edge.
-                var d = (1f - (y + 0.5f) / MarkerRowPlain) * 32f * 0.5f - Mathf.Abs(x + 0.5f - 16f);
+                var d = (1f - (y + 0.5f) / 24f) * 32f * 0.5f - Mathf.Abs(x + 0.5f - 16f);
                 tex.SetPixel(x, y, new Color(1f, 1f, 1f, Mathf.Clamp01(d)));
             }
         tex.Apply();

@@ -59,12 +59,12 @@ internal static class DeathRecap
     const float MaxSeconds = 90f;
 
     // Spreads (type, amount) pairs over an array indexed by damage type; unlisted types are zero.
-    internal static float[] dc((int type, float amount)[] parts)
+    internal static float[] Mix((int type, float amount)[] parts)
     {
         // Eleven slots, one per damage type index, so a type outside 0 to 10 throws. A type listed
         // twice keeps its last amount, because the loop assigns rather than adds: (Dmg.Fire, 40)
         // then (Dmg.Fire, 10) leaves 10.
-        float[] v = new float[11];
+        float[] v = new float[Dmg.Count];
         foreach ((int type, float amount) in parts)
         {
             v[type] = amount;
@@ -127,7 +127,7 @@ internal static class DeathRecap
             }
 
             row.Taken += e.Amount;
-            for (int t = 0; t < 11; t++)
+            for (int t = 0; t < Dmg.Count; t++)
             {
                 row.Types[t] += e.Types[t];
             }
@@ -160,9 +160,9 @@ internal static class DeathRecap
         // History is changed only between RecapStore.Sync and RecapStore.Save.
         RecapStore.Sync();
         History.Insert(0, data);
-        if (History.Count > 10)
+        if (History.Count > RecapStore.MaxDeaths)
         {
-            History.RemoveRange(10, History.Count - 10);
+            History.RemoveRange(RecapStore.MaxDeaths, History.Count - RecapStore.MaxDeaths);
         }
 
         RecapStore.Save();
@@ -177,7 +177,7 @@ internal static class DeathRecap
     internal static DeathRecapData Sample()
     {
         // The numbers below are fixed by hand, not derived by Record.
-        Who tonb = new() { Key = "c:Troll:2", Name = "$enemy_troll", Prefab = "Troll", Level = 2 };
+        Who troll = new() { Key = "c:Troll:2", Name = "$enemy_troll", Prefab = "Troll", Level = 2 };
         Who shaman = new() { Key = "c:GoblinShaman:1", Name = "$enemy_goblinshaman", Prefab = "GoblinShaman", Level = 1 };
         Who pool = Who.World(HitData.HitType.Burning);
 
@@ -186,14 +186,14 @@ internal static class DeathRecap
         DeathRecapData data = new()
         {
             When = DateTime.Now,
-            Killer = tonb, KillingBlow = 86f,
-            KillingTypes = dc(new (int, float)[] { (Dmg.Blunt, 86f) }),
+            Killer = troll, KillingBlow = 86f,
+            KillingTypes = Mix(new (int, float)[] { (Dmg.Blunt, 86f) }),
             Overkill = 31f, MaxHealth = 140f, Seconds = 14f, Stopped = 212f,
             Rows =
             {
-                new DeathRecapData.Row { Who = tonb, Taken = 172f, Hits = 3, Types = dc(new (int, float)[] { (Dmg.Blunt, 172f) }) },
-                new DeathRecapData.Row { Who = shaman, Taken = 58f, Hits = 2, Types = dc(new (int, float)[] { (Dmg.Fire, 40f), (Dmg.Blunt, 18f) }) },
-                new DeathRecapData.Row { Who = pool, Taken = 21f, Ticks = 6, Types = dc(new (int, float)[] { (Dmg.Fire, 21f) }) },
+                new DeathRecapData.Row { Who = troll, Taken = 172f, Hits = 3, Types = Mix(new (int, float)[] { (Dmg.Blunt, 172f) }) },
+                new DeathRecapData.Row { Who = shaman, Taken = 58f, Hits = 2, Types = Mix(new (int, float)[] { (Dmg.Fire, 40f), (Dmg.Blunt, 18f) }) },
+                new DeathRecapData.Row { Who = pool, Taken = 21f, Ticks = 6, Types = Mix(new (int, float)[] { (Dmg.Fire, 21f) }) },
             },
         };
 

@@ -31,6 +31,6 @@ internal sealed class DeathRecapData
         /// Each row starts with eleven zeroed type slots. KillingTypes stays null until it is set,
         /// and Rows starts empty.
         /// </summary>
-        public float[] Types = new float[11];
+        public float[] Types = new float[Dmg.Count];
     }
 }

@@ -333,7 +333,7 @@ namespace CyroTec.Features
                 d.Rows.Add(new DeathRecapData.Row
                 {
                     Who = ReadWho(r), Taken = Num(r), Raw = Num(r), Hits = r.ReadInt32(), Ticks = r.ReadInt32(), Blocked = r.ReadInt32(),
-                    Types = ReadFloats(r) ?? new float[11],
+                    Types = ReadFloats(r) ?? new float[Dmg.Count],
                 });
             return d;
         }
@@ -380,14 +380,14 @@ namespace CyroTec.Features
             for (int i = 0; i < fighters; i++)
             {
                 // Hits is read as a plain int; Num applies only to floats.
-                var f = new RecapFighter { Who = ReadWho(r), IsLocal = r.ReadBoolean(), Estimated = r.ReadBoolean(), Total = Num(r), Hits = r.ReadInt32(), Types = ReadFloats(r) ?? new float[11] };
+                var f = new RecapFighter { Who = ReadWho(r), IsLocal = r.ReadBoolean(), Estimated = r.ReadBoolean(), Total = Num(r), Hits = r.ReadInt32(), Types = ReadFloats(r) ?? new float[Dmg.Count] };
                 int sources = Count(r);
                 for (int j = 0; j < sources; j++)
                 {
                     // Source Types default to eleven zeros, as the fighter's do.
-                    var s = new RecapSource { Weapon = ReadText(r), Ammo = ReadText(r), Effect = ReadText(r), Skill = r.ReadInt32(), Type = r.ReadInt32(), Total = Num(r), Hits = r.ReadInt32(), Types = ReadFloats(r) ?? new float[11] };
+                    var s = new RecapSource { Weapon = ReadText(r), Ammo = ReadText(r), Effect = ReadText(r), Skill = r.ReadInt32(), Type = r.ReadInt32(), Total = Num(r), Hits = r.ReadInt32(), Types = ReadFloats(r) ?? new float[Dmg.Count] };
                     // A type this version does not know is treated as none.
-                    if (s.Type >= 11) s.Type = -1;
+                    if (s.Type >= Dmg.Count) s.Type = -1;
                     f.Sources.Add(s);
                 }
                 b.Fighters.Add(f);
@@ -450,7 +450,7 @@ namespace CyroTec.Features
             int n = r.ReadInt32();
             if (n == -1) return null;
             if (n < 0 || n > MaxItems) throw new InvalidDataException("bad count");
-            var a = new float[11];
+            var a = new float[Dmg.Count];
             for (int i = 0; i < n; i++) { var f = Num(r); if (i < a.Length) a[i] = f; }
             return a;
         }
@@ -505,10 +505,10 @@ namespace CyroTec.Features
             float rowMax = 0f;
             // The largest attacker total is passed to every TypeBar as the common scale.
             foreach (var row in d.Rows) rowMax = Mathf.Max(rowMax, row.Taken);
-            var rowTypes = new float[11];
+            var rowTypes = new float[Dmg.Count];
             // Sums each attacker's types for the legend under the rows; rows loaded by ReadDeath
             // always have eleven.
-            foreach (var row in d.Rows) for (int t = 0; t < 11; t++) rowTypes[t] += row.Types[t];
+            foreach (var row in d.Rows) for (int t = 0; t < Dmg.Count; t++) rowTypes[t] += row.Types[t];
 
             // Labels are placed left of their columns and wider than them, so they right-align
             // with the cells. The hits label starts at hitsX - 30 and is 70 wide, ending at hitsX
@@ -599,8 +599,8 @@ namespace CyroTec.Features
             // The largest fighter total scales every fighter's type bar, and the per-type totals
             // feed the legend.
             foreach (var f in b.Fighters) max = Mathf.Max(max, f.Total);
-            var totals = new float[11];
-            foreach (var f in b.Fighters) for (int t = 0; t < 11; t++) totals[t] += f.Types[t];
+            var totals = new float[Dmg.Count];
+            foreach (var f in b.Fighters) for (int t = 0; t < Dmg.Count; t++) totals[t] += f.Types[t];
             if (!compact)
             {
                 y = Heads(art, root, y, (L10n.T("stats_col_damage"), rawX - 6f, 76f, true), (L10n.T("stats_col_share"), shareX - 4f, 50f, true), (L10n.T("stats_col_types"), typesX, typesW, false));

@@ -199,8 +199,8 @@ internal class RestedCountdownHud : MonoBehaviour
         float x = (Corners[0].x + Corners[2].x) * 0.5f;
         // The icon's own text may reach above the icon, so the countdown clears it as well.
         float topY = Corners[1].y;
-        TMP_Text icon_text = icon.GetComponentInChildren<TMP_Text>();
-        if (icon_text != null && icon_text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(icon_text.text)) { topY = Mathf.Max(topY, icon_text.transform.TransformPoint(icon_text.bounds.max).y); }
+        TMP_Text iconText = icon.GetComponentInChildren<TMP_Text>();
+        if (iconText != null && iconText.gameObject.activeInHierarchy && !string.IsNullOrEmpty(iconText.text)) { topY = Mathf.Max(topY, iconText.transform.TransformPoint(iconText.bounds.max).y); }
         // The 2-unit gap and the 4-unit edge margin are scaled by the canvas, so they stay the
         // same on screen.
         float gap = 2f * _rect.lossyScale.y;
