@@ -87,7 +87,7 @@ internal class ArmorBadge : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
         }
     }
 
-    private void OnDestroy() { if (_instance == (Object)this) _instance = null; }
+    private void OnDestroy() { if (_instance == this) _instance = null; }
 
     private Image _glow;
     private Image _icon;
@@ -133,14 +133,14 @@ internal class ArmorBadge : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
         const int size = 28;
         Texture2D t = new Texture2D(size, size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear };
         Color32[] pixels = new Color32[size * size];
-        int[] half = { 10, 17, 24 };
+        int[] heights = { 10, 17, 24 };
         for (int row = 0; row < 3; row++)
         {
-            // y0 is used as the left x of each bar. The bars are 6 pixels wide at x = 2, 11 and
-            // 20, with heights 10, 17 and 24 from y = 2, all inside 28.
-            int y0 = 2 + row * 9;
-            for (int y = 2; y < 2 + half[row]; y++)
-                for (int x = y0; x < y0 + 6; x++) pixels[y * size + x] = new Color32(255, 255, 255, 255);
+            // The bars are 6 pixels wide at x = 2, 11 and 20, with heights 10, 17 and 24 from
+            // y = 2, all inside 28.
+            int x0 = 2 + row * 9;
+            for (int y = 2; y < 2 + heights[row]; y++)
+                for (int x = x0; x < x0 + 6; x++) pixels[y * size + x] = new Color32(255, 255, 255, 255);
         }
 
         t.SetPixels32(pixels);

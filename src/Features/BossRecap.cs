@@ -30,7 +30,7 @@ namespace CyroTec.Features
         private const string Section = "Boss Recap";
 
         /// <summary>
-        /// Each popup setting is tied through dependsOn to Popup, and Popup to Enabled. The ranges
+        /// Each popup setting is tied through when to Popup, and Popup to Enabled. The ranges
         /// keep Size within 0.75 to 1.5, Opacity within 0.3 to 1, and both anchors within the
         /// screen's 0 to 1 span.
         /// </summary>
@@ -81,8 +81,8 @@ namespace CyroTec.Features
                 foreach (RecapSource s in sources)
                 {
                     f.Sources.Add(s);
-                    // The fixed bound of 11 matches the arrays Mix builds, so every Types array
-                    // passed in must hold at least 11 entries.
+                    // The bound of Dmg.Count matches the arrays Mix builds, so every Types array
+                    // passed in must hold at least that many entries.
                     for (int i = 0; i < Dmg.Count; i++) f.Types[i] += s.Types[i];
                     f.Hits += s.Hits;
                 }
@@ -99,13 +99,13 @@ namespace CyroTec.Features
                 {
                     F(Who.Player(name), true, new[]
                     {
-                        S("BowFineWood", "ArrowFire", 8, Mix((2, 900f), (3, 640f)), 38),
-                        S("MaceIron", "", 3, Mix((0, 1210f)), 22),
+                        S("BowFineWood", "ArrowFire", 8, Mix((Dmg.Pierce, 900f), (Dmg.Fire, 640f)), 38),
+                        S("MaceIron", "", 3, Mix((Dmg.Blunt, 1210f)), 22),
                     }),
                     F(Who.Player("Astrid"), false, new[]
                     {
-                        S("SledgeIron", "", 3, Mix((0, 1650f), (5, 120f)), 18),
-                        S("", "", 0, Mix((3, 480f)), 0),
+                        S("SledgeIron", "", 3, Mix((Dmg.Blunt, 1650f), (Dmg.Lightning, 120f)), 18),
+                        S("", "", 0, Mix((Dmg.Fire, 480f)), 0),
                     }),
                 },
             };

@@ -448,17 +448,17 @@ namespace CyroTec.Features
                 // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so index 0
                 // is the bottom-left corner and index 2 the top-right.
                 _buildInfo.GetWorldCorners(_corners);
-                var topLeft = parent.InverseTransformPoint(_corners[0]);
-                var bottomRight = parent.InverseTransformPoint(_corners[2]);
+                var bottomLeft = parent.InverseTransformPoint(_corners[0]);
+                var topRight = parent.InverseTransformPoint(_corners[2]);
                 // The width is scaled, since Size sets localScale.
                 float width = _rect.rect.width * _rect.localScale.x;
                 // Goes right of the build info if the whole panel fits inside the parent, else to
                 // its left, Gap px away either way.
-                float x = bottomRight.x + Gap + width <= parent.rect.xMax
-                    ? bottomRight.x + Gap : topLeft.x - Gap - width;
+                float x = topRight.x + Gap + width <= parent.rect.xMax
+                    ? topRight.x + Gap : bottomLeft.x - Gap - width;
                 // With the pivot at the bottom-left, the panel's bottom lines up with corner 0's
                 // height.
-                _rect.localPosition = new Vector3(x + offset.x, topLeft.y + offset.y, 0f);
+                _rect.localPosition = new Vector3(x + offset.x, bottomLeft.y + offset.y, 0f);
                 return;
             }
 

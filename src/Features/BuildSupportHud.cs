@@ -348,10 +348,10 @@ internal class BuildSupportHud : MonoBehaviour
             // Ghosts with colliders other than boxes need their moved transform
             // synced before the query.
             if (_ghostNeedsSync) Physics.SyncTransforms();
-            _ghostKnown = SupportModel.Ghost(go, out float bearing, out float need, out float empty);
+            _ghostKnown = SupportModel.Ghost(go, out float bearing, out float need, out float full);
             // A ghost breaks something only when the check succeeded and bearing is below need.
             _ghostBreaks = _ghostKnown && bearing < need;
-            if (_ghostKnown) _ghostSupportColor = SupportModel.HammerColor(bearing, need, empty);
+            if (_ghostKnown) _ghostSupportColor = SupportModel.HammerColor(bearing, need, full);
         }
 
         // The break warning takes precedence over the support colour.

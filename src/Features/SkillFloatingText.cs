@@ -68,9 +68,9 @@ internal static class SkillFloatingText
         var after = skill.m_level + skill.GetLevelPercentage();
         // This is the position before the raise. At level 12 with 40% it is 12.4, and an after of
         // 12.55 adds 0.15, shown as 15%. With no snapshot it equals after, so nothing is added.
-        var gained = before.Exists ? before.Level + SkillXpBars.Percent(before.Level, before.Accumulator) : after;
+        var previous = before.Exists ? before.Level + SkillXpBars.Percent(before.Level, before.Accumulator) : after;
         // Max keeps a drop in level or XP from subtracting from the batch.
-        pending.Gain += Mathf.Max(0f, after - gained);
+        pending.Gain += Mathf.Max(0f, after - previous);
         Flush(type, pending);
     }
 

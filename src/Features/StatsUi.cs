@@ -457,16 +457,16 @@ internal static class StatsUi
     {
         switch (type)
         {
-            case 0: return SkillIcon(Skills.SkillType.Clubs);        // blunt
-            case 1: return SkillIcon(Skills.SkillType.Swords);       // slash
-            case 2: return SkillIcon(Skills.SkillType.Spears);       // pierce
-            case 3: return EffectIcon("Burning");                    // fire
-            case 4: return EffectIcon("Frost");
-            case 5: return EffectIcon("Lightning");
-            case 6: return EffectIcon("Poison");
-            case 7: return EffectIcon("Spirit");
-            case 8: return SkillIcon(Skills.SkillType.Axes);         // chop
-            case 9: return SkillIcon(Skills.SkillType.Pickaxes);     // pickaxe
+            case Dmg.Blunt: return SkillIcon(Skills.SkillType.Clubs);
+            case Dmg.Slash: return SkillIcon(Skills.SkillType.Swords);
+            case Dmg.Pierce: return SkillIcon(Skills.SkillType.Spears);
+            case Dmg.Fire: return EffectIcon("Burning");
+            case Dmg.Frost: return EffectIcon("Frost");
+            case Dmg.Lightning: return EffectIcon("Lightning");
+            case Dmg.Poison: return EffectIcon("Poison");
+            case Dmg.Spirit: return EffectIcon("Spirit");
+            case Dmg.Chop: return SkillIcon(Skills.SkillType.Axes);
+            case Dmg.Pickaxe: return SkillIcon(Skills.SkillType.Pickaxes);
             default: return null;
         }
     }
@@ -555,8 +555,8 @@ internal static class StatsUi
         // Only a found sprite is cached, so a miss before the enemy HUD exists is retried.
         if (_star != null) return _star;
         EnemyHud enemyHud = EnemyHud.instance;
-        Transform pool = enemyHud != null && enemyHud.m_baseHud != null ? enemyHud.m_baseHud.transform.Find("level_2") : null;
-        Image pip = pool != null ? pool.GetComponentInChildren<Image>(true) : null;
+        Transform level = enemyHud != null && enemyHud.m_baseHud != null ? enemyHud.m_baseHud.transform.Find("level_2") : null;
+        Image pip = level != null ? level.GetComponentInChildren<Image>(true) : null;
         _star = pip != null ? pip.sprite : null;
         return _star;
     }
