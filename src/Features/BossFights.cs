@@ -262,7 +262,7 @@ namespace CyroTec.Features
             // Never fought here, or announced already: nothing to say from this one.
             if (recent == null) return;
             // An announcement already seen here means another game spoke first.
-            if (_pending.TryGetValue(best, out Pending visible) && visible.Announced) return;
+            if (_pending.TryGetValue(best, out Pending pending) && pending.Announced) return;
             Plugin.Log.LogInfo($"Boss recap: the game counted a kill of {recent.Prefab} that no game announced; announcing it from here.");
             Announce(best, recent, recent.Boss != null ? recent.Boss.transform.position : recent.LastPosition);
         }

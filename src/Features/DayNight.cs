@@ -374,11 +374,11 @@ internal class DayNightBarHud : MonoBehaviour
 
         // Day runs from Dawn up to but not including Dusk, so at exactly Dusk the countdown
         // already counts to dawn.
-        bool day_ = fraction >= DayNightBar.Dawn && fraction < DayNightBar.Dusk;
+        bool isDay = fraction >= DayNightBar.Dawn && fraction < DayNightBar.Dusk;
         // After dusk, the next dawn lies in the next cycle, hence 1 + Dawn. At 0.9 in an 1800 s
         // day this gives (1.15 - 0.9) * 1800 = 450 s; by day at 0.8 it gives (0.85 - 0.8) * 1800 =
         // 90 s.
-        float secondsLeft = day_
+        float secondsLeft = isDay
             ? (DayNightBar.Dusk - fraction) * dayLength
             : ((fraction < DayNightBar.Dawn ? DayNightBar.Dawn : 1 + DayNightBar.Dawn) - fraction) * dayLength;
 
@@ -399,9 +399,9 @@ internal class DayNightBarHud : MonoBehaviour
         {
             // Only the dusk countdown turns to the warning colour; by night the countdown keeps
             // the night colour.
-            var warn = day_ && secondsLeft <= DayNightBar.DuskWarningSeconds.Value ? HudKit.Warn : (day_ ? HudKit.Gold : NightText);
+            var warn = isDay && secondsLeft <= DayNightBar.DuskWarningSeconds.Value ? HudKit.Warn : (isDay ? HudKit.Gold : NightText);
             string time = "<color=#" + HudKit.Hex(warn) + "><mspace=0.55em>" + Clock(secondsLeft) + "</mspace></color>";
-            SetText(_right, L10n.T(day_ ? "dusk_in" : "dawn_in", time));
+            SetText(_right, L10n.T(isDay ? "dusk_in" : "dawn_in", time));
         }
         else
         {
@@ -474,7 +474,7 @@ internal class DayNightBarHud : MonoBehaviour
                 var tr = hudRoot.InverseTransformPoint(Corners[2]);
                 _rect.anchorMin = _rect.anchorMax = new Vector2(0.5f, 0.5f);
                 // The bar spans the map less 6 pixels on each side, and is never narrower than 80.
-                _rect.sizeDelta = new Vector2(Mathf.Max(80, tr.x - bl.x - 12), height);
+                _rect.sizeDelta = new Vector2(Mathf.Max(80, tr.x - bl.x - Inset * 2), height);
                 // With the pivot at bottom centre, the bar's bottom sits Above pixels over the
                 // map's top edge, centred on the map.
                 _rect.localPosition = new Vector3((bl.x + tr.x) * 0.5f + off.x, tr.y + Above + off.y, 0);
@@ -591,9 +591,9 @@ internal class DayNightBarHud : MonoBehaviour
             // Each edge blends over 0.04 of the cycle, centred on dawn or dusk. At f = Dawn the
             // step input is 0.02 / 0.04 = 0.5, halfway through the blend. The minimum of the two
             // steps forms the day part.
-            float f_ = Mathf.Min(Mathf.SmoothStep(0, 1, (f - DayNightBar.Dawn + 0.02f) / 0.04f),
+            float blend = Mathf.Min(Mathf.SmoothStep(0, 1, (f - DayNightBar.Dawn + 0.02f) / 0.04f),
                 Mathf.SmoothStep(0, 1, (DayNightBar.Dusk + 0.02f - f) / 0.04f));
-            pixels[x] = Color.Lerp(night, day, f_);
+            pixels[x] = Color.Lerp(night, day, blend);
         }
         _stripTex.SetPixels(pixels);
         _stripTex.Apply();

@@ -427,7 +427,7 @@ namespace CyroTec.Features
                 var ctx = damage > 0f ? Top(target) : null;
                 if (ctx == null) return;
 
-                var mine = Pool(target, pool);
+                var shares = Pool(target, pool);
                 // Field accessors are built on first use and reused.
                 _fireLeft ??= AccessTools.FieldRefAccess<SE_Burning, float>("m_fireDamageLeft");
                 _spiritLeft ??= AccessTools.FieldRefAccess<SE_Burning, float>("m_spiritDamageLeft");
@@ -435,8 +435,8 @@ namespace CyroTec.Features
                 // This runs before the game adds the dose. A burn that is missing or already spent
                 // means the old feeders no longer count.
                 if (burn == null || (pool == PoolFire ? _fireLeft(burn) : _spiritLeft(burn)) <= 0f)
-                    mine.Clear();
-                AddShare(mine, ctx, damage);
+                    shares.Clear();
+                AddShare(shares, ctx, damage);
             }
             catch (Exception e) { Plugin.Log.LogError($"Damage log (burning): {e}"); }
         }
@@ -511,11 +511,11 @@ namespace CyroTec.Features
                     // poison.
                     if (poison != null && damage < _poisonLeft(poison)) return;
 
-                    var mine = Pool(__instance, PoolPoison);
+                    var shares = Pool(__instance, PoolPoison);
                     // A dose that replaces the poison takes every share, so earlier attackers get
                     // nothing from later ticks.
-                    mine.Clear();
-                    AddShare(mine, ctx, damage);
+                    shares.Clear();
+                    AddShare(shares, ctx, damage);
                 }
                 catch (Exception e) { Plugin.Log.LogError($"Damage log (poison): {e}"); }
             }

@@ -513,7 +513,7 @@ namespace CyroTec.Features
             // Labels are placed left of their columns and wider than them, so they right-align
             // with the cells. The hits label starts at hitsX - 30 and is 70 wide, ending at hitsX
             // + 40, the right edge of the 40-wide hits cells.
-            if (!compact) y = Heads(art, root, y, (L10n.T("stats_col_hits"), hitsX - Row, 70f, true), (L10n.T("stats_col_damage"), rawX - 6f, 70f, true), (L10n.T("stats_col_types"), typesX, typesW, false));
+            if (!compact) y = Heads(art, root, y, (L10n.T("stats_col_hits"), hitsX - 30f, 70f, true), (L10n.T("stats_col_damage"), rawX - 6f, 70f, true), (L10n.T("stats_col_types"), typesX, typesW, false));
             int i = 0;
             foreach (var row in d.Rows)
             {
@@ -534,8 +534,8 @@ namespace CyroTec.Features
                 // separate object for the killer and for each row.
                 var name = StatsUi.WhoLabel(art, root, row.Who, 36f, y, hitsX - 26f - 14f, Row, 17f, row.Who.Key == d.Killer.Key ? StatsUi.Gold : StatsUi.Parchment);
                 // The count shown is direct hits plus ticks; the tooltip splits them.
-                int ticks = row.Hits + row.Ticks;
-                StatsUi.Text(art, root, StatsUi.Mono("×" + ticks), hitsX, y, 40f, Row, 15f, StatsUi.Muted, TextAlignmentOptions.MidlineRight);
+                int count = row.Hits + row.Ticks;
+                StatsUi.Text(art, root, StatsUi.Mono("×" + count), hitsX, y, 40f, Row, 15f, StatsUi.Muted, TextAlignmentOptions.MidlineRight);
                 StatsUi.Text(art, root, StatsUi.Int(row.Taken), rawX, y, 64f, Row, 18f, StatsUi.White, TextAlignmentOptions.MidlineRight);
                 StatsUi.TypeBar(art, root, row.Types, rowMax, typesX, y + 9f, typesW, 12f);
                 var tip = RowTip(row);
@@ -634,8 +634,8 @@ namespace CyroTec.Features
 
                 // ~ marks a total that was estimated.
                 string rawText = (f.Estimated ? "~" : "") + StatsUi.Int(f.Total);
-                var acctText = StatsUi.Text(art, root, rawText, rawX, y + 1f, 70f, Row, 19f, StatsUi.White, TextAlignmentOptions.MidlineRight);
-                if (f.Estimated) StatsUi.Tip(art, acctText.gameObject, "", L10n.T("boss_estimated"));
+                var totalText = StatsUi.Text(art, root, rawText, rawX, y + 1f, 70f, Row, 19f, StatsUi.White, TextAlignmentOptions.MidlineRight);
+                if (f.Estimated) StatsUi.Tip(art, totalText.gameObject, "", L10n.T("boss_estimated"));
                 // Share of all recorded damage; 0 when the total is 0, so nothing divides by zero.
                 StatsUi.Text(art, root, StatsUi.Pct(b.Total > 0f ? f.Total / b.Total : 0f), shareX, y + 1f, shareW, Row, 16f, StatsUi.Muted, TextAlignmentOptions.MidlineRight);
                 StatsUi.TypeBar(art, root, f.Types, max, typesX, y + 10f, typesW, 12f);
@@ -650,7 +650,7 @@ namespace CyroTec.Features
                     int shown = 0;
                     foreach (var s in f.Sources)
                     {
-                        var sprite = SourceIcon(s, out var _);
+                        var sprite = SourceIcon(s, out _);
                         if (sprite == null) continue;
                         var img = StatsUi.Image(root, sprite, ix + shown * 22f, y + 5f, 22f, 22f, Color.white);
                         StatsUi.Tip(art, img.gameObject, SourceName(s), StatsUi.Int(s.Total) + "  (" + Mathf.RoundToInt(s.Total / Mathf.Max(1f, f.Total) * 100f) + "%)");

@@ -160,7 +160,7 @@ internal class StatsPanel : MonoBehaviour
         ui._scroll.horizontal = false;
         // The mouse wheel is handled by WheelScroll instead of the ScrollRect itself.
         ui._scroll.scrollSensitivity = 0f;
-        ((Component)ui._scroll).gameObject.AddComponent<WheelScroll>().Rect = ui._scroll;
+        ui._scroll.gameObject.AddComponent<WheelScroll>().Rect = ui._scroll;
         ui._area = skills;
         ui.Layout();
         ui.BuildTabs(art);
@@ -561,9 +561,9 @@ internal class StatsPanel : MonoBehaviour
                 }
                 if (row.Grid != null)
                 {
-                    foreach (var (width, value, _) in row.Grid)
+                    foreach (var (head, value, _) in row.Grid)
                     {
-                        sb.Append(width).Append(value);
+                        sb.Append(head).Append(value);
                     }
                 }
                 sb.Append(';');
@@ -718,10 +718,10 @@ internal class StatsPanel : MonoBehaviour
             var col = Mathf.Min(GridColW, chipW / row.Grid.Count);
             for (var i = 0; i < row.Grid.Count; i++)
             {
-                var (width, value, tip) = row.Grid[i];
+                var (head, value, tip) = row.Grid[i];
                 var gx = ChipX + i * col;
                 // Labels and values stop HeadH short of the column's right edge.
-                StatsUi.Text(art, r, width, gx, 2f, col - HeadH, HeadH, 14f, StatsUi.Muted, TextAlignmentOptions.BottomRight);
+                StatsUi.Text(art, r, head, gx, 2f, col - HeadH, HeadH, 14f, StatsUi.Muted, TextAlignmentOptions.BottomRight);
                 var cell = StatsUi.Text(art, r, value, gx, gridH, col - HeadH, RowH, 17f, StatsUi.White, TextAlignmentOptions.MidlineRight);
                 StatsUi.Tip(art, cell.gameObject, "", tip);
             }
