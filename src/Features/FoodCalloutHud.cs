@@ -224,10 +224,10 @@ internal class FoodCalloutHud : MonoBehaviour
         }
 
         // Each kind shows only when both its master switch and its own option are on.
-        bool ot = FoodCallout.Enabled.Value;
-        bool low = ot && FoodCallout.RunningOut.Value;
-        bool can = ot && FoodCallout.CanEatAgain.Value;
-        bool none = ot && FoodCallout.NoFood.Value;
+        bool foodOn = FoodCallout.Enabled.Value;
+        bool low = foodOn && FoodCallout.RunningOut.Value;
+        bool can = foodOn && FoodCallout.CanEatAgain.Value;
+        bool none = foodOn && FoodCallout.NoFood.Value;
         bool buff = BuffReminder.Enabled.Value &&
             (BuffReminder.ForsakenPower.Value || BuffReminder.Meads.Value);
 
@@ -270,11 +270,11 @@ internal class FoodCalloutHud : MonoBehaviour
     private void Tick()
     {
         Player player = Player.m_localPlayer;
-        bool ot = FoodCallout.Enabled.Value;
+        bool foodOn = FoodCallout.Enabled.Value;
         bool buffOn = BuffReminder.Enabled.Value;
         // When both features are off, HudKit.Allowed is false or there is no player, only the
         // panel is hidden; rows are kept.
-        if ((!ot && !buffOn) || !HudKit.Allowed || player == null)
+        if ((!foodOn && !buffOn) || !HudKit.Allowed || player == null)
         {
             _group.alpha = 0f;
             return;
@@ -284,7 +284,7 @@ internal class FoodCalloutHud : MonoBehaviour
         // one frame give a single chime.
         bool fired = false;
         bool buffFired = false;
-        if (ot)
+        if (foodOn)
         {
             List<Player.Food> foods = player.GetFoods();
             CheckFoods(foods, ref fired);
@@ -362,8 +362,8 @@ internal class FoodCalloutHud : MonoBehaviour
     private void CheckFoods(List<Player.Food> foods, ref bool fired)
     {
         // ThresholdMinutes converted to seconds; for example, 4 minutes gives cut = 240.
-        float cut = FoodCallout.ThresholdMinutes.Value * FinalSeconds;
-        bool firstSeen = Time.time - _createdAt < LoginGraceSeconds;
+        float cut = FoodCallout.ThresholdMinutes.Value * 60f;
+        bool inGrace = Time.time - _createdAt < LoginGraceSeconds;
 
         _present.Clear();
         foreach (Player.Food food in foods)
@@ -385,7 +385,7 @@ internal class FoodCalloutHud : MonoBehaviour
             if (food.m_time >= cut)
                 _armedLow[key] = true;
             else if (FoodCallout.RunningOut.Value &&
-                     ((_armedLow.TryGetValue(key, out bool low) && low) || (firstSighting && firstSeen)))
+                     ((_armedLow.TryGetValue(key, out bool low) && low) || (firstSighting && inGrace)))
             {
                 _armedLow[key] = false;
                 Show(food, Kind.RunningOut);
@@ -409,7 +409,7 @@ internal class FoodCalloutHud : MonoBehaviour
             if (!food.CanEatAgain())
                 _armedEat[key] = true;
             else if (FoodCallout.CanEatAgain.Value &&
-                     ((_armedEat.TryGetValue(key, out bool eat) && eat) || (firstSighting && firstSeen)))
+                     ((_armedEat.TryGetValue(key, out bool eat) && eat) || (firstSighting && inGrace)))
             {
                 // Disarms even when the toast is skipped because a running-out row already exists,
                 // so it will not fire later for the same crossing.
@@ -560,7 +560,7 @@ internal class FoodCalloutHud : MonoBehaviour
     {
         // GetFoods returns only filled slots, so an empty slot has no entry of
         // its own: the count is what tells the two apart.
-        bool short_ = FoodCallout.NoFoodWhen.Value == FoodCallout.EmptyWhen.AnySlotEmpty
+        bool slotsShort = FoodCallout.NoFoodWhen.Value == FoodCallout.EmptyWhen.AnySlotEmpty
             ? foods.Count < 3 : foods.Count == 0;
 
         // A different Player object restarts the delay and clears an earlier dismissal.
@@ -572,7 +572,7 @@ internal class FoodCalloutHud : MonoBehaviour
         }
         // A dismissal lasts only while the slots stay short; once they fill, the row can return
         // the next time they empty.
-        if (!short_) _noFoodDismissed = false;
+        if (!slotsShort) _noFoodDismissed = false;
 
         Row row = _rows.Find(r => r.Key == NoFoodKey);
 
@@ -586,7 +586,7 @@ internal class FoodCalloutHud : MonoBehaviour
         if (row != null && _group.alpha > 0f && pressed && !TextFocus()) _noFoodDismissed = true;
 
         // Any reason to hide removes the row at once rather than fading it.
-        if (!FoodCallout.NoFood.Value || !short_ || _noFoodDismissed ||
+        if (!FoodCallout.NoFood.Value || !slotsShort || _noFoodDismissed ||
             Time.time - _playerSince < NoFoodDelaySeconds || player.InIntro() || player.IsDead())
         {
             if (row != null) RemoveRows(r => r.Key == NoFoodKey);
@@ -801,24 +801,24 @@ internal class FoodCalloutHud : MonoBehaviour
         if (hud == null || hud.m_eventBar == null || !hud.m_eventBar.activeInHierarchy) return;
 
         ((RectTransform)hud.m_eventBar.transform).GetWorldCorners(_corners);
-        float barTop = _corners[0].y;
-        float barUpper = _corners[1].y;
+        float barBottom = _corners[0].y;
+        float barTop = _corners[1].y;
         float barLeft = _corners[0].x;
         float barRight = _corners[2].x;
         // The same buffer is reused for the panel's own corners, so the bar values are read out
         // first.
         _rect.GetWorldCorners(_corners);
-        float rowTop = _corners[1].y;
-        float rowBottom = _corners[0].y;
+        float panelTop = _corners[1].y;
+        float panelBottom = _corners[0].y;
 
         // Only when the bar really is on this spot, and when shifting helps.
-        if (barLeft < _corners[2].x && barRight > _corners[0].x && barTop < rowTop && rowBottom < barUpper)
+        if (barLeft < _corners[2].x && barRight > _corners[0].x && barBottom < panelTop && panelBottom < barTop)
         {
             // Moves the panel down by the overlap plus a gap, in world units. The anchor is reset
             // on every call, so the shift never accumulates.
             float gap = 8f * _rect.lossyScale.y; // a small gap, at our scale
             Vector3 p = _rect.position;
-            _rect.position = new Vector3(p.x, p.y - (rowTop - barTop) - gap, p.z);
+            _rect.position = new Vector3(p.x, p.y - (panelTop - barBottom) - gap, p.z);
         }
     }
 
