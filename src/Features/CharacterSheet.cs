@@ -54,8 +54,8 @@ namespace CyroTec.Features {
 
             // Effects and Enchantments are added after the default headings were filled, so they
             // keep their own. Effects may leave ValueHead null when no effect is timed.
-            var col = Effects(effects);
-            if (col.Rows.Count > 0) sections.Add(col);
+            var effectSection = Effects(effects);
+            if (effectSection.Rows.Count > 0) sections.Add(effectSection);
 
             var ench = Enchantments(el);
             if (ench.Rows.Count > 0) sections.Add(ench);
@@ -145,14 +145,14 @@ namespace CyroTec.Features {
             // Only enchants of the listed extra types are candidates. The rest is not split
             // between them: it shows as one chip with the first candidate's icon and every
             // candidate listed in the tip.
-            var mine = el != null && extras != null ? el.Where(e => Array.IndexOf(extras, e.Type) >= 0).ToList() : null;
-            if (mine == null || mine.Count == 0) {
+            var candidates = el != null && extras != null ? el.Where(e => Array.IndexOf(extras, e.Type) >= 0).ToList() : null;
+            if (candidates == null || candidates.Count == 0) {
                 // With no candidate enchant present, the whole leftover is credited to other mods.
                 row.Chips.Add(Chip(null, format(rest), L10n.T("stats_other_mods"), Signed(rest, lowerIsBetter)));
                 return;
             }
-            string tip = L10n.T("stats_rest_el") + "\n\n" + string.Join("\n\n", mine.Select(SourceTip));
-            row.Chips.Add(Chip(SourceIcon(mine[0]), format(rest), tip, Signed(rest, lowerIsBetter)));
+            string tip = L10n.T("stats_rest_el") + "\n\n" + string.Join("\n\n", candidates.Select(SourceTip));
+            row.Chips.Add(Chip(SourceIcon(candidates[0]), format(rest), tip, Signed(rest, lowerIsBetter)));
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace CyroTec.Features {
             float attributed = baseValue;
             // Chips come largest first. Foods under half a point are left out of both the chips
             // and the sum, so their share lands in the rest.
-            foreach (var f in foods.OrderByDescending(x => x.Item2)) {
+            foreach (var f in foods.OrderByDescending(x => x.Amount)) {
                 if (f.Amount < 0.5f) continue;
                 attributed += f.Amount;
                 // Food decays, so its chip is live.
@@ -470,8 +470,8 @@ namespace CyroTec.Features {
 
             // Carry.
             float carry = p.GetMaxCarryWeight();
-            var car = new StatRow { Icon = WeightIcon(), Label = L10n.Game("$se_max_carryweight", "Max carry weight"), Value = StatsUi.Int(carry) };
-            car.Chips.Add(Chip(WeightIcon(), StatsUi.Int(p.m_maxCarryWeight), L10n.T("stats_base")));
+            var carryRow = new StatRow { Icon = WeightIcon(), Label = L10n.Game("$se_max_carryweight", "Max carry weight"), Value = StatsUi.Int(carry) };
+            carryRow.Chips.Add(Chip(WeightIcon(), StatsUi.Int(p.m_maxCarryWeight), L10n.T("stats_base")));
             float running = p.m_maxCarryWeight;
             // Each effect is measured as the change it makes to 1000: an effect that moves 1000 to
             // 1150 shows +150.
@@ -481,20 +481,20 @@ namespace CyroTec.Features {
                 flat -= 1000f;
                 if (Mathf.Abs(flat) < 0.5f) continue;
                 running += flat;
-                car.Chips.Add(Chip(se.m_icon, Flat(flat), EffectName(se), Signed(flat)));
+                carryRow.Chips.Add(Chip(se.m_icon, Flat(flat), EffectName(se), Signed(flat)));
             }
-            running += AddEnchantChips(car, el, "AddCarryWeight", 1f, Flat);
+            running += AddEnchantChips(carryRow, el, "AddCarryWeight", 1f, Flat);
             // The world carry rate multiplies the running total after base, effects and enchants,
             // so its chip comes after theirs. Base 300 plus 150 at a rate of 2 expects 900.
             float worldLoad = Game.m_carryWeightRate;
             if (Mathf.Abs(worldLoad - 1f) > 0.001f) {
-                car.Chips.Add(Chip(null, StatsUi.Mono("×" + worldLoad.ToString("0.##", L10n.Culture)), L10n.T("stats_world_setting")));
+                carryRow.Chips.Add(Chip(null, StatsUi.Mono("×" + worldLoad.ToString("0.##", L10n.Culture)), L10n.T("stats_world_setting")));
                 running *= worldLoad;
             }
             // The rest is measured against the scaled total, so it is in the same units as the
             // displayed value.
-            AddRest(car, carry - running, Flat, 1f, false, el, CarryExtras);
-            sec.Rows.Add(car);
+            AddRest(carryRow, carry - running, Flat, 1f, false, el, CarryExtras);
+            sec.Rows.Add(carryRow);
 
             // Stamina behaviour: what running drains relative to running with nothing, the gear sum, the status effects, and what each action you take draws it from.
             sec.Rows.Add(RunStamina(p, gear, effects, eq, icon));
@@ -733,12 +733,11 @@ namespace CyroTec.Features {
                 own.Apply(item.m_shared.m_damageModifiers);
                 mods.Add(new ModSource { Name = ItemName(item), Icon = item.GetIcon(), Own = own });
                 int slot = mods.Count - 1;
-                var pairs = item.m_shared.m_damageModifiers;
                 // Comparing each type before and after this piece marks the piece as the owner of
                 // every type it changed. A later piece or effect that changes the same type takes
                 // over ownership.
                 var before = clone;
-                clone.Apply(pairs);
+                clone.Apply(item.m_shared.m_damageModifiers);
                 foreach (int i in ResistTypes)
                     if (clone.GetModifier(Dmg.GameTypes[i]) != before.GetModifier(Dmg.GameTypes[i])) source[i] = slot;
             }
@@ -794,10 +793,10 @@ namespace CyroTec.Features {
                 }
                 // Epic Loot's resistance enchant for this type, then its elemental or physical one.
                 string onElement = EpicLootBridge.ResistEffect(i);
-                // Types 3 to 7 pair with the elemental enchant and the rest with the physical one.
+                // Fire to Spirit pair with the elemental enchant and the rest with the physical one.
                 // Their returned totals are ignored, because the row's value comes from the
                 // bridge's Resistance call.
-                string onPhysical = i >= 3 && i <= 7 ? "AddElementalResistancePercentage" : "AddPhysicalResistancePercentage";
+                string onPhysical = i >= Dmg.Fire && i <= Dmg.Spirit ? "AddElementalResistancePercentage" : "AddPhysicalResistancePercentage";
                 // Values are negated for display because resistance lowers damage taken, so 15
                 // shows as -15%.
                 AddEnchantChips(row, el, onElement, 0.01f, v => StatsUi.Pct(-v, true));
@@ -929,9 +928,9 @@ namespace CyroTec.Features {
             ("m_sneakStaminaModifier", "$se_sneakstamina", "Sneak stamina usage", Skills.SkillType.Sneak),
         };
         /// <summary>
-        /// Indices into Dmg.GameTypes, in row order. Resistances treats 3 to 7 as elemental.
+        /// Indices into Dmg.GameTypes, in row order. Resistances treats Fire to Spirit as elemental.
         /// </summary>
-        private static readonly int[] ResistTypes = { 0, 1, 2, 3, 4, 5, 6, 7 };
+        private static readonly int[] ResistTypes = { Dmg.Blunt, Dmg.Slash, Dmg.Pierce, Dmg.Fire, Dmg.Frost, Dmg.Lightning, Dmg.Poison, Dmg.Spirit };
 
         /// <summary>
         /// Set by Build on first call and never reset.

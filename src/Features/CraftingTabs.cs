@@ -126,8 +126,8 @@ namespace CyroTec.Features
         private static readonly int[] _counts = new int[8];
 
         /// <summary>The tab last picked at each station.</summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Category>
-            _perStation = new System.Collections.Generic.Dictionary<string, Category>();
+        private static readonly Dictionary<string, Category>
+            _perStation = new Dictionary<string, Category>();
 
         private static FieldInfo _available;
         private static AccessTools.FieldRef<InventoryGui, float> _baseSizeRef;
@@ -862,7 +862,7 @@ namespace CyroTec.Features
                 var icon = item != null ? item.m_itemData.GetIcon() : null;
                 if (icon != null) { return icon; }
             }
-            return DrawnIcon((int) category == (int) Category.All ? 2 : 3);
+            return DrawnIcon(category == Category.All ? 2 : 3);
         }
 
         /// <summary>Four dots in a square for All, a row of three for anything

@@ -312,8 +312,8 @@ internal static class EpicLootBridge
             // Each socket has its own try, so one failing gem leaves the others listed.
             try
             {
-                object box = sockets[i];
-                if (box == null)
+                object socket = sockets[i];
+                if (socket == null)
                 {
                     continue;
                 }
@@ -321,7 +321,7 @@ internal static class EpicLootBridge
                 // If the active check did not bind, every filled socket counts; if it did, only a
                 // true result counts.
                 if (_socketActive != null
-                    && !(_socketActive.Invoke(box, null) is bool on && on))
+                    && !(_socketActive.Invoke(socket, null) is bool on && on))
                 {
                     continue;
                 }
@@ -334,7 +334,7 @@ internal static class EpicLootBridge
                     continue;
                 }
 
-                string source = _socketSource?.GetValue(box) as string ?? "";
+                string source = _socketSource?.GetValue(socket) as string ?? "";
                 list.Add(new Effect { Type = TypeOf(e), Value = ValueOf(e), Item = item, Socket = source });
             }
             catch (Exception e)
