@@ -404,7 +404,7 @@ internal class CompassHud : MonoBehaviour
             // px gap.
             reserved = Mathf.Max(0f, parent.rect.xMax - local.x) + 16f;
         }
-        else reserved = MarkerRowPlain;
+        else reserved = 24f;
 
         // Reserves that space on both sides because the widget is centred, and doubles the
         // horizontal offset for the same reason. Dividing by size accounts for localScale.
@@ -745,9 +745,9 @@ internal class CompassHud : MonoBehaviour
             var e = v.PulsePhase;
             // Over 1.4 s the ring grows from 1x to 2.3x the icon with an ease-out. Its alpha falls
             // from 0.7 of the marker's alpha to 0.
-            var erScale = 1f + FocusScale * (1f - (1f - e) * (1f - e));
-            v.Ring.rectTransform.localScale = new Vector3(erScale, erScale, 1f);
-            SetAlpha(v.Ring, EdgeFadeStart * (1f - e) * (1f - e) * v.Alpha);
+            var ringScale = 1f + 1.3f * (1f - (1f - e) * (1f - e));
+            v.Ring.rectTransform.localScale = new Vector3(ringScale, ringScale, 1f);
+            SetAlpha(v.Ring, 0.7f * (1f - e) * (1f - e) * v.Alpha);
         }
     }
 

@@ -278,7 +278,7 @@ internal class StatsPanel : MonoBehaviour
                 go.transform.SetParent(_frame, false);
                 go.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.4f);
                 button = go.GetComponent<Button>();
-                HudKit.Stretch(StatsUi.Text(art, go.transform, L10n.T(TabKeys[i]), 0, 0, 160, 32, HeadH, StatsUi.Parchment, TextAlignmentOptions.Center).rectTransform);
+                HudKit.Stretch(StatsUi.Text(art, go.transform, L10n.T(TabKeys[i]), 0, 0, 160, 32, 18f, StatsUi.Parchment, TextAlignmentOptions.Center).rectTransform);
             }
             go.name = "tab_" + tab;
             go.SetActive(true);
@@ -302,7 +302,7 @@ internal class StatsPanel : MonoBehaviour
 
     private TMP_Text PadHint(StatsUi.Art art, float x, string text)
     {
-        var hint = StatsUi.Text(art, _frame, text, 0, 0, 40, IconSize, 15f, StatsUi.Muted, TextAlignmentOptions.Center);
+        var hint = StatsUi.Text(art, _frame, text, 0, 0, 40, 24f, 15f, StatsUi.Muted, TextAlignmentOptions.Center);
         var hintTransform = hint.rectTransform;
         hintTransform.anchorMin = hintTransform.anchorMax = new Vector2(0.5f, 1f);
         hintTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -720,9 +720,9 @@ internal class StatsPanel : MonoBehaviour
             {
                 var (head, value, tip) = row.Grid[i];
                 var gx = ChipX + i * col;
-                // Labels and values stop HeadH short of the column's right edge.
-                StatsUi.Text(art, r, head, gx, 2f, col - HeadH, HeadH, 14f, StatsUi.Muted, TextAlignmentOptions.BottomRight);
-                var cell = StatsUi.Text(art, r, value, gx, gridH, col - HeadH, RowH, 17f, StatsUi.White, TextAlignmentOptions.MidlineRight);
+                // Labels and values stop 18 short of the column's right edge.
+                StatsUi.Text(art, r, head, gx, 2f, col - 18f, HeadH, 14f, StatsUi.Muted, TextAlignmentOptions.BottomRight);
+                var cell = StatsUi.Text(art, r, value, gx, gridH, col - 18f, RowH, 17f, StatsUi.White, TextAlignmentOptions.MidlineRight);
                 StatsUi.Tip(art, cell.gameObject, "", tip);
             }
         }
@@ -797,8 +797,8 @@ internal class StatsPanel : MonoBehaviour
             var slot = StatsUi.Rect("death", page);
             var h = RecapView.Death(art, slot, death, w, false, RecapView.Ago(death.When));
             StatsUi.Place(slot, 0, y, w, h);
-            // ChipLine separates consecutive panels.
-            y += h + ChipLine;
+            // A gap of 26 separates consecutive panels.
+            y += h + 26f;
         }
         return y;
     }
@@ -822,14 +822,14 @@ internal class StatsPanel : MonoBehaviour
             var slot = StatsUi.Rect("boss", page);
             var h = RecapView.Boss(art, slot, boss, w, false, RecapView.Ago(boss.When));
             StatsUi.Place(slot, 0, y, w, h);
-            y += h + ChipLine;
+            y += h + 26f;
         }
         return y;
     }
 
     private static float Empty(StatsUi.Art art, RectTransform page, string text)
     {
-        StatsUi.Text(art, page, text, 0, 40, page.sizeDelta.x, RowH, HeadH, StatsUi.Muted, TextAlignmentOptions.Center);
+        StatsUi.Text(art, page, text, 0, 40, page.sizeDelta.x, RowH, 18f, StatsUi.Muted, TextAlignmentOptions.Center);
         // The empty message always takes a fixed 100 of height.
         return 100f;
     }
