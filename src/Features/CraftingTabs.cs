@@ -876,7 +876,7 @@ namespace CyroTec.Features
                 ? new[] { new Vector2(10f, 10f), new Vector2(22f, 10f), new Vector2(10f, 22f), new Vector2(22f, 22f) }
                 : new[] { new Vector2(6f, 16f), new Vector2(16f, 16f), new Vector2(26f, 16f) };
             var radius = kind == 2 ? 5f : 3.5f;
-            var colour = new Color(0.92f, 0.87f, 0.78f, 1f);
+            var colour = HudKit.Parchment;
             for (var y = 0; y < 32; y++)
             {
                 for (var x = 0; x < 32; x++)

@@ -82,7 +82,7 @@ namespace CyroTec.Features
         }
 
         private readonly List<Bar> _bars = new List<Bar>();
-        private static readonly Color Parchment = new Color(0.92f, 0.87f, 0.78f);
+        private static readonly Color Parchment = HudKit.Parchment;
         /// <summary>
         /// Static, so it outlives any one panel; a panel built later by GetOrCreate still returns
         /// early in Update once this is set.
@@ -671,11 +671,11 @@ namespace CyroTec.Features
             icon.preserveAspect = true;
 
             // Dark track holding the base and gain fills
-            Image tracks = NewImage("track", root.transform, new Color(0f, 0f, 0f, 0.55f));
+            Image track = NewImage("track", root.transform, new Color(0f, 0f, 0f, 0.55f));
             // Both fills are children of the track, so their anchors are fractions of the track;
             // gain is created after base and draws over it.
-            Image fillBase = NewImage("base", tracks.transform, Color.white);
-            Image fillGain = NewImage("gain", tracks.transform, Color.white);
+            Image fillBase = NewImage("base", track.transform, Color.white);
+            Image fillGain = NewImage("gain", track.transform, Color.white);
 
             TMP_Text name = NewText(root.transform, "name", TextAlignmentOptions.MidlineLeft);
             // Set after NewText, which leaves overflow on, so long names end in an ellipsis.
@@ -691,7 +691,7 @@ namespace CyroTec.Features
                 Rect = (RectTransform)root.transform,
                 Group = group,
                 Icon = icon,
-                Track = tracks.rectTransform,
+                Track = track.rectTransform,
                 Base = fillBase.rectTransform,
                 Gain = fillGain.rectTransform,
                 BaseImage = fillBase,
@@ -859,12 +859,12 @@ namespace CyroTec.Features
         {
             // Height 24: pad is max(2, round(2.88)) = 3 and fill height is 24 - 6 + 2 = 20.
             float pad = Mathf.Max(2f, Mathf.Round(h * 0.12f));
-            float bar_h = h - pad * 2f + 2f;
+            float barH = h - pad * 2f + 2f;
 
             RectTransform icon = bar.Icon.rectTransform;
             icon.anchorMin = icon.anchorMax = new Vector2(0f, 0.5f);
             icon.pivot = new Vector2(0f, 0.5f);
-            icon.sizeDelta = new Vector2(bar_h, bar_h);
+            icon.sizeDelta = new Vector2(barH, barH);
             // Square icon at the left, centered vertically.
             icon.anchoredPosition = new Vector2(pad - 1f, 0f);
 
@@ -873,7 +873,7 @@ namespace CyroTec.Features
             track.anchorMax = Vector2.one;
             track.pivot = new Vector2(0.5f, 0.5f);
             // Track starts after the icon and both pads: 3 + 20 + 3 = 26 from the left.
-            track.offsetMin = new Vector2(pad + bar_h + pad, pad);
+            track.offsetMin = new Vector2(pad + barH + pad, pad);
             track.offsetMax = new Vector2(-pad, -pad);
 
             // Any other label style hides both captions, leaving icon and track.
@@ -892,7 +892,7 @@ namespace CyroTec.Features
             }
             // Both captions span the bar and start 4 units past the track's left edge; FitName
             // then trims the name's right edge.
-            float left = pad + bar_h + pad + 4f;
+            float left = pad + barH + pad + 4f;
             bar.Name.rectTransform.offsetMin = new Vector2(left, 0f);
             bar.Level.rectTransform.offsetMin = new Vector2(left, 0f);
             bar.Level.rectTransform.offsetMax = new Vector2(-(pad + 4f), 0f);
@@ -920,7 +920,7 @@ namespace CyroTec.Features
         {
             Skills.SkillType type = skill.m_info.m_skill;
             float now = skill.m_level;
-            float lifetime = skills.GetSkillLevel(type);
+            float effective = skills.GetSkillLevel(type);
             float percent = skill.GetLevelPercentage();
 
             // Whole levels since the session started; zero or less means still within the starting
@@ -951,7 +951,7 @@ namespace CyroTec.Features
             bar.Name.text = SkillXpBars.SkillName(type);
             // Difference between GetSkillLevel and m_level, shown in green after the level on rows
             // with its sign: 20 and 23 give 20+3, and a negative delta keeps its minus.
-            int delta = Mathf.RoundToInt(lifetime - now);
+            int delta = Mathf.RoundToInt(effective - now);
             // The level is truncated, not rounded.
             string level = ((int)now).ToString();
             if (delta != 0 && bar.Style == SkillXpBars.BarStyle.Rows)
@@ -983,8 +983,8 @@ namespace CyroTec.Features
                 return;
             // Level's preferred width, zero when empty; the name ends 6 units left of it, e.g. a
             // level right offset of -7 and width of 30 put the name's right at -43.
-            float green = string.IsNullOrEmpty(bar.Level.text) ? 0f : bar.Level.preferredWidth;
-            bar.Name.rectTransform.offsetMax = new Vector2(bar.Level.rectTransform.offsetMax.x - green - 6f, 0f);
+            float levelWidth = string.IsNullOrEmpty(bar.Level.text) ? 0f : bar.Level.preferredWidth;
+            bar.Name.rectTransform.offsetMax = new Vector2(bar.Level.rectTransform.offsetMax.x - levelWidth - 6f, 0f);
         }
 
         private static Image NewImage(string name, Transform parent, Color color)
