@@ -954,13 +954,13 @@ namespace CyroTec.Features
                 // Top corner across from the game's own favourite star, so the two never cover each
                 // other.
                 float side = 0f;
-                Image game = BindBuild() ? _favoriteStar.Invoke(button) : null;
+                Image star = BindBuild() ? _favoriteStar.Invoke(button) : null;
                 RectTransform box = (RectTransform)button.transform;
                 // The centre of the star is moved into the button's local space. A star left of
                 // the button's centre puts the dot at the top-right, anchor (1,1), offset (-8,-8).
                 // Otherwise the dot goes top-left at (8,-8).
-                if (game != null && box.InverseTransformPoint(((RectTransform)game.transform)
-                    .TransformPoint(game.rectTransform.rect.center)).x < box.rect.center.x) side = 1f;
+                if (star != null && box.InverseTransformPoint(star.rectTransform
+                    .TransformPoint(star.rectTransform.rect.center)).x < box.rect.center.x) side = 1f;
                 dot = NewDot(button.transform, 18f, new Vector2(side, 1), new Vector2(side > 0 ? -8 : 8, -8)).transform;
             }
             // Moved to last again each time it is shown, so children added to the reused button
