@@ -385,7 +385,7 @@ namespace CyroTec
             scale = Mathf.Max(scale, 0.85714287f);
             // The caps come after the floor, so on a very small screen they win. For example, 320
             // px wide gives at most 0.64.
-            scale = Mathf.Min(scale, Screen.height / MinBaseWidth, Screen.width / 500f);
+            scale = Mathf.Min(scale, Screen.height / 460f, Screen.width / 500f);
             return scale;
         }
 
@@ -530,7 +530,7 @@ namespace CyroTec
             if (draw) _rectsNext.Clear();
 
             UnityEngine.GUI.Label(new Rect(0f, 0f, _window.width, P(TitleBand)),
-                "CyroTec  <size=" + P(15f) + "><color=#B3A38C>v0.17.6</color></size>", _styles.Title);
+                "CyroTec  <size=" + P(15f) + "><color=#B3A38C>v" + Plugin.Version + "</color></size>", _styles.Title);
             // The X is drawn as a texture on top of the button instead of the font's glyph.
             Rect closeRect = new Rect(_window.width - P(40f), P(8f), P(30f), P(RowHeight));
             // Closing goes through _closeRequested and LateUpdate, the same way as Escape.
@@ -585,9 +585,7 @@ namespace CyroTec
             // Preview needs a local player. Without one the button is greyed and shows another
             // label.
             UnityEngine.GUI.enabled = playerThere;
-            bool previewBefore = _preview;
-            bool previewAfter = UnityEngine.GUILayout.Toggle(_preview, playerThere ? L10n.T("win_preview") : L10n.T("win_preview_ingame"), _styles.Button, UnityEngine.GUILayout.Height(P(34f)));
-            if (previewAfter != previewBefore) _preview = previewAfter;
+            _preview = UnityEngine.GUILayout.Toggle(_preview, playerThere ? L10n.T("win_preview") : L10n.T("win_preview_ingame"), _styles.Button, UnityEngine.GUILayout.Height(P(34f)));
             // The buttons are tracked too, so keyboard and gamepad navigation reach them after the
             // last row.
             Track(PreviewButton, layout);
@@ -1050,7 +1048,7 @@ namespace CyroTec
                 if (range.Length > 0) footer += "    " + range;
                 // The warning comes before the default. WhenText may be empty, leaving only the
                 // spacing.
-                if (!ConfigText.IsActive(entry)) footer = "<color=#" + CyroTec.Features.HudKit.Hex(CyroTec.Features.HudKit.Warn) + ">" + WhenText(entry) + "</color>    " + footer;
+                if (!ConfigText.IsActive(entry)) footer = "<color=#" + HudKit.Hex(HudKit.Warn) + ">" + WhenText(entry) + "</color>    " + footer;
                 // While this row is capturing, the whole footer is the prompt.
                 if (ReferenceEquals(_capturingKey, entry)) footer = L10n.T("win_press_key");
             }
@@ -1750,7 +1748,7 @@ namespace CyroTec
                 HeaderButton.padding = new RectOffset(Px(28f), Px(4f), 0, 0);
                 HeaderButton.hover.textColor = Parchment;
                 HeaderButton.active.textColor = Parchment;
-                Changed = Text(font, Size(13f), new Color(0.70f, 0.64f, 0.55f, 1f), FontStyle.Normal);
+                Changed = Text(font, Size(13f), Muted, FontStyle.Normal);
                 Changed.alignment = TextAnchor.MiddleLeft;
 
                 Group = Text(font, Size(14f), new Color(Gold.r, Gold.g, Gold.b, 0.85f), FontStyle.Bold);
@@ -1824,7 +1822,7 @@ namespace CyroTec
                 PickerLabel = Text(font, Size(14f), Muted);
                 PickerLabel.alignment = TextAnchor.MiddleLeft;
                 PickerThumb = new GUIStyle(Thumb) { fixedWidth = Px(8f), fixedHeight = Px(20f) };
-        PickerThumb.normal.background = Tex(Parchment, Wood);
+                PickerThumb.normal.background = Tex(Parchment, Wood);
                 SwatchFrame = new GUIStyle(UnityEngine.GUI.skin.button);
                 SetAll(SwatchFrame, Tex(Wood, Gold), Parchment);
 
