@@ -269,10 +269,10 @@ namespace CyroTec.Features
         float bottom = RecapView.Boss(art, inner, recap, 420f, true);
         // The hint appears only when StatsWindow.KeyLabel returns text. It is 20 px tall with a 2
         // px gap, set right-aligned below the recap.
-        string quit = StatsWindow.KeyLabel();
-        if (!string.IsNullOrEmpty(quit))
+        string key = StatsWindow.KeyLabel();
+        if (!string.IsNullOrEmpty(key))
         {
-            StatsUi.Text(art, inner, L10n.T("boss_hint", quit), 0f, bottom, 420f, 20f, 14f, StatsUi.Faint, TextAlignmentOptions.MidlineRight, false);
+            StatsUi.Text(art, inner, L10n.T("boss_hint", key), 0f, bottom, 420f, 20f, 14f, StatsUi.Faint, TextAlignmentOptions.MidlineRight, false);
             bottom += 22f;
         }
         StatsUi.Place(inner, 20f, 20f, 420f, bottom);

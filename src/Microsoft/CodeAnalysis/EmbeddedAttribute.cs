@@ -18,9 +18,9 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Stores the rules version passed in.
         /// </summary>
-        public RefSafetyRulesAttribute(int a)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = a;
+            Version = version;
         }
     }
 }
