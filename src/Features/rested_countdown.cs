@@ -133,12 +133,11 @@ internal class RestedCountdownHud : MonoBehaviour
         Hud hud = Hud.instance;
         if (!RestedCountdown.Enabled.Value || !HudKit.Allowed || player == null || hud == null) { _group.alpha = 0f; _counting = false; return; }
 
-        StatusEffect resting = player.GetSEMan().GetStatusEffect(SEMan.s_statusEffectResting);
-        SE_Cozy cozy = resting as SE_Cozy;
-        bool chime = RestedCountdown.Sound.Value, previewing = _previewing;
+        SE_Cozy cozy = player.GetSEMan().GetStatusEffect(SEMan.s_statusEffectResting) as SE_Cozy;
+        bool chime = RestedCountdown.Sound.Value;
         float delay, elapsed;
         bool restingNow;
-        if (previewing)
+        if (_previewing)
         {
             float t = Time.unscaledTime - _previewStart;
             // The loop is 12 seconds long. At t = 13, elapsed is 1, so 9 seconds remain. The chime
