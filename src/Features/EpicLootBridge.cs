@@ -94,9 +94,9 @@ internal static class EpicLootBridge
                 return;
             }
 
-            Assembly asm2 = pe.Assembly;
+            Assembly addOn = pe.Assembly;
             // Every other type is looked up in that same assembly.
-            Type T(string name) => asm2.GetType(name);
+            Type T(string name) => addOn.GetType(name);
 
             _total = AccessTools.Method(pe, "GetTotalActiveMagicEffectValue");
             _magicEquipment = AccessTools.Method(pe, "GetMagicEquipment");
